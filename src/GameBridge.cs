@@ -876,7 +876,7 @@ namespace UltrakillTAS
             return null;
         }
 
-        public object GetMember(object target, string[] candidates)
+        public object GetMember(object target, params string[] candidates)
         {
             MemberInfo member = FindMember(target, candidates);
             // A null result means either no such member or a null value; callers cannot tell the

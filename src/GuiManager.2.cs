@@ -8,11 +8,6 @@ namespace UltrakillTAS
     // IMGUI user interface, built in code. Nothing to import, nothing to style.
     public sealed partial class GuiManager
     {
-        private readonly Plugin _plugin;
-        private readonly TasEngine _engine;
-        private readonly TimeController _time;
-        private readonly SaveStateManager _states;
-
         #region Window
 
         // Window content. Called between GUI.Window begin and end.
@@ -143,7 +138,7 @@ namespace UltrakillTAS
 
         // One single-choice row: the selected entry lights up, every label
         // carries the tooltip of its own entry.
-        private int ChoiceRow(int selected, string[] labels, string[] tips, float width)
+        private int ChoiceRow(int selected, string[] labels, string[] tips, float width = 0f)
         {
             // Starts at the current choice and is returned unchanged when nothing is pressed this
             // event.

@@ -638,7 +638,7 @@ namespace UltrakillTAS
 
             // Painted with the game's font so it matches the game's own "PAUSED".
             // Falls back to an outlined IMGUI label if the painter could not draw it.
-            if (DrawGameFontText(x, y, "PAUSED", size, col, center: true)) return;
+            if (DrawGameFontText(x, y, "PAUSED", size, col, outline: true)) return;
 
             if (_pausedStyle == null)
             {

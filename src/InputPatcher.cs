@@ -470,7 +470,7 @@ namespace UltrakillTAS
             ReleaseAll();
             if (_harmony != null)
             {
-                _harmony.UnpatchSelf();
+                _harmony.UnpatchAll(_harmony.Id);
             }
         }
 
@@ -1009,7 +1009,7 @@ namespace UltrakillTAS
                     object pressed = _bridge.GetMember(action, "IsPressed", "Pressed");
                     if (pressed != null)
                     {
-                        return GameBridge.ToBool(pressed);
+                        return GameBridge.ToBool(pressed, false);
                     }
                 }
             }

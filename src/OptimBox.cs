@@ -2,21 +2,6 @@ using UnityEngine;
 
 namespace UltrakillTAS
 {
-    public enum OptimBoxKind
-    {
-        KillVolume,
-        DeathPlane,
-        Saw,
-        Ravager,
-        Filth,
-        Drone,
-        Streetcleaner,
-        Cerberus,
-        Leviathan,
-        Minotaur,
-        Mindflayer,
-    }
-
     public sealed class OptimBox
     {
         public OptimBoxKind Kind;

@@ -14,7 +14,7 @@ using Random = System.Random;
 
 namespace UltrakillTAS
 {
-    public enum EngineMode { Idle, Starting, Playing, Paused, Recording, Standalone }
+    public enum EngineMode { Idle, Starting, Playing, Paused, Recording, Standalone, StepFrameAdvance, StepTickAdvance }
 
     /// <summary>
     /// Ownership override that exists only in memory. Harmony patches are installed lazily, at most

@@ -909,7 +909,7 @@ namespace UltrakillTAS
 
         public readonly List<TasMessage> Messages = new List<TasMessage>(64);
 
-        public void Toast(string message, bool error)
+        public void Toast(string message, bool error = false)
         {
             // A null or empty message adds no entry, writes no log line and shows no toast.
             if (string.IsNullOrEmpty(message)) return;

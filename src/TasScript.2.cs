@@ -919,7 +919,7 @@ namespace UltrakillTAS
                 sb.AppendLine("description " + SanitizeLine(Properties.Description));
             // Preserved unknown headers round-trip after the known ones.
             for (int i = 0; i < Properties.Extras.Count; i++)
-                sb.AppendLine(Properties.Extras[i].Key + " " + SanitizeLine(Properties.Extras[i].Value));
+                sb.AppendLine(Properties.Extras[i].Key + (SanitizeLine(Properties.Extras[i].Value).Length == 0 ? ":" : " ") + SanitizeLine(Properties.Extras[i].Value));
             // The header ends with 'frames'. Every line after it is read as a framebulk or a
             // statement.
             sb.AppendLine("frames");

@@ -613,7 +613,7 @@ public sealed class TrajectoryManager
         builder.Append("HP ").Append(node.Health.ToString("F0", CultureInfo.InvariantCulture))
             .Append("  Hard ").Append(node.HardDamage.ToString("F0", CultureInfo.InvariantCulture))
             .Append("  Stamina ").Append(node.Stamina.ToString("F1", CultureInfo.InvariantCulture)).Append('\n');
-        builder.Append("Held ").Append(node.Held == TasAction.None ? "-" : TasInputColumns.FormatActions(node.Held))
+        builder.Append("Held ").Append(node.Held == TasButtons.None ? "-" : TasInputColumns.FormatActions(node.Held))
             .Append("  Weapon slot ").Append(node.WeaponSlot);
         return builder.ToString();
     }

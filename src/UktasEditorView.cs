@@ -25,7 +25,7 @@ public sealed class UktasEditorView
     public void Focus() => _wantFocus = true;
     public void GoToLine(int line)
     {
-	Buffer.SetCaret(line, 0);
+	Buffer.SetCaret(line, 0, false);
 	_reveal = true;
     }
 

@@ -1,0 +1,39 @@
+// Stand-in for BepInEx's logging (BepInEx.Logging): a named source writing to the console and BepInEx/LogOutput.log.
+using System;
+using System.IO;
+
+namespace BepInEx.Logging
+{
+    [Flags]
+    public enum LogLevel { None = 0, Fatal = 1, Error = 2, Warning = 4, Message = 8, Info = 16, Debug = 32, All = 63 }
+
+    public class ManualLogSource
+    {
+        static readonly object Gate = new object();
+        public string SourceName { get; }
+
+        public ManualLogSource(string sourceName) { SourceName = sourceName; }
+
+        public void Log(LogLevel level, object data)
+        {
+            string line = "[" + level.ToString().PadRight(7) + ":" + SourceName + "] " + data;
+            lock (Gate)
+            {
+                Console.WriteLine(line);
+                try
+                {
+                    Paths.EnsureSet();
+                    File.AppendAllText(Path.Combine(Paths.BepInExRootPath, "LogOutput.log"), line + Environment.NewLine);
+                }
+                catch (IOException) { }
+            }
+        }
+
+        public void LogFatal(object data) { Log(LogLevel.Fatal, data); }
+        public void LogError(object data) { Log(LogLevel.Error, data); }
+        public void LogWarning(object data) { Log(LogLevel.Warning, data); }
+        public void LogMessage(object data) { Log(LogLevel.Message, data); }
+        public void LogInfo(object data) { Log(LogLevel.Info, data); }
+        public void LogDebug(object data) { Log(LogLevel.Debug, data); }
+    }
+}
