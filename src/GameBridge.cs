@@ -1320,7 +1320,7 @@ namespace UltrakillTAS
             }
 
             // Variation 1 writes 0; zero or negative input is clamped to 0.
-            return SetMember(gun, new[] { "currentVariation", "variation", "currentVariant", "variant" }, Math.Max(0, oneBasedVariation - 1));
+            return SetMember(gun, new[] { "currentVariationIndex", "currentVariation", "variation", "currentVariant", "variant" }, Math.Max(0, oneBasedVariation - 1));
         }
 
         // Equips the given arm variant via the game's own FistControl.ForceArm.

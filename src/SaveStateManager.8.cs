@@ -380,7 +380,9 @@ namespace UltrakillTAS
             Module module = method.Module;
             for (int i = 0; i + 5 < il.Length; i++)
             {
-                if (il[i] != 0x72) continue; // ldstr
+                // ldstr with a user-string token (table 0x70); the table byte check spares most
+                // operand bytes that only look like the opcode a failed resolve.
+                if (il[i] != 0x72 || il[i + 4] != 0x70) continue;
                 string name;
                 try { name = module.ResolveString(BitConverter.ToInt32(il, i + 1)); }
                 catch { continue; }
@@ -392,7 +394,8 @@ namespace UltrakillTAS
                 int end = constant ? at + 1 : Math.Min(il.Length - 4, at + 12);
                 for (int j = at; j < end && j + 5 <= il.Length; j++)
                 {
-                    if (il[j] != 0x28 && il[j] != 0x6F) continue; // call, callvirt
+                    // call or callvirt on a method definition, member reference or method spec.
+                    if ((il[j] != 0x28 && il[j] != 0x6F) || (il[j + 4] != 0x06 && il[j + 4] != 0x0A && il[j + 4] != 0x2B)) continue;
                     MethodBase callee;
                     try { callee = module.ResolveMethod(BitConverter.ToInt32(il, j + 1)); }
                     catch { continue; }
@@ -1505,9 +1508,13 @@ namespace UltrakillTAS
             try
             {
                 RespawnFinalizer finalizer = go.AddComponent<RespawnFinalizer>();
+                // Start runs after this pass and may reset what was written, so the identifier and
+                // the scripts get their saved values once more after it.
                 finalizer.Reapply = () =>
                 {
-                    if (id != null) ApplyEnemyCore(saved, id);
+                    if (id == null) return;
+                    ApplyEnemyCore(saved, id);
+                    RestoreBehaviours(saved.Behaviours);
                 };
             }
             catch { }

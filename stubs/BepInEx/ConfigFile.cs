@@ -94,7 +94,7 @@ namespace BepInEx.Configuration
                         if (line.StartsWith("[") && line.EndsWith("]")) { section = line.Substring(1, line.Length - 2); continue; }
                         int eq = line.IndexOf('=');
                         if (eq <= 0 || section.Length == 0) continue;
-                        var definition = new ConfigDefinition(section, line.Substring(0, eq));
+                        var definition = new ConfigDefinition(section, line.Substring(0, eq).Trim());
                         string value = line.Substring(eq + 1).Trim();
                         var entry = _entries.FirstOrDefault(e => e.Definition.Equals(definition));
                         if (entry != null) entry.SetSerializedValue(value);
