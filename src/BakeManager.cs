@@ -72,6 +72,9 @@ namespace UltrakillTAS
 
         int _run = -1;
         int _beginTick = -1;
+        double _beginTime;
+        float _beginPitch, _beginYaw;
+        int _skipLanding = -1;
         int _nextTick = -1;
         int _skipTried = -1;
         TasBakeBlock _block;
@@ -173,11 +176,16 @@ namespace UltrakillTAS
             SyncRun(engine);
             if (SkipBakedBlocks.Value && engine.Script.HasBakeBlocks) TrySkip(engine);
             _beginTick = engine.CurrentTick;
+            _beginTime = engine.CurrentTime;
+            _beginPitch = engine.VirtualPitch;
+            _beginYaw = engine.VirtualYaw;
         }
 
         /// <summary>
-        /// After the frame's Update: if exactly one script tick ran, it is recorded, enforced or
-        /// verified against the bake of the block that holds it.
+        /// After the frame's Update. A tick's input is simulated by the fixed steps of the next
+        /// ticking frame, so the world at the end of the frame that ran tick N is the result of
+        /// tick N-1: that tick is recorded, enforced or verified here. When the script ends, its
+        /// last tick is taken at once, since no later frame simulates it.
         /// </summary>
         public void OnEndFrame()
         {
@@ -191,19 +199,26 @@ namespace UltrakillTAS
             }
             SyncRun(engine);
             if (ran < 0 || engine.CurrentTick != ran + 1) return;
-            TasBakeBlock block = BlockAt(engine.Script, ran);
+            // The first tick after a skip would hand back the skipped block's last tick.
+            if (ran > 0 && ran != _skipLanding) Process(engine, ran - 1, _beginTime, _beginPitch, _beginYaw);
+            if (engine.Finished && engine.CurrentTick >= engine.Script.TotalTicks) Process(engine, ran, engine.CurrentTime, engine.VirtualPitch, engine.VirtualYaw);
+        }
+
+        void Process(TasEngine engine, int tick, double time, float pitch, float yaw)
+        {
+            TasBakeBlock block = BlockAt(engine.Script, tick);
             if (block == null)
             {
                 if (_block != null) LeaveBlock(null);
                 return;
             }
-            if (_block == null || _block.Hash != block.Hash || _block.StartTick != block.StartTick || ran != _nextTick)
+            if (_block == null || _block.Hash != block.Hash || _block.StartTick != block.StartTick || tick != _nextTick)
             {
                 if (_block != null) LeaveBlock("the playback jumped");
-                EnterBlock(engine, block, ran == block.StartTick);
+                EnterBlock(engine, block, tick == block.StartTick);
             }
-            _nextTick = ran + 1;
-            int index = ran - block.StartTick;
+            _nextTick = tick + 1;
+            int index = tick - block.StartTick;
             bool enforce = _valid && EnableBakedPlayback.Value;
             bool verify = !enforce && VerifyRawPlayback.Value && _data != null && !_diverged && index < _data.Frames.Length;
             try
@@ -217,7 +232,7 @@ namespace UltrakillTAS
                 }
                 else if (_recording != null || verify)
                 {
-                    TickBakeFrame frame = Capture(engine, ran);
+                    TickBakeFrame frame = Capture(tick, time, pitch, yaw);
                     if (verify) Verify(block, frame, index);
                     if (_recording != null) Record(block, frame, index);
                 }
@@ -229,7 +244,7 @@ namespace UltrakillTAS
             }
             catch (Exception ex)
             {
-                _plugin.LogWarning("Bake: tick " + ran + " of block '" + block.FileName + "' failed: " + ex.Message);
+                _plugin.LogWarning("Bake: tick " + tick + " of block '" + block.FileName + "' failed: " + ex.Message);
                 _recording = null;
             }
             if (index >= block.TickCount - 1) LeaveBlock(null);
@@ -249,6 +264,7 @@ namespace UltrakillTAS
             _recording = null;
             _nextTick = -1;
             _skipTried = -1;
+            _skipLanding = -1;
             CorrectionText = string.Empty;
             Mode = BakeBlockMode.None;
             StatusText = engine.Script.HasBakeBlocks ? "[BAKE BLOCKS READY]" : "[NO BAKE BLOCK ACTIVE]";
@@ -338,6 +354,7 @@ namespace UltrakillTAS
             _projectileKeys.Clear();
             _enemyKeys.Clear();
             Apply(data, data.Frames.Length - 1, true);
+            _skipLanding = last.Tick + 1;
             MarkNotSubmittable("baked block '" + block.FileName + "' was skipped");
             _block = null;
             _recording = null;
@@ -401,9 +418,9 @@ namespace UltrakillTAS
         }
 
         /// <summary>The world after the tick that just ran; its projectiles, enemies and doors go to the scratch lists.</summary>
-        TickBakeFrame Capture(TasEngine engine, int ran)
+        TickBakeFrame Capture(int tick, double time, float pitch, float yaw)
         {
-            var f = new TickBakeFrame { Tick = ran, Time = engine.CurrentTime, Pitch = engine.VirtualPitch, Yaw = engine.VirtualYaw };
+            var f = new TickBakeFrame { Tick = tick, Time = time, Pitch = pitch, Yaw = yaw };
             RngController rng = _plugin.Rng;
             ReadRng(rng.CaptureUnityState(), ref f);
             f.HasSystemSeedStream = true;
