@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
+using System.Linq;
 using BepInEx.Configuration;
 using UnityEngine;
 using Object = UnityEngine.Object;
@@ -154,17 +155,7 @@ namespace UltrakillTAS
         {
             if (script == null) return 0;
             int count = 0;
-            foreach (TasBakeBlock block in script.BakeBlocks)
-            {
-                foreach (BakeBlockData data in _cache.Values)
-                {
-                    if (IsValid(data, block))
-                    {
-                        count++;
-                        break;
-                    }
-                }
-            }
+            foreach (TasBakeBlock block in script.BakeBlocks) count += _cache.Values.Any(data => IsValid(data, block)) ? 1 : 0;
             return count;
         }
 
@@ -353,7 +344,14 @@ namespace UltrakillTAS
             }
             _projectileKeys.Clear();
             _enemyKeys.Clear();
-            Apply(data, data.Frames.Length - 1, true);
+            try
+            {
+                Apply(data, data.Frames.Length - 1, true);
+            }
+            catch (Exception ex)
+            {
+                _plugin.LogWarning("Bake: applying the last frame of '" + block.FileName + "' failed: " + ex.Message);
+            }
             _skipLanding = last.Tick + 1;
             MarkNotSubmittable("baked block '" + block.FileName + "' was skipped");
             _block = null;
@@ -568,7 +566,7 @@ namespace UltrakillTAS
             DetailText = "block '" + block.FileName + "' diverged from its bake at tick " + live.Tick + ": " + what + " off by "
                 + off.ToString("0.####", CultureInfo.InvariantCulture) + (_valid ? string.Empty : " (stale bake: the block's script changed)");
             StatusText = "[VERIFY] DIVERGED at tick " + live.Tick + " in " + block.FileName;
-            _plugin.LogWarning("Bake verify: " + DetailText + ".");
+            // Toast writes the log line too.
             _plugin.Toast("Bake verify: " + DetailText + ".", true);
         }
 

@@ -41,22 +41,23 @@ public class RangedEnemy : MonoBehaviour
     public EnemyIdentifier eid;
     public float projectileSpeed = 25f;
     private System.Random rand;
-    private float nextShot;
+    private float cooldown; // seconds until the next shot, counted down each frame so a savestate holds it as plain state
 
     private void Start()
     {
         eid = GetComponent<EnemyIdentifier>();
         rand = new System.Random(System.Environment.TickCount);
-        nextShot = Time.time + NextDelay();
+        cooldown = NextDelay();
     }
 
     private float NextDelay() { return 1f + Random.value * 1.5f + (float)rand.NextDouble(); }
 
     private void Update()
     {
+        cooldown -= Time.deltaTime;
         NewMovement nm = NewMovement.Instance;
-        if (eid.dead || nm == null || !nm.activated || nm.dead || Time.time < nextShot) return;
-        nextShot = Time.time + NextDelay();
+        if (eid.dead || nm == null || !nm.activated || nm.dead || cooldown > 0f) return;
+        cooldown = NextDelay();
         Vector3 from = transform.position + Vector3.up * 0.5f;
         Vector3 aim = (nm.transform.position - from).normalized + Random.insideUnitSphere * 0.03f;
         int difficulty = PrefsManager.Instance != null ? PrefsManager.Instance.GetInt("difficulty", 2) : 2;

@@ -7,26 +7,18 @@ public class Revolver : MonoBehaviour
     public int damage = 1;
     public float shootCooldown = 0.4f;
     private float nextShot;
-    private int fireSeen = -1, coinSeen = -1;
 
     private void Awake()
     {
         if (coin == null) coin = Coin.MakePrefab(transform);
     }
 
-    private void OnEnable()
-    {
-        PlayerInput input = Weapons.Input;
-        if (input != null) { fireSeen = input.Fire1.PerformedFrame; coinSeen = input.Fire2.PerformedFrame; }
-    }
-
+    // Reads this frame's press edge, so no remembered frame is saved or restored with the gun.
     private void Update()
     {
         PlayerInput input = Weapons.Input;
         if (input == null) return;
-        bool fire = input.Fire1.PerformedFrame != fireSeen, throwCoin = input.Fire2.PerformedFrame != coinSeen;
-        fireSeen = input.Fire1.PerformedFrame;
-        coinSeen = input.Fire2.PerformedFrame;
+        bool fire = input.Fire1.WasPerformedThisFrame, throwCoin = input.Fire2.WasPerformedThisFrame;
         if (!Weapons.CanAct) return;
         if (fire && Time.time >= nextShot) Shoot();
         if (throwCoin) ThrowCoin();
