@@ -419,8 +419,9 @@ namespace UltrakillTAS
             GUILayout.EndHorizontal();
 
             float frametime = Slide((float)_time.HostFrametime, 0.001f, 0.05f, "Drag to change the tick length (0.001 to 0.05 seconds).");
-            // Rounds to five decimals: 0.0083337 becomes 0.00833.
-            frametime = Mathf.Round(frametime * 100000f) / 100000f;
+            // A dragged value is rounded to five decimals: 0.0083337 becomes 0.00833. An untouched
+            // slider keeps the clock as it is, so 0.01666667 stays.
+            if (frametime != (float)_time.HostFrametime) frametime = Mathf.Round(frametime * 100000f) / 100000f;
             // Only a change above 0.000001 is taken as a drag. It then updates the clock, the
             // saved default and the text field together.
             if (System.Math.Abs(frametime - (float)_time.HostFrametime) > 0.000001f)

@@ -3304,9 +3304,9 @@ namespace UltrakillTAS
             {
                 return buttons;
             }
-            bool slideHeld;
+            bool slideHeld = (_input.HeldButtons & TasButtons.Slide) != 0;
             float stamina;
-            _bridge.TryGetAutofuncState(out slideHeld, out stamina);
+            _bridge.TryGetAutofuncState(out _, out stamina);
             if ((autofuncs & TasAutofuncs.AutoJump) != 0 && grounded)
             {
                 buttons |= TasButtons.Jump;
@@ -3911,6 +3911,7 @@ namespace UltrakillTAS
                         // that click triggered before wait_scene still counts.
                         _holdScene = true;
                         _holdSceneArrived = false;
+                        _holdWaited = 0;
                         _holdSceneBaseHandle = SceneManager.GetActiveScene().handle;
                         _holdSceneBaseCount = _scenesLoaded;
                         _holdSettle = _plugin.SceneSettleFrames.Value + 2;
@@ -3920,6 +3921,7 @@ namespace UltrakillTAS
                     case "wait_scene":
                         _holdScene = true;
                         _holdSceneArrived = false;
+                        _holdWaited = 0;
                         _holdSceneBaseHandle = SceneManager.GetActiveScene().handle;
                         _holdSceneBaseCount = _clickSceneBase >= 0 ? _clickSceneBase : _scenesLoaded;
                         _holdSettle = _plugin.SceneSettleFrames.Value + 2;

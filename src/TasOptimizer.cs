@@ -373,9 +373,8 @@ namespace UltrakillTAS
             // A step smaller than 0.01 in size is pushed out to ±0.01, so a nudge always changes
             // the angle. Exactly 0 becomes +0.01. With maxStep 2, the step lies in [-2, 2).
             if (step > -0.01 && step < 0.01) step = step < 0 ? -0.01 : 0.01;
-            AngleToken result = angle.Clone();
-            result.Value = result.Value + step;
-            return result;
+            // The text is rebuilt too, since files are written from it.
+            return angle.IsDelta ? AngleToken.Delta(angle.Value + step) : AngleToken.Absolute(angle.Value + step);
         }
 
         private int SignedStep(int max)
@@ -557,14 +556,14 @@ namespace UltrakillTAS
                 }
             }
 
-            // Worked example: arrival at tick 120.25 with speed 30 scores 1000000 - 120250 + 0.03
-            // = 879750.03. One tick earlier is worth 1000, while speed adds only 0.001 per unit.
-            // Arrival before tick 1000 gives a positive score, and a miss scores zero or below.
+            // Worked example: with EndTick 200, arrival at tick 120.25 with speed 30 scores
+            // 1000000 + 79750 + 0.03 = 1079750.03. One tick earlier is worth 1000, while speed adds
+            // only 0.001 per unit. Any arrival scores at least 1000000, and a miss zero or below.
             if (reached)
             {
                 // Earlier arrival dominates; velocity is a tiebreaker and
                 // nothing more.
-                return 1000000.0 - bestTick * 1000.0 + bestVelocity * 0.001;
+                return 1000000.0 + (Config.EndTick - bestTick) * 1000.0 + bestVelocity * 0.001;
             }
 
             double minDistance = double.PositiveInfinity;

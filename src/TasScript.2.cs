@@ -803,12 +803,12 @@ namespace UltrakillTAS
         public TasFrameLine InsertAfter(int index)
         {
             // An index outside the list, including -1, has no predecessor, so a fresh line is
-            // built.
+            // built. After a statement (bake_end, change, ...) the new line is an empty framebulk.
             TasFrameLine predecessor = index >= 0 && index < Lines.Count ? Lines[index] : null;
             TasFrameLine inserted;
             if (predecessor != null)
             {
-                inserted = predecessor.Clone();
+                inserted = predecessor.IsFramebulk ? predecessor.Clone() : new TasFrameLine();
             }
             else
             {
@@ -819,9 +819,6 @@ namespace UltrakillTAS
             inserted.Count = 1;
             // Commands are not copied, so one-off commands on the predecessor do not run twice.
             inserted.Commands.Clear();
-            // A copied change line gets a one-second duration.
-            if (inserted.Kind == TasFrameKind.ChangeYaw || inserted.Kind == TasFrameKind.ChangePitch)
-                inserted.ChangeSeconds = 1.0;
 
             // -1 inserts at the start. An index at or past the end appends.
             int pos = index < 0 ? 0 : Math.Min(index + 1, Lines.Count);
