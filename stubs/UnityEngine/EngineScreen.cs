@@ -30,13 +30,13 @@ namespace UnityEngine
 
         static bool IsControl(string kind) => kind == "button" || kind == "toggle" || kind == "textfield" || kind == "textarea" || kind == "slider";
 
-        // Controls first, then any drawn text; the last drawn match wins.
+        // A control showing exactly the text, then controls containing it, then any drawn text; the last drawn match wins.
         public static bool TryFindControl(string text, out Rect rect)
         {
             List<GUI.DrawRecord> rec = GUI.record;
-            for (int pass = 0; pass < 2; pass++)
+            for (int pass = 0; pass < 3; pass++)
                 for (int i = rec.Count - 1; i >= 0; i--)
-                    if ((pass == 1 || IsControl(rec[i].kind)) && rec[i].text.IndexOf(text, System.StringComparison.Ordinal) >= 0)
+                    if ((pass == 2 || IsControl(rec[i].kind)) && (pass == 0 ? rec[i].text == text : rec[i].text.IndexOf(text, System.StringComparison.Ordinal) >= 0))
                     {
                         rect = rec[i].rect;
                         return true;

@@ -94,6 +94,8 @@ namespace UnityEngine
         public bool stretchWidth { get; set; } = true;
         public bool stretchHeight { get; set; }
         public float lineHeight => LineHeight;
+        // A character is about 0.55 of the font size wide; the default font (size 0) keeps 8 px.
+        float CharW => fontSize > 0 ? fontSize * 0.55f : CharWidth;
 
         public GUIStyle() { }
 
@@ -115,7 +117,7 @@ namespace UnityEngine
             string[] lines = Plain(content?.text).Split('\n');
             int longest = 0;
             foreach (string l in lines) longest = Math.Max(longest, l.Length);
-            float w = longest * CharWidth, h = lines.Length * LineHeight;
+            float w = longest * CharW, h = lines.Length * LineHeight;
             Texture img = content?.image;
             if (img != null && imagePosition != ImagePosition.TextOnly)
             {
@@ -137,7 +139,7 @@ namespace UnityEngine
         {
             if (fixedHeight > 0f) return fixedHeight;
             if (!wordWrap) return CalcSize(content).y;
-            int perLine = Math.Max(1, (int)((width - padding.horizontal) / CharWidth));
+            int perLine = Math.Max(1, (int)((width - padding.horizontal) / CharW));
             int lines = 0;
             foreach (string para in Plain(content?.text).Split('\n'))
             {
@@ -162,7 +164,7 @@ namespace UnityEngine
             {
                 int word = 0;
                 foreach (string w in Plain(content?.text).Split(' ', '\n')) word = Math.Max(word, w.Length);
-                minWidth = Math.Min(maxWidth, word * CharWidth + padding.horizontal);
+                minWidth = Math.Min(maxWidth, word * CharW + padding.horizontal);
             }
         }
 
