@@ -150,7 +150,9 @@ namespace UltrakillTAS
             // both heights.
             if (_bridge.PlayerBelowKillPlane)
             {
-                return SaveResult.Fail("Refusing savestate: player is below the kill plane (Y " + _bridge.PlayerY.ToString("0.##") + " < " + _plugin.KillPlaneY.Value.ToString("0.##") + ").");
+                SaveResult refused = SaveResult.Fail("Refusing savestate: player is below the kill plane (Y " + _bridge.PlayerY.ToString("0.##") + " < " + _plugin.KillPlaneY.Value.ToString("0.##") + ").");
+                _plugin.Toast(refused.Message, true);
+                return refused;
             }
             // Capture always returns a state; failures in single areas appear only as warnings, so
             // the counts below can be read directly.
@@ -166,6 +168,7 @@ namespace UltrakillTAS
             Savestate state = GetSlot(slot);
             if (state == null)
             {
+                _plugin.Toast("Slot " + slot + " is empty.", true);
                 return SaveResult.Fail("Slot " + slot + " is empty.");
             }
             SaveResult result = Restore(state);
