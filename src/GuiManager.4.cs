@@ -186,6 +186,10 @@ namespace UltrakillTAS
             {
                 ForkAtCurrentTime();
             }
+            if (active != null && Btn("Rename route", "Give the active route the name typed here.", GUILayout.Width(110f)))
+            {
+                project.Rename(active.Id, _forkNameText);
+            }
             GUILayout.EndHorizontal();
             Hint("Current tick " + _engine.CurrentTick + " (t = " + _engine.CurrentTime.ToString("0.000000", CultureInfo.InvariantCulture)
                 + " s). Forking keeps frames before this tick and continues from the live state.");
