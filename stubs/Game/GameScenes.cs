@@ -3,13 +3,13 @@ using UnityEngine;
 
 public static class GameScenes
 {
-    // Per level: player spawn, Filth positions, Stray positions, crate, door.
+    // Per level: player spawn, Filth positions, Stray positions, crate, door, checkpoint trigger (or none).
     static readonly object[][] Levels =
     {
         new object[] { "Level 0-1", new Vector3(0f, 1f, 0f), new[] { new Vector3(0f, 1f, 6f) }, new[] { new Vector3(6f, 1f, 22f) },
-            new Vector3(-4f, 0.75f, 8f), new Vector3(0f, 2.5f, 34f) },
+            new Vector3(-4f, 0.75f, 8f), new Vector3(0f, 2.5f, 34f), null },
         new object[] { "Level 0-2", new Vector3(0f, 1f, 0f), new[] { new Vector3(3f, 1f, 10f) }, new[] { new Vector3(-8f, 1f, 18f), new Vector3(8f, 1f, 26f) },
-            new Vector3(4f, 0.75f, 5f), new Vector3(0f, 2.5f, 40f) },
+            new Vector3(4f, 0.75f, 5f), new Vector3(0f, 2.5f, 40f), new Vector3(-12f, 1.5f, 30f) },
     };
 
     public static void Build(string sceneName)
@@ -45,6 +45,12 @@ public static class GameScenes
         foreach (Vector3 p in (Vector3[])level[3]) BuildEnemy(EnemyType.Stray, p, 4f).gameObject.AddComponent<RangedEnemy>();
         Box("Crate", null, (Vector3)level[4], Vector3.one * 1.5f, LayerMaskDefaults.EnvironmentLayer).AddComponent<Breakable>();
         Box("Door", null, (Vector3)level[5], new Vector3(6f, 5f, 0.5f), LayerMaskDefaults.EnvironmentLayer).AddComponent<Door>();
+        if (level[6] is Vector3 checkpoint)
+        {
+            GameObject volume = Box("CheckPoint", null, checkpoint, new Vector3(4f, 3f, 1f), 0);
+            volume.GetComponent<BoxCollider>().isTrigger = true;
+            volume.AddComponent<CheckPoint>();
+        }
     }
 
     static GameObject Child(string name, Transform parent, Vector3 localPosition)

@@ -119,6 +119,7 @@ public class GunSetter : MonoSingleton<GunSetter>
         var go = new GameObject(kind + " " + color);
         go.transform.SetParent(transform, false);
         go.SetActive(false);
+        go.AddComponent<MeshRenderer>();
         if (kind == "Revolver") go.AddComponent<Revolver>();
         else if (kind == "Shotgun") go.AddComponent<Shotgun>();
         return go;

@@ -1,4 +1,4 @@
-// Stand-in for the game's level pieces (Assembly-CSharp): a Door that opens when the player comes near, a Breakable, and the layer masks.
+// Stand-in for the game's level pieces (Assembly-CSharp): a Door that opens when the player comes near, a Breakable, a CheckPoint trigger volume, and the layer masks.
 using UnityEngine;
 
 public enum LMD { Environment, Enemies, Player }
@@ -68,3 +68,6 @@ public class Breakable : MonoBehaviour
         Destroy(gameObject);
     }
 }
+
+// A level trigger volume (its BoxCollider is a trigger); the plug-in finds it by type name.
+public class CheckPoint : MonoBehaviour { }
