@@ -13,12 +13,14 @@ namespace UnityEngine
         public static void KeyDown(Key key) => InputSystem.InputSystem.queue.Add(() =>
         {
             Keyboard.current.SetKey(key, true);
+            Input.Physical(Input.ToKeyCode(key), true);
             Gui(new Event(EventType.KeyDown, GuiMouse) { keyCode = Input.ToKeyCode(key), character = CharOf(key) });
         });
 
         public static void KeyUp(Key key) => InputSystem.InputSystem.queue.Add(() =>
         {
             Keyboard.current.SetKey(key, false);
+            Input.Physical(Input.ToKeyCode(key), false);
             Gui(new Event(EventType.KeyUp, GuiMouse) { keyCode = Input.ToKeyCode(key) });
         });
 
@@ -57,6 +59,7 @@ namespace UnityEngine
             Mouse m = Mouse.current;
             if (m.buttons[button].isPressed == down) return;
             m.buttons[button].Set(down);
+            Input.Physical(KeyCode.Mouse0 + button, down);
             var e = new Event(down ? EventType.MouseDown : EventType.MouseUp, GuiMouse) { button = button, clickCount = 1 };
             if (down)
             {
@@ -128,6 +131,7 @@ namespace UnityEngine
         internal static void ResetAll()
         {
             InputSystem.InputSystem.Reset();
+            Input.s_Physical.Clear();
             Event.pending.Clear();
             Event.current = null;
             GUIUtility.Reset();

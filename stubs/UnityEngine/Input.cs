@@ -1,14 +1,12 @@
-// Stand-in for Unity's legacy Input class (UnityEngine): reads the same Keyboard/Mouse state as the Input System.
+// Stand-in for Unity's legacy Input class (UnityEngine): reads the physical keyboard and mouse that EngineInput feeds.
 using System;
 using System.Collections.Generic;
 using UnityEngine.InputSystem;
-using UnityEngine.InputSystem.Controls;
 
 namespace UnityEngine
 {
     public static class Input
     {
-        static readonly Dictionary<KeyCode, Key> s_ToKey = new Dictionary<KeyCode, Key>();
         static readonly Dictionary<Key, KeyCode> s_ToCode = new Dictionary<Key, KeyCode>();
 
         static Input()
@@ -36,27 +34,35 @@ namespace UnityEngine
             Map(KeyCode.KeypadPeriod, Key.NumpadPeriod); Map(KeyCode.KeypadEquals, Key.NumpadEquals);
         }
 
-        static void Map(KeyCode code, Key key) { s_ToKey[code] = key; s_ToCode[key] = code; }
+        static void Map(KeyCode code, Key key) { s_ToCode[key] = code; }
         internal static KeyCode ToKeyCode(Key key) => s_ToCode.TryGetValue(key, out KeyCode c) ? c : KeyCode.None;
 
-        static ButtonControl Control(KeyCode code)
+        // Legacy input reads the physical devices (what EngineInput feeds): held, down frame, up frame per key
+        // code. As in Unity, state events queued through the Input System (the plug-in's injection) never reach it.
+        internal static readonly Dictionary<KeyCode, int[]> s_Physical = new Dictionary<KeyCode, int[]>();
+
+        internal static void Physical(KeyCode code, bool down)
         {
-            if (code >= KeyCode.Mouse0 && code <= KeyCode.Mouse4) return Mouse.current.buttons[code - KeyCode.Mouse0];
-            return s_ToKey.TryGetValue(code, out Key key) ? Keyboard.current[key] : null;
+            if (!s_Physical.TryGetValue(code, out int[] p)) s_Physical[code] = p = new[] { 0, -1, -1 };
+            if ((p[0] == 1) == down) return;
+            p[0] = down ? 1 : 0;
+            p[down ? 1 : 2] = Time.frameCount;
         }
 
-        static ButtonControl MouseControl(int button) =>
-            button >= 0 && button < 5 ? Mouse.current.buttons[button] : throw new ArgumentException("Invalid mouse button index.");
+        static int[] State(KeyCode code) => s_Physical.TryGetValue(code, out int[] p) ? p : new[] { 0, -1, -1 };
 
-        public static bool GetKey(KeyCode key) => Control(key)?.isPressed ?? false;
-        public static bool GetKeyDown(KeyCode key) => Control(key)?.wasPressedThisFrame ?? false;
-        public static bool GetKeyUp(KeyCode key) => Control(key)?.wasReleasedThisFrame ?? false;
-        public static bool GetMouseButton(int button) => MouseControl(button).isPressed;
-        public static bool GetMouseButtonDown(int button) => MouseControl(button).wasPressedThisFrame;
-        public static bool GetMouseButtonUp(int button) => MouseControl(button).wasReleasedThisFrame;
+        static KeyCode MouseCode(int button) =>
+            button >= 0 && button < 5 ? KeyCode.Mouse0 + button : throw new ArgumentException("Invalid mouse button index.");
+
+        public static bool GetKey(KeyCode key) => State(key)[0] == 1;
+        public static bool GetKeyDown(KeyCode key) => State(key)[1] == Time.frameCount;
+        public static bool GetKeyUp(KeyCode key) => State(key)[2] == Time.frameCount;
+        public static bool GetMouseButton(int button) => GetKey(MouseCode(button));
+        public static bool GetMouseButtonDown(int button) => GetKeyDown(MouseCode(button));
+        public static bool GetMouseButtonUp(int button) => GetKeyUp(MouseCode(button));
         public static Vector3 mousePosition => Mouse.current.position.ReadValue();
-        public static bool anyKey => Keyboard.current.anyKey.isPressed || Array.Exists(Mouse.current.buttons, b => b.isPressed);
-        public static bool anyKeyDown => Keyboard.current.anyKey.wasPressedThisFrame || Array.Exists(Mouse.current.buttons, b => b.wasPressedThisFrame);
+        public static bool anyKey { get { foreach (int[] p in s_Physical.Values) if (p[0] == 1) return true; return false; } }
+        public static bool anyKeyDown { get { foreach (int[] p in s_Physical.Values) if (p[1] == Time.frameCount) return true; return false; } }
 
         static float Pair(KeyCode plus, KeyCode plus2, KeyCode minus, KeyCode minus2) =>
             (GetKey(plus) || GetKey(plus2) ? 1f : 0f) - (GetKey(minus) || GetKey(minus2) ? 1f : 0f);

@@ -1,0 +1,128 @@
+using System.IO;
+using System.Linq;
+using UnityEngine;
+using Xunit;
+
+namespace UltrakillTAS.Tests
+{
+    // Job 4 (transport) and job 5 (record inputs).
+    public class TransportTests
+    {
+        const string Long = "version 1\nhost_frametime 0.04\nstart_type none\nframes\n----------|f-----|------|-|90|0|200|\n";
+
+        static TasEngine Engine => Plugin.Instance.Engine;
+
+        [Fact]
+        public void F5PausesF6StepsOneTickF7FastForwardsF4RewindsAndF11HandsTheClockBack()
+        {
+            using (Boot b = new Boot(prepare: PlayTests.Autoload(PlayTests.Walk.Replace("|30|", "|200|"))))
+            {
+                b.Run(50, "key:F5@2").Run(3, "key:F5@0");
+                int tick = Engine.CurrentTick;
+                float time = Time.time;
+                b.Run(10);
+                Assert.Equal(EngineMode.Paused, Engine.Mode);
+                Assert.Equal(tick, Engine.CurrentTick);
+                b.Run(5, "key:F6@0");
+                Assert.Equal(tick + 1, Engine.CurrentTick);
+                Assert.Equal(time + 0.04f, Time.time, 4);
+
+                // F7 is still held after the first run; the second event lets it go.
+                b.Run(2, "key:F5@0");
+                int resumed = Engine.CurrentTick;
+                b.Run(10, "key:F7@0:99");
+                Assert.True(Engine.FastForward);
+                Assert.Equal(-1, Application.targetFrameRate);
+                b.Run(10, "key:F7@0:1");
+                Assert.False(Engine.FastForward);
+                Assert.Equal(25, Application.targetFrameRate);
+                Assert.Equal(resumed + 20, Engine.CurrentTick);
+
+                b.Run(3, "key:F4@0");
+                Assert.Equal(0, Engine.CurrentTick);
+                Assert.Equal(new Vector3(0f, 1f, 0f), PlayTests.Player.rb.position);
+
+                b.Run(3, "key:F11@0");
+                Assert.Equal(EngineMode.Idle, Engine.Mode);
+                Assert.Equal(1f / 60f, Time.captureDeltaTime);
+            }
+        }
+
+        // A tick shorter than the engine's 0.02 s physics step: one F6 covers a whole step.
+        [Fact]
+        public void F6FromIdleStepsTheScriptPausedAndCoversAWholePhysicsStep()
+        {
+            using (Boot b = new Boot("Level 0-1", PlayTests.Autoload(Long.Replace("0.04", "0.01"))))
+            {
+                b.Run(40).Run(5, "key:F6@0");
+                Assert.Equal(EngineMode.Paused, Engine.Mode);
+                Assert.Equal(2, Engine.CurrentTick);
+            }
+        }
+
+        [Fact]
+        public void PlayToTickPausesOnTheTypedTickAndTheSpeedChoiceCapsTheFrameRate()
+        {
+            using (Boot b = new Boot("Level 0-1", PlayTests.Autoload(Long)))
+            {
+                b.Run(30).Run(5, "key:Insert@0", "click:0.25x@2");
+                b.Run(60, "click:0@0", "key:Backspace@1", "type:25@2", "click:Play to Tick@3", "key:Insert@5");
+                Assert.Equal(EngineMode.Paused, Engine.Mode);
+                Assert.Equal(25, Engine.CurrentTick);
+                b.Run(3, "key:F5@0");
+                Assert.Equal(EngineMode.Playing, Engine.Mode);
+                // 0.25x of 25 ticks a second.
+                Assert.Equal(6, Application.targetFrameRate);
+            }
+        }
+
+        [Fact]
+        public void F10RecordsTheHeldKeysAsFramebulkLines()
+        {
+            using (Boot b = new Boot("Level 0-1", root => File.WriteAllText(Path.Combine(root, "BepInEx", "config", "com.tas.ultrakill.cfg"), "[2. Timing]\nhost_frametime = 0.04\n")))
+            {
+                b.Run(40).Run(3, "key:F10@0");
+                b.Run(25, "key:F5@0", "key:W@1:20", "key:Space@6:2").Run(3, "key:F10@0");
+                string[] lines = File.ReadAllLines(Path.Combine(b.ScriptDir, "recording.uktas"));
+                string[] frames = lines.SkipWhile(l => l != "frames").Skip(1).ToArray();
+                Assert.Contains("----------|f-----|j-----|-|0.0|0.0|2|", frames);
+                Assert.Equal(20, frames.Where(l => l.Contains("|f-----|")).Sum(l => int.Parse(l.Split('|')[6])));
+                Assert.Equal(EngineMode.Idle, Engine.Mode);
+            }
+        }
+
+        [Fact]
+        public void StoppingARecordingOntoAnExistingFileAsksFirst()
+        {
+            using (Boot b = new Boot("Level 0-1", root => File.WriteAllText(Path.Combine(root, "BepInEx", "config", "ULTRAKILL-TAS", "recording.uktas"), "old")))
+            {
+                string file = Path.Combine(b.ScriptDir, "recording.uktas");
+                b.Run(40).Run(3, "key:F10@0").Run(12, "key:F5@0", "key:W@1:10").Run(3, "key:F10@0");
+                Assert.Equal("old", File.ReadAllText(file));
+                Assert.Equal(EngineMode.Recording, Engine.Mode);
+                Assert.True(b.Shows("Overwrite"));
+                b.Run(3, "click:Overwrite@0");
+                Assert.Contains("|f-----|", File.ReadAllText(file));
+                Assert.Equal(EngineMode.Idle, Engine.Mode);
+            }
+        }
+
+        // Step-record: each F6 while paused appends the held keys as a one-tick line to the file.
+        [Fact]
+        public void StepRecordAppendsTheHeldKeysAtEachF6()
+        {
+            string config = "Step-record staged input = true\nAuto-save to disk = true\n";
+            using (Boot b = new Boot("Level 0-1", PlayTests.Autoload(Long.Replace("|f-----|------|-|90|0|200|", "|------|------|-|0|0|5|"), config)))
+            {
+                b.Run(40).Run(40, "key:F5@0");
+                b.Run(10, "key:W@0:8", "key:F6@3").Run(5, "key:F6@0");
+                string[] frames = File.ReadAllLines(Path.Combine(b.ScriptDir, "run.uktas")).SkipWhile(l => l != "frames").Skip(1).ToArray();
+                Assert.Equal(3, frames.Length);
+                Assert.EndsWith("|5|", frames[0]);
+                Assert.StartsWith("----------|f-----|------|", frames[1]);
+                Assert.StartsWith("----------|------|------|", frames[2]);
+                Assert.Equal(7, Engine.CurrentTick);
+            }
+        }
+    }
+}
