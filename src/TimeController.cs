@@ -45,6 +45,7 @@ namespace UltrakillTAS
         private int _appliedRate;
         private bool _alignQueued;
         private double _alignDelta;
+        private double _alignMeasuredAt;
         private bool _physicsApplied;
         private float _savedSleepThreshold;
         private bool _savedAutoSync;
@@ -925,8 +926,12 @@ namespace UltrakillTAS
             {
                 _alignQueued = false;
                 alignThisFrame = true;
-                // The queued phase alignment replaces this frame's capture delta.
-                Time.captureDeltaTime = (float)_alignDelta;
+                // The queued phase alignment replaces this frame's capture delta. Time that moved
+                // since the phase was measured (an align queued at boot, before the first frame,
+                // or while hitstop held) is taken off, so the phase still lands on PhaseTarget.
+                double step = Time.fixedDeltaTime;
+                double late = Math.Max(0d, Time.timeAsDouble - _alignMeasuredAt) % step;
+                Time.captureDeltaTime = (float)(_alignDelta - late >= 1e-6 ? _alignDelta - late : _alignDelta - late + step);
             }
 
             // The alignment frame needs its capture delta to move time, so it is never fully
@@ -1113,6 +1118,7 @@ namespace UltrakillTAS
                 ? PhaseTarget - within
                 : step - within + PhaseTarget;
             _alignDelta = delta;
+            _alignMeasuredAt = UnityEngine.Time.timeAsDouble;
             _alignQueued = true;
             _plugin.LogInfo("Aligning the physics step phase: remainder "
                             + within.ToString("0.000000") + " s, advancing "

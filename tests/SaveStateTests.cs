@@ -63,7 +63,7 @@ namespace UltrakillTAS.Tests
                 Until(b, () => nm.hp < 100);
                 Mouse(1, b);
                 EngineInput.MouseDelta(new Vector2(300f, 0f));
-                b.Run(1, "key:W@0:200");
+                b.Run(1, "key:W@0:200", "key:Space@0");
                 Until(b, () => Projectiles.Length == 1);
                 int nextShot = Time.frameCount - saved;
                 Assert.Equal(2f, Filth.health);
@@ -85,6 +85,9 @@ namespace UltrakillTAS.Tests
                 Assert.Equal(nextUnity, Random.value);
                 Assert.Equal(nextSystem, gameRandom.Next());
                 int loaded = Time.frameCount;
+                // The jump pressed after the save does not come back with the load.
+                b.Run(3);
+                Assert.Equal(0f, nm.rb.velocity.y);
                 Until(b, () => Projectiles.Any(p => p != respawned));
                 Assert.Equal(nextShot, Time.frameCount - loaded);
             }

@@ -50,20 +50,20 @@ namespace UltrakillTAS.Tests
                 // Two passes per path segment, plus the live coin's cross.
                 Assert.Equal(2 * 60 + 2 * (coin.Points.Count - 1) + 3, GlLines(b));
 
-                // Stop, load the script again (tick 0), then free the cursor in freecam and click tick 30.
+                // Stop, load the script again (tick 0), then free the cursor in freecam and click tick 31.
                 b.Run(4, "key:F11@0", "key:Insert@1");
                 b.Run(4, "click:Load@0", "key:Insert@1");
                 b.Run(6, "key:F2@1", "key:LeftAlt@3");
-                Vector2 node = GuiPoint(path[30].Position);
+                Vector2 node = GuiPoint(path[31].Position);
                 b.Run(2, MoveTo(node));
-                Assert.Equal(30, path.HoverIndex);
-                Assert.True(b.Shows("Tick 30  t=0.5000s"));
+                Assert.Equal(31, path.HoverIndex);
+                Assert.True(b.Shows("Tick 31  t=0.5167s"));
                 EngineInput.Click(node);
                 b.Run(1);
-                Assert.True(b.Shows("Scrubbing to tick 30."));
+                Assert.True(b.Shows("Scrubbing to tick 31."));
                 b.Run(150);
                 Assert.Equal(EngineMode.Paused, b.Plugin.Engine.Mode);
-                Assert.Equal(30, b.Plugin.Engine.CurrentTick);
+                Assert.Equal(31, b.Plugin.Engine.CurrentTick);
             }
         }
 
@@ -74,11 +74,11 @@ namespace UltrakillTAS.Tests
             {
                 b.Run(100);
                 b.Run(6, "key:F2@1", "key:LeftAlt@3");
-                Vector2 node = GuiPoint(b.Plugin.Trajectory[30].Position);
+                Vector2 node = GuiPoint(b.Plugin.Trajectory[31].Position);
                 b.Run(2, MoveTo(node));
                 EngineInput.Click(node);
                 b.Run(3);
-                Assert.True(b.Shows("Tick 30 is behind playback. Load a savestate at or before it, then click again."));
+                Assert.True(b.Shows("Tick 31 is behind playback. Load a savestate at or before it, then click again."));
                 Assert.Equal(60, b.Plugin.Engine.CurrentTick);
             }
         }

@@ -12,7 +12,6 @@ public class FistControl : MonoSingleton<FistControl>
     public int currentOrderNum;
     public string blueArm = "Arm Blue", redArm = "Arm Red", goldArm = "Arm Gold";
     public float reach = 4f;
-    private int punchSeen = -1, changeSeen = -1;
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void Start()
@@ -62,10 +61,7 @@ public class FistControl : MonoSingleton<FistControl>
     {
         PlayerInput input = Weapons.Input;
         if (input == null) return;
-        bool punch = input.Punch.PerformedFrame != punchSeen;
-        bool change = input.ChangeFist.PerformedFrame != changeSeen;
-        punchSeen = input.Punch.PerformedFrame;
-        changeSeen = input.ChangeFist.PerformedFrame;
+        bool punch = input.Punch.WasPerformedThisFrame, change = input.ChangeFist.WasPerformedThisFrame;
         if (!Weapons.CanAct) return;
         if (change && spawnedArmNums.Count > 1) ForceArm(spawnedArmNums[(currentOrderNum + 1) % spawnedArmNums.Count]);
         if (punch && currentVarNum >= 0) Punch();

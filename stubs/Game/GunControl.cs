@@ -26,7 +26,6 @@ public class GunControl : MonoSingleton<GunControl>
     public int currentVariationIndex;
     public GameObject currentWeapon;
     private int lastSlotIndex;
-    private readonly Dictionary<InputActionState, int> seen = new Dictionary<InputActionState, int>();
 
     public void SwitchWeapon(int slotIndex)
     {
@@ -48,24 +47,17 @@ public class GunControl : MonoSingleton<GunControl>
         currentWeapon.SetActive(true);
     }
 
-    private bool Pressed(InputActionState state)
-    {
-        seen.TryGetValue(state, out int frame);
-        seen[state] = state.PerformedFrame;
-        return state.PerformedFrame != frame && state.PerformedFrame >= 0;
-    }
-
     private void Update()
     {
         PlayerInput input = InputManager.Instance != null ? InputManager.Instance.InputSource : null;
         if (input == null || currentSlotIndex == 0) return;
         InputActionState[] slotKeys = { input.Slot1, input.Slot2, input.Slot3, input.Slot4, input.Slot5, input.Slot6 };
-        for (int i = 0; i < slotKeys.Length; i++) if (Pressed(slotKeys[i])) SwitchWeapon(i);
+        for (int i = 0; i < slotKeys.Length; i++) if (slotKeys[i].WasPerformedThisFrame) SwitchWeapon(i);
         InputActionState[] variants = { input.SelectVariant1, input.SelectVariant2, input.SelectVariant3 };
         for (int i = 0; i < variants.Length; i++)
-            if (Pressed(variants[i]) && currentSlotIndex > 0 && i < slots[currentSlotIndex - 1].Count) Equip(currentSlotIndex - 1, i);
-        if (Pressed(input.NextVariation) && currentSlotIndex > 0) SwitchWeapon(currentSlotIndex - 1);
-        if (Pressed(input.LastWeapon) && lastSlotIndex > 0) SwitchWeapon(lastSlotIndex - 1);
+            if (variants[i].WasPerformedThisFrame && currentSlotIndex > 0 && i < slots[currentSlotIndex - 1].Count) Equip(currentSlotIndex - 1, i);
+        if (input.NextVariation.WasPerformedThisFrame && currentSlotIndex > 0) SwitchWeapon(currentSlotIndex - 1);
+        if (input.LastWeapon.WasPerformedThisFrame && lastSlotIndex > 0) SwitchWeapon(lastSlotIndex - 1);
     }
 }
 

@@ -18,7 +18,8 @@ public class NewMovement : MonoSingleton<NewMovement>
 
     private Vector3 slideDirection, dashDirection;
     private float boostLeft;
-    private int jumpSeen = -1, dodgeSeen = -1;
+    private float forwardAxis, rightAxis;
+    private bool slideInput, jumpLatched, dodgeLatched;
 
     private void Start()
     {
@@ -30,6 +31,18 @@ public class NewMovement : MonoSingleton<NewMovement>
 
     private void JumpReady() { jumpCooldown = false; }
 
+    // Input is read each frame for the next fixed steps; a press is latched until a fixed step takes it.
+    private void Update()
+    {
+        PlayerInput input = InputManager.Instance != null ? InputManager.Instance.InputSource : null;
+        if (input == null) return;
+        forwardAxis = (input.W.IsPressed ? 1f : 0f) - (input.S.IsPressed ? 1f : 0f);
+        rightAxis = (input.D.IsPressed ? 1f : 0f) - (input.A.IsPressed ? 1f : 0f);
+        slideInput = input.Slide.IsPressed;
+        jumpLatched |= input.Jump.WasPerformedThisFrame;
+        dodgeLatched |= input.Dodge.WasPerformedThisFrame;
+    }
+
     private void FixedUpdate()
     {
         float dt = Time.fixedDeltaTime;
@@ -40,24 +53,16 @@ public class NewMovement : MonoSingleton<NewMovement>
 
         Vector3 move = Vector3.zero;
         bool jumpPress = false, dodgePress = false, slideHeld = false;
-        PlayerInput input = InputManager.Instance != null ? InputManager.Instance.InputSource : null;
         OptionsManager options = OptionsManager.Instance;
-        if (input != null)
+        if (activated && !dead && (options == null || !options.paused))
         {
-            bool control = activated && !dead && (options == null || !options.paused);
-            if (control)
-            {
-                float forward = (input.W.IsPressed ? 1f : 0f) - (input.S.IsPressed ? 1f : 0f);
-                float right = (input.D.IsPressed ? 1f : 0f) - (input.A.IsPressed ? 1f : 0f);
-                move = transform.forward * forward + transform.right * right;
-                if (move.sqrMagnitude > 1f) move.Normalize();
-                jumpPress = input.Jump.PerformedFrame != jumpSeen;
-                dodgePress = input.Dodge.PerformedFrame != dodgeSeen;
-                slideHeld = input.Slide.IsPressed;
-            }
-            jumpSeen = input.Jump.PerformedFrame;
-            dodgeSeen = input.Dodge.PerformedFrame;
+            move = transform.forward * forwardAxis + transform.right * rightAxis;
+            if (move.sqrMagnitude > 1f) move.Normalize();
+            jumpPress = jumpLatched;
+            dodgePress = dodgeLatched;
+            slideHeld = slideInput;
         }
+        jumpLatched = dodgeLatched = false;
 
         Vector3 v = rb.velocity;
         if (dodgePress && boostCharge >= 100f)

@@ -45,20 +45,12 @@ public class Shotgun : MonoBehaviour
 {
     public bool gunReady = true;
     public int pellets = 6;
-    private int fireSeen = -1;
-
-    private void OnEnable()
-    {
-        if (Weapons.Input != null) fireSeen = Weapons.Input.Fire1.PerformedFrame;
-    }
 
     private void Update()
     {
         PlayerInput input = Weapons.Input;
         if (input == null) return;
-        bool fire = input.Fire1.PerformedFrame != fireSeen;
-        fireSeen = input.Fire1.PerformedFrame;
-        if (!fire || !gunReady || !Weapons.CanAct) return;
+        if (!input.Fire1.WasPerformedThisFrame || !gunReady || !Weapons.CanAct) return;
         Transform cam = CameraController.Instance.transform;
         for (int i = 0; i < pellets; i++)
         {

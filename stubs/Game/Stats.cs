@@ -67,15 +67,12 @@ public class ChallengeManager : MonoSingleton<ChallengeManager>
 public class OptionsManager : MonoSingleton<OptionsManager>
 {
     public bool paused, mainMenu;
-    private int pauseSeen = -1;
 
     private void Update()
     {
         PlayerInput input = InputManager.Instance != null ? InputManager.Instance.InputSource : null;
         if (input == null) return;
-        bool pressed = input.Pause.PerformedFrame != pauseSeen && input.Pause.PerformedFrame >= 0;
-        pauseSeen = input.Pause.PerformedFrame;
-        if (!pressed || mainMenu) return;
+        if (!input.Pause.WasPerformedThisFrame || mainMenu) return;
         if (paused) UnPause();
         else Pause();
     }
