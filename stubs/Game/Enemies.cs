@@ -1,7 +1,7 @@
 // Stand-in for the game's enemies (Assembly-CSharp): EnemyIdentifier with health and hitboxes, a ranged enemy firing Projectiles on a timer drawn from UnityEngine.Random and System.Random.
 using UnityEngine;
 
-public enum EnemyType { Filth, Stray, Schism }
+public enum EnemyType { Filth, Stray }
 
 public class EnemyIdentifier : MonoBehaviour
 {

@@ -14,7 +14,6 @@ public class InputActionState
     public int CanceledFrame = -1;
 
     public bool WasPerformedThisFrame { get { return PerformedFrame == Time.frameCount; } }
-    public bool WasCanceledThisFrame { get { return CanceledFrame == Time.frameCount; } }
 
     // Reads the bound controls (composite part or plain bindings) and stamps the press and release frames.
     public void Refresh()

@@ -6,7 +6,7 @@ using System.Text;
 namespace UnityEngine
 {
     public enum AnimatorControllerParameterType { Float = 1, Int = 3, Bool = 4, Trigger = 9 }
-    public enum AnimatorCullingMode { AlwaysAnimate, CullUpdateTransforms, CullCompletely }
+    public enum AnimatorCullingMode { AlwaysAnimate }
 
     public class AnimatorControllerParameter
     {
@@ -35,10 +35,8 @@ namespace UnityEngine
         internal int full, shortHash;
         internal float time, len;
         public int fullPathHash => full;
-        public int shortNameHash => shortHash;
         public float normalizedTime => time;
         public float length => len;
-        public bool IsName(string name) { int h = Animator.StringToHash(name); return h == full || h == shortHash; }
     }
 
     public class Animator : Behaviour
@@ -56,8 +54,6 @@ namespace UnityEngine
         public RuntimeAnimatorController runtimeAnimatorController { get => _controller; set { _controller = value; Rebind(); } }
         public bool isInitialized => _controller != null && isActiveAndEnabled;
         public int layerCount => _controller != null ? _layerState.Length : 0;
-        public int parameterCount => _controller != null ? _controller.parameters.Length : 0;
-        public AnimatorControllerParameter GetParameter(int index) => parameters[index];
 
         public AnimatorControllerParameter[] parameters
         {
@@ -126,17 +122,12 @@ namespace UnityEngine
         public void SetFloat(int id, float value) => Set(id, value);
         public float GetFloat(string name) => GetFloat(StringToHash(name));
         public float GetFloat(int id) => Get<float>(id);
-        public void SetInteger(string name, int value) => SetInteger(StringToHash(name), value);
         public void SetInteger(int id, int value) => Set(id, value);
-        public int GetInteger(string name) => GetInteger(StringToHash(name));
         public int GetInteger(int id) => Get<int>(id);
-        public void SetBool(string name, bool value) => SetBool(StringToHash(name), value);
         public void SetBool(int id, bool value) => Set(id, value);
         public bool GetBool(string name) => GetBool(StringToHash(name));
         public bool GetBool(int id) => Get<bool>(id);
-        public void SetTrigger(string name) => SetTrigger(StringToHash(name));
         public void SetTrigger(int id) => Set(id, true);
-        public void ResetTrigger(string name) => ResetTrigger(StringToHash(name));
         public void ResetTrigger(int id) => Set(id, false);
 
         public float GetLayerWeight(int layer) => _layerWeight[layer];
@@ -181,8 +172,6 @@ namespace UnityEngine
         }
 
         public void Play(string stateName, int layer = -1, float normalizedTime = float.NegativeInfinity) => Play(StringToHash(stateName), layer, normalizedTime);
-        public void CrossFade(int stateHashName, float normalizedTransitionDuration, int layer = -1, float normalizedTimeOffset = float.NegativeInfinity) => Play(stateHashName, layer, normalizedTimeOffset);
-        public void CrossFade(string stateName, float normalizedTransitionDuration, int layer = -1, float normalizedTimeOffset = float.NegativeInfinity) => Play(StringToHash(stateName), layer, normalizedTimeOffset);
 
         // Advances every layer's state by deltaTime * speed over the clip length.
         public void Update(float deltaTime)

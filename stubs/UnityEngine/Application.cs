@@ -4,7 +4,7 @@ using System.IO;
 
 namespace UnityEngine
 {
-    public enum LogType { Error, Assert, Warning, Log, Exception }
+    public enum LogType { Error, Warning, Log }
 
     public static class Application
     {
@@ -21,12 +21,8 @@ namespace UnityEngine
 
     public static class Debug
     {
-        public static void Log(object message) => Write(LogType.Log, message);
-        public static void Log(object message, Object context) => Write(LogType.Log, message);
         public static void LogWarning(object message) => Write(LogType.Warning, message);
-        public static void LogWarning(object message, Object context) => Write(LogType.Warning, message);
         public static void LogError(object message) => Write(LogType.Error, message);
-        public static void LogError(object message, Object context) => Write(LogType.Error, message);
         public static void LogException(Exception exception) => LogException(exception, null);
         public static void LogException(Exception exception, Object context)
         {
@@ -45,12 +41,6 @@ namespace UnityEngine
     {
         public static T[] FindObjectsOfTypeAll<T>() where T : Object => Object.Cast<T>(Registry.Find(typeof(T), true, false, true));
         public static Object[] FindObjectsOfTypeAll(Type type) => Registry.Find(type, true, false, true);
-        public static AsyncOperation UnloadUnusedAssets()
-        {
-            Registry.Assets.RemoveAll(w => !w.IsAlive);
-            GC.Collect();
-            return new AsyncOperation { m_Done = true };
-        }
     }
 
     public class AsyncOperation : YieldInstruction
@@ -66,5 +56,4 @@ namespace UnityEngine
     }
 
     [AttributeUsage(AttributeTargets.Field)] public sealed class SerializeField : Attribute { }
-    [AttributeUsage(AttributeTargets.Field)] public sealed class HideInInspector : Attribute { }
 }

@@ -6,7 +6,7 @@ using UnityEngine.Audio;
 
 namespace UnityEngine
 {
-    public enum AudioSpeakerMode { Mono = 1, Stereo = 2, Quad = 3, Surround = 4, Mode5point1 = 5, Mode7point1 = 6, Prologic = 7 }
+    public enum AudioSpeakerMode { Mono = 1, Stereo = 2, Quad = 3, Surround = 4, Mode5point1 = 5, Mode7point1 = 6 }
 
     public sealed class AudioClip : Object
     {
@@ -38,12 +38,10 @@ namespace UnityEngine
             get => _time;
             set { if (clip != null && (value < 0f || value > clip.length)) throw new ArgumentException("Position is out of range"); _time = value; }
         }
-        public int timeSamples { get => clip != null ? (int)(_time * clip.frequency) : 0; set => time = clip != null ? (float)value / clip.frequency : 0f; }
 
         public void Play() { if (clip == null) return; if (_playing && !_paused) _time = 0f; _playing = true; _paused = false; }
         public void Stop() { _playing = _paused = false; _time = 0f; }
         public void Pause() { if (_playing) _paused = true; }
-        public void UnPause() => _paused = false;
 
         // The playback clock runs on unscaled time at the source's pitch (and the listener's pause); a clip that ends stops or wraps.
         internal void Step(float unscaledDt)

@@ -32,8 +32,6 @@ namespace UnityEngine.EventSystems
     public class EventSystem : UIBehaviour
     {
         public static EventSystem current { get; set; }
-        public GameObject currentSelectedGameObject { get; private set; }
-        public void SetSelectedGameObject(GameObject selected) => currentSelectedGameObject = selected;
         void OnEnable() { current = this; }
         void OnDisable() { if (current == this) current = null; }
     }
@@ -43,6 +41,5 @@ namespace UnityEngine.InputSystem.UI
 {
     public class InputSystemUIInputModule : EventSystems.BaseInputModule
     {
-        public InputActionAsset actionsAsset { get; set; }
     }
 }

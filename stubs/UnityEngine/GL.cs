@@ -7,7 +7,7 @@ namespace UnityEngine
 {
     public static class GL
     {
-        public const int LINES = 1, TRIANGLES = 4, QUADS = 7;
+        public const int LINES = 1, QUADS = 7;
 
         internal struct Vertex3D { public Vector3 position; public Color color; }
         internal sealed class Batch { public int mode; public int frame; public readonly List<Vertex3D> vertices = new List<Vertex3D>(); }
@@ -23,9 +23,8 @@ namespace UnityEngine
         public static void PushMatrix() => s_Stack.Push(modelview);
         public static void PopMatrix() { if (s_Stack.Count > 0) modelview = s_Stack.Pop(); }
         public static void MultMatrix(Matrix4x4 m) => modelview = modelview * m;
-        // Pixel and ortho matrices replace the projection; vertices are then kept in those units.
+        // The pixel matrix replaces the projection; vertices are then kept in those units.
         public static void LoadPixelMatrix() => modelview = Matrix4x4.identity;
-        public static void LoadOrtho() => modelview = Matrix4x4.identity;
 
         public static void Begin(int mode)
         {

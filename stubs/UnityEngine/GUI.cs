@@ -121,13 +121,10 @@ namespace UnityEngine
         public static void Box(Rect position, string text, GUIStyle style) => Box(position, GUIContent.Temp(text), style);
         public static void Box(Rect position, GUIContent content, GUIStyle style) => RecordText("box", position, content, style);
         public static void DrawTexture(Rect position, Texture image) => Record("texture", position, null, Color.white, image);
-        public static void DrawTexture(Rect position, Texture image, ScaleMode scaleMode) => Record("texture", position, null, Color.white, image);
-        public static void DrawTextureWithTexCoords(Rect position, Texture image, Rect texCoords) => Record("texture", position, null, Color.white, image);
         public static void DrawTextureWithTexCoords(Rect position, Texture image, Rect texCoords, bool alphaBlend) => Record("texture", position, null, Color.white, image);
 
         // ---- buttons ----
         public static bool Button(Rect position, string text) => Button(position, new GUIContent(text), skin.button);
-        public static bool Button(Rect position, string text, GUIStyle style) => Button(position, new GUIContent(text), style);
 
         public static bool Button(Rect position, GUIContent content, GUIStyle style)
         {
@@ -166,9 +163,7 @@ namespace UnityEngine
         }
 
         // ---- text ----
-        public static string TextField(Rect position, string text) => DoText(position, text, -1, skin.textField, false);
         public static string TextField(Rect position, string text, int maxLength, GUIStyle style) => DoText(position, text, maxLength, style, false);
-        public static string TextArea(Rect position, string text) => DoText(position, text, -1, skin.textArea, true);
         public static string TextArea(Rect position, string text, int maxLength, GUIStyle style) => DoText(position, text, maxLength, style, true);
 
         // A click focuses the field (caret at the end); while focused, KeyDown characters insert at the caret,
@@ -228,9 +223,6 @@ namespace UnityEngine
         }
 
         // ---- sliders and scrollbars ----
-        public static float HorizontalSlider(Rect position, float value, float leftValue, float rightValue) =>
-            HorizontalSlider(position, value, leftValue, rightValue, skin.horizontalSlider, skin.horizontalSliderThumb);
-
         public static float HorizontalSlider(Rect position, float value, float leftValue, float rightValue, GUIStyle slider, GUIStyle thumb)
         {
             int id = GUIUtility.GetControlID(FocusType.Passive, position);
@@ -325,8 +317,6 @@ namespace UnityEngine
         }
 
         // ---- windows: the function runs at once, in window coordinates ----
-        public static Rect Window(int id, Rect clientRect, WindowFunction func, string text) => DoWindow(id, clientRect, func, new GUIContent(text), skin.window);
-
         internal static Rect DoWindow(int id, Rect rect, WindowFunction func, GUIContent title, GUIStyle style)
         {
             RecordText("window", rect, title, style);
@@ -338,8 +328,6 @@ namespace UnityEngine
             if (e.type == EventType.MouseDown && HitTest(rect, e)) e.Use();
             return ctx.rect;
         }
-
-        public static void DragWindow() => DragWindow(new Rect(0f, 0f, 10000f, 10000f));
 
         public static void DragWindow(Rect position)
         {
@@ -377,12 +365,7 @@ namespace UnityEngine
         public static int hotControl { get; set; }
         public static int keyboardControl { get; set; }
         public static string systemCopyBuffer { get; set; } = "";
-        public static int GetControlID(FocusType focus) => GUI.NextId();
         public static int GetControlID(FocusType focus, Rect position) => GUI.NextId();
-        public static int GetControlID(int hint, FocusType focus) => GUI.NextId();
-        public static int GetControlID(int hint, FocusType focus, Rect position) => GUI.NextId();
-        public static Vector2 GUIToScreenPoint(Vector2 guiPoint) => GUI.matrix.MultiplyPoint3x4(guiPoint + GUI.ClipOffset);
-        public static Vector2 ScreenToGUIPoint(Vector2 screenPoint) => GUI.Unproject(screenPoint) - GUI.ClipOffset;
 
         public static void ScaleAroundPivot(Vector2 scale, Vector2 pivotPoint)
         {

@@ -5,11 +5,10 @@ using System.Text.RegularExpressions;
 
 namespace UnityEngine
 {
-    public enum TextAnchor { UpperLeft, UpperCenter, UpperRight, MiddleLeft, MiddleCenter, MiddleRight, LowerLeft, LowerCenter, LowerRight }
-    public enum FontStyle { Normal, Bold, Italic, BoldAndItalic }
+    public enum TextAnchor { UpperLeft, UpperCenter, UpperRight, MiddleLeft, MiddleCenter, LowerCenter }
+    public enum FontStyle { Normal, Bold }
     public enum TextClipping { Overflow, Clip }
     public enum ImagePosition { ImageLeft, ImageAbove, ImageOnly, TextOnly }
-    public enum ScaleMode { StretchToFill, ScaleAndCrop, ScaleToFit }
 
     public class Font : Object
     {
@@ -53,9 +52,6 @@ namespace UnityEngine
         public string tooltip { get; set; } = "";
         public GUIContent() { }
         public GUIContent(string text) { this.text = text; }
-        public GUIContent(string text, string tooltip) { this.text = text; this.tooltip = tooltip; }
-        public GUIContent(string text, Texture image) { this.text = text; this.image = image; }
-        public GUIContent(Texture image) { this.image = image; }
         public GUIContent(GUIContent src) { text = src.text; image = src.image; tooltip = src.tooltip; }
         internal static GUIContent Temp(string t) { s_Temp.text = t; s_Temp.image = null; s_Temp.tooltip = ""; return s_Temp; }
     }
@@ -93,7 +89,6 @@ namespace UnityEngine
         public float fixedHeight { get; set; }
         public bool stretchWidth { get; set; } = true;
         public bool stretchHeight { get; set; }
-        public float lineHeight => LineHeight;
         // A character is about 0.55 of the font size wide; the default font (size 0) keeps 8 px.
         float CharW => fontSize > 0 ? fontSize * 0.55f : CharWidth;
 

@@ -56,13 +56,9 @@ namespace UnityEngine
 
         public static bool GetKey(KeyCode key) => State(key)[0] == 1;
         public static bool GetKeyDown(KeyCode key) => State(key)[1] == Time.frameCount;
-        public static bool GetKeyUp(KeyCode key) => State(key)[2] == Time.frameCount;
-        public static bool GetMouseButton(int button) => GetKey(MouseCode(button));
         public static bool GetMouseButtonDown(int button) => GetKeyDown(MouseCode(button));
-        public static bool GetMouseButtonUp(int button) => GetKeyUp(MouseCode(button));
         public static Vector3 mousePosition => Mouse.current.position.ReadValue();
         public static bool anyKey { get { foreach (int[] p in s_Physical.Values) if (p[0] == 1) return true; return false; } }
-        public static bool anyKeyDown { get { foreach (int[] p in s_Physical.Values) if (p[1] == Time.frameCount) return true; return false; } }
 
         static float Pair(KeyCode plus, KeyCode plus2, KeyCode minus, KeyCode minus2) =>
             (GetKey(plus) || GetKey(plus2) ? 1f : 0f) - (GetKey(minus) || GetKey(minus2) ? 1f : 0f);

@@ -57,11 +57,5 @@ namespace UnityEngine
             using (var r = new JsonTextReader(new StringReader(json)))
                 return s_Serializer.Deserialize(r, type);
         }
-        public static void FromJsonOverwrite(string json, object objectToOverwrite)
-        {
-            if (string.IsNullOrEmpty(json) || objectToOverwrite == null) return;
-            using (var r = new JsonTextReader(new StringReader(json)))
-                s_Serializer.Populate(r, objectToOverwrite);
-        }
     }
 }

@@ -78,23 +78,19 @@ namespace UnityEngine
                 Debug.LogError("Coroutine couldn't be started because the the game object '" + name + "' is inactive!");
                 return null;
             }
-            return Coroutines.Start(this, routine, null);
+            return Coroutines.Start(this, routine);
         }
         public void StopCoroutine(Coroutine routine) { if (routine != null) routine.m_Done = true; }
-        public void StopCoroutine(IEnumerator routine) => Coroutines.Stop(this, c => c.m_Root == routine);
-        public void StopCoroutine(string methodName) => Coroutines.Stop(this, c => c.m_Method == methodName);
         public void StopAllCoroutines() => Coroutines.StopAll(this);
 
         // ---- Invoke ----
-        public void Invoke(string methodName, float time) => Invokes.Add(this, methodName, time, -1f);
-        public void InvokeRepeating(string methodName, float time, float repeatRate) => Invokes.Add(this, methodName, time, repeatRate);
+        public void Invoke(string methodName, float time) => Invokes.Add(this, methodName, time);
         public void CancelInvoke() => Invokes.Cancel(this, null);
         public void CancelInvoke(string methodName) => Invokes.Cancel(this, methodName);
-        public bool IsInvoking() => Invokes.IsInvoking(this, null);
         public bool IsInvoking(string methodName) => Invokes.IsInvoking(this, methodName);
     }
 
-    internal enum Msg { Awake, OnEnable, Start, FixedUpdate, Update, LateUpdate, OnGUI, OnDisable, OnDestroy, OnApplicationQuit, OnApplicationFocus, OnApplicationPause, Count }
+    internal enum Msg { Awake, OnEnable, Start, FixedUpdate, Update, LateUpdate, OnGUI, OnDisable, OnDestroy, OnApplicationQuit, Count }
 
     // Per-type message methods (public or private, searched up the class hierarchy) and execution order.
     internal sealed class Messages
@@ -183,21 +179,13 @@ namespace UnityEngine
     public sealed class Coroutine : YieldInstruction
     {
         internal MonoBehaviour m_Owner;
-        internal IEnumerator m_Root;
         internal readonly Stack<IEnumerator> m_Stack = new Stack<IEnumerator>();
-        internal string m_Method;
         internal object m_Wait;
-        internal double m_Until;
         internal int m_StepFrame;
         internal bool m_Done;
         internal Coroutine() { }
     }
 
-    public sealed class WaitForSeconds : YieldInstruction
-    {
-        internal float m_Seconds;
-        public WaitForSeconds(float seconds) { m_Seconds = seconds; }
-    }
     public sealed class WaitForEndOfFrame : YieldInstruction { }
     public sealed class WaitForFixedUpdate : YieldInstruction { }
 
@@ -208,22 +196,6 @@ namespace UnityEngine
         public bool MoveNext() => keepWaiting;
         public virtual void Reset() { }
     }
-    public class WaitForSecondsRealtime : CustomYieldInstruction
-    {
-        double m_Until = -1;
-        public float waitTime { get; set; }
-        public WaitForSecondsRealtime(float time) { waitTime = time; }
-        public override bool keepWaiting
-        {
-            get
-            {
-                if (m_Until < 0) m_Until = Time.unscaledTimeAsDouble + waitTime;
-                if (Time.unscaledTimeAsDouble < m_Until) return true;
-                m_Until = -1;
-                return false;
-            }
-        }
-    }
     internal enum Resume { Frame, EndOfFrame, FixedUpdate }
 
     internal static class Coroutines
@@ -232,17 +204,13 @@ namespace UnityEngine
 
         internal static void Clear() => s_Running.Clear();
 
-        internal static Coroutine Start(MonoBehaviour owner, IEnumerator e, string method)
+        internal static Coroutine Start(MonoBehaviour owner, IEnumerator e)
         {
-            var c = new Coroutine { m_Owner = owner, m_Root = e, m_Method = method };
+            var c = new Coroutine { m_Owner = owner };
             c.m_Stack.Push(e);
             Step(c);
             if (!c.m_Done) s_Running.Add(c);
             return c;
-        }
-        internal static void Stop(MonoBehaviour owner, Predicate<Coroutine> match)
-        {
-            foreach (Coroutine c in s_Running) if (c.m_Owner == (object)owner && match(c)) c.m_Done = true;
         }
         internal static void StopAll(MonoBehaviour owner)
         {
@@ -268,7 +236,6 @@ namespace UnityEngine
                 object y = top.Current;
                 if (y is IEnumerator nested && !(y is CustomYieldInstruction)) { c.m_Stack.Push(nested); continue; }
                 c.m_Wait = y;
-                if (y is WaitForSeconds w) c.m_Until = Time.timeAsDouble + w.m_Seconds;
                 return;
             }
         }
@@ -280,7 +247,6 @@ namespace UnityEngine
             if (w is WaitForFixedUpdate) return phase == Resume.FixedUpdate;
             if (phase != Resume.Frame || c.m_StepFrame >= Time.frameCount) return false;
             if (w == null) return true;
-            if (w is WaitForSeconds) return Time.timeAsDouble >= c.m_Until;
             if (w is Coroutine other) return other.m_Done;
             if (w is CustomYieldInstruction cy) return !cy.keepWaiting;
             if (w is AsyncOperation op) return op.isDone;
@@ -302,14 +268,14 @@ namespace UnityEngine
 
     internal static class Invokes
     {
-        sealed class Entry { public MonoBehaviour Owner; public string Name; public double At; public float Repeat; }
+        sealed class Entry { public MonoBehaviour Owner; public string Name; public double At; }
         static readonly List<Entry> s_List = new List<Entry>();
 
         internal static void Clear() => s_List.Clear();
-        internal static void Add(MonoBehaviour owner, string name, float delay, float repeat)
-            => s_List.Add(new Entry { Owner = owner, Name = name, At = Time.timeAsDouble + delay, Repeat = repeat });
+        internal static void Add(MonoBehaviour owner, string name, float delay)
+            => s_List.Add(new Entry { Owner = owner, Name = name, At = Time.timeAsDouble + delay });
         internal static void Cancel(MonoBehaviour owner, string name) => s_List.RemoveAll(e => e.Owner == (object)owner && (name == null || e.Name == name));
-        internal static bool IsInvoking(MonoBehaviour owner, string name) => s_List.Exists(e => e.Owner == (object)owner && (name == null || e.Name == name));
+        internal static bool IsInvoking(MonoBehaviour owner, string name) => s_List.Exists(e => e.Owner == (object)owner && e.Name == name);
 
         internal static void Run()
         {
@@ -320,7 +286,7 @@ namespace UnityEngine
                 if (!s_List.Contains(e)) continue;
                 if (!e.Owner) { s_List.Remove(e); continue; }
                 if (e.At > now) continue;
-                if (e.Repeat > 0f) e.At += e.Repeat; else s_List.Remove(e);
+                s_List.Remove(e);
                 e.Owner.CallByName(e.Name, null);
             }
         }

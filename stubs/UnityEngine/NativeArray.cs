@@ -4,7 +4,7 @@ using System;
 namespace Unity.Collections
 {
     public enum Allocator { Invalid, None, Temp, TempJob, Persistent }
-    public enum NativeArrayOptions { UninitializedMemory, ClearMemory }
+    public enum NativeArrayOptions { ClearMemory }
 
     public struct NativeArray<T> : IDisposable where T : struct
     {
@@ -17,12 +17,9 @@ namespace Unity.Collections
             m_Array = new T[length];
         }
 
-        public NativeArray(T[] array, Allocator allocator) : this(array.Length, allocator) { Array.Copy(array, m_Array, array.Length); }
-
         internal NativeArray(T[] storage) { m_Array = storage; }
 
         public int Length => Checked().Length;
-        public bool IsCreated => m_Array != null;
 
         public T this[int index]
         {
@@ -37,8 +34,6 @@ namespace Unity.Collections
         }
 
         public void Dispose() { Checked(); m_Array = null; }
-        public T[] ToArray() => (T[])Checked().Clone();
-        public void CopyTo(T[] array) => Array.Copy(Checked(), array, m_Array.Length);
 
         public static void Copy(NativeArray<T> src, T[] dst, int length) => Array.Copy(src.Checked(), dst, length);
     }
@@ -48,6 +43,5 @@ namespace Unity.Collections.LowLevel.Unsafe
 {
     public static class UnsafeUtility
     {
-        public static int SizeOf<T>() where T : struct => System.Runtime.InteropServices.Marshal.SizeOf(typeof(T));
     }
 }

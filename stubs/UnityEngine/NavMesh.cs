@@ -4,7 +4,7 @@ using System.Collections.Generic;
 
 namespace UnityEngine.AI
 {
-    public enum NavMeshPathStatus { PathComplete, PathPartial, PathInvalid }
+    public enum NavMeshPathStatus { PathComplete, PathInvalid }
 
     public struct NavMeshHit
     {
@@ -17,9 +17,7 @@ namespace UnityEngine.AI
     public sealed class NavMeshPath
     {
         internal Vector3[] points = new Vector3[0];
-        public Vector3[] corners => (Vector3[])points.Clone();
         public NavMeshPathStatus status { get; internal set; } = NavMeshPathStatus.PathInvalid;
-        public void ClearCorners() { points = new Vector3[0]; status = NavMeshPathStatus.PathInvalid; }
     }
 
     public static class NavMesh

@@ -7,8 +7,8 @@ namespace UnityEngine
     [Flags]
     public enum HideFlags
     {
-        None = 0, HideInHierarchy = 1, HideInInspector = 2, DontSaveInEditor = 4, NotEditable = 8,
-        DontSaveInBuild = 16, DontUnloadUnusedAsset = 32, DontSave = 52, HideAndDontSave = 61
+        None = 0,
+        DontSave = 52, HideAndDontSave = 61
     }
 
     public class Object
@@ -33,7 +33,6 @@ namespace UnityEngine
         internal virtual void SetName(string value) { m_Name = value ?? ""; }
         public HideFlags hideFlags { get; set; }
         public int GetInstanceID() => m_InstanceID;
-        internal bool IsAlive => !m_Destroyed;
 
         public static bool operator ==(Object a, Object b)
         {
@@ -75,15 +74,11 @@ namespace UnityEngine
 
         // ---- instantiation ----
         public static T Instantiate<T>(T original) where T : Object => (T)Instantiate((Object)original);
-        public static T Instantiate<T>(T original, Transform parent) where T : Object => (T)Instantiate((Object)original, parent, false);
         public static T Instantiate<T>(T original, Transform parent, bool worldPositionStays) where T : Object => (T)Instantiate((Object)original, parent, worldPositionStays);
         public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object => (T)Instantiate((Object)original, position, rotation);
-        public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation, Transform parent) where T : Object => (T)Instantiate((Object)original, position, rotation, parent);
         public static Object Instantiate(Object original) => Clone(original, null, false, null, default);
-        public static Object Instantiate(Object original, Transform parent) => Clone(original, parent, false, null, default);
         public static Object Instantiate(Object original, Transform parent, bool instantiateInWorldSpace) => Clone(original, parent, instantiateInWorldSpace, null, default);
         public static Object Instantiate(Object original, Vector3 position, Quaternion rotation) => Clone(original, null, true, position, rotation);
-        public static Object Instantiate(Object original, Vector3 position, Quaternion rotation, Transform parent) => Clone(original, parent, true, position, rotation);
 
         static Object Clone(Object original, Transform parent, bool worldStays, Vector3? pos, Quaternion rot)
         {
@@ -111,15 +106,12 @@ namespace UnityEngine
             return all.Length > 0 ? all[0] : null;
         }
         public static T[] FindObjectsOfType<T>() where T : Object => Cast<T>(Registry.Find(typeof(T), false, false, false));
-        public static T[] FindObjectsOfType<T>(bool includeInactive) where T : Object => Cast<T>(Registry.Find(typeof(T), includeInactive, false, false));
         public static Object[] FindObjectsOfType(Type type) => Registry.Find(type, false, false, false);
         public static Object[] FindObjectsOfType(Type type, bool includeInactive) => Registry.Find(type, includeInactive, false, false);
         internal static T[] Cast<T>(Object[] a) { T[] r = new T[a.Length]; for (int i = 0; i < a.Length; i++) r[i] = (T)(object)a[i]; return r; }
     }
 
-    public class UnityException : Exception { public UnityException() { } public UnityException(string m) : base(m) { } public UnityException(string m, Exception inner) : base(m, inner) { } }
     public class MissingReferenceException : Exception { public MissingReferenceException(string m) : base(m) { } }
-    public class UnassignedReferenceException : Exception { public UnassignedReferenceException(string m) : base(m) { } }
 
     // Live object lists shared by Object, GameObject, the frame loop and the scenes.
     internal static class Registry

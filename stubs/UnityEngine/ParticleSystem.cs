@@ -24,9 +24,6 @@ namespace UnityEngine
 
         public bool isPlaying => _playing && !_paused;
         public bool isPaused => _paused;
-        public bool isStopped => !_playing && !_paused;
-        public bool isEmitting => _emitting && !_paused;
-        public int particleCount => _ages.Count;
 
         private IEnumerable<ParticleSystem> Targets(bool withChildren) =>
             withChildren ? GetComponentsInChildren<ParticleSystem>() : new[] { this };

@@ -4,15 +4,12 @@ using System.Collections.Generic;
 
 namespace UnityEngine
 {
-    public enum ForceMode { Force = 0, Acceleration = 5, Impulse = 1, VelocityChange = 2 }
     [Flags]
     public enum RigidbodyConstraints
     {
         None = 0, FreezePositionX = 2, FreezePositionY = 4, FreezePositionZ = 8, FreezeRotationX = 16, FreezeRotationY = 32, FreezeRotationZ = 64,
-        FreezePosition = 14, FreezeRotation = 112, FreezeAll = 126
+        FreezeRotation = 112
     }
-    public enum RigidbodyInterpolation { None, Interpolate, Extrapolate }
-    public enum CollisionDetectionMode { Discrete, Continuous, ContinuousDynamic, ContinuousSpeculative }
     public enum QueryTriggerInteraction { UseGlobal, Ignore, Collide }
 
     public struct RaycastHit
@@ -28,14 +25,11 @@ namespace UnityEngine
 
     public class Rigidbody : Component
     {
-        Vector3 m_Velocity, m_AngularVelocity, m_Force;
-        bool m_Sleeping, m_HasMove;
-        Vector3 m_MoveTo;
+        Vector3 m_Velocity, m_AngularVelocity;
+        bool m_Sleeping;
         public bool isKinematic, useGravity = true, detectCollisions = true;
-        public float drag, angularDrag = 0.05f, mass = 1f, sleepThreshold = 0.005f;
+        public float drag, angularDrag = 0.05f, sleepThreshold = 0.005f;
         public RigidbodyConstraints constraints;
-        public RigidbodyInterpolation interpolation;
-        public CollisionDetectionMode collisionDetectionMode;
 
         public Vector3 velocity { get => m_Velocity; set { m_Velocity = value; if (value != Vector3.zero) m_Sleeping = false; } }
         public Vector3 angularVelocity { get => m_AngularVelocity; set { m_AngularVelocity = value; if (value != Vector3.zero) m_Sleeping = false; } }
@@ -47,21 +41,6 @@ namespace UnityEngine
             set => constraints = value ? constraints | RigidbodyConstraints.FreezeRotation : constraints & ~RigidbodyConstraints.FreezeRotation;
         }
 
-        public void AddForce(Vector3 force) => AddForce(force, ForceMode.Force);
-        public void AddForce(float x, float y, float z, ForceMode mode = ForceMode.Force) => AddForce(new Vector3(x, y, z), mode);
-        public void AddForce(Vector3 force, ForceMode mode)
-        {
-            if (isKinematic) return;
-            m_Sleeping = false;
-            switch (mode)
-            {
-                case ForceMode.Force: m_Force += force / mass; break;
-                case ForceMode.Acceleration: m_Force += force; break;
-                case ForceMode.Impulse: m_Velocity += force / mass; break;
-                default: m_Velocity += force; break;
-            }
-        }
-        public void MovePosition(Vector3 position) { m_MoveTo = position; m_HasMove = true; }
         public void Sleep() { m_Sleeping = true; m_Velocity = m_AngularVelocity = Vector3.zero; }
         public void WakeUp() { m_Sleeping = false; }
         public bool IsSleeping() => m_Sleeping;
@@ -71,13 +50,11 @@ namespace UnityEngine
 
         internal void Step(float dt)
         {
-            if (m_HasMove) { position = m_MoveTo; m_HasMove = false; }
-            if (isKinematic || m_Sleeping) { m_Force = Vector3.zero; return; }
-            Vector3 v = m_Velocity + m_Force * dt;
+            if (isKinematic || m_Sleeping) return;
+            Vector3 v = m_Velocity;
             if (useGravity) v += Physics.gravity * dt;
             v *= 1f / (1f + drag * dt);
             Vector3 w = m_AngularVelocity * (1f / (1f + angularDrag * dt));
-            m_Force = Vector3.zero;
             RigidbodyConstraints c = constraints;
             if ((c & RigidbodyConstraints.FreezePositionX) != 0) v.x = 0f;
             if ((c & RigidbodyConstraints.FreezePositionY) != 0) v.y = 0f;
@@ -264,7 +241,7 @@ namespace UnityEngine
 
     public static class Physics
     {
-        public const int IgnoreRaycastLayer = 4, DefaultRaycastLayers = -5, AllLayers = -1;
+        public const int DefaultRaycastLayers = -5, AllLayers = -1;
         internal static readonly List<Rigidbody> s_Bodies = new List<Rigidbody>();
         internal static readonly List<Collider> s_Colliders = new List<Collider>();
 
@@ -326,22 +303,10 @@ namespace UnityEngine
             => Raycast(ray.origin, ray.direction, out hitInfo, maxDistance, layerMask, queryTriggerInteraction);
         public static RaycastHit[] RaycastAll(Vector3 origin, Vector3 direction, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
             => Query(origin, direction, 0f, maxDistance, layerMask, queryTriggerInteraction, false).ToArray();
-        public static RaycastHit[] RaycastAll(Ray ray, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-            => RaycastAll(ray.origin, ray.direction, maxDistance, layerMask, queryTriggerInteraction);
         public static int RaycastNonAlloc(Vector3 origin, Vector3 direction, RaycastHit[] results, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
             => Fill(Query(origin, direction, 0f, maxDistance, layerMask, queryTriggerInteraction, false), results);
-        public static int RaycastNonAlloc(Ray ray, RaycastHit[] results, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-            => RaycastNonAlloc(ray.origin, ray.direction, results, maxDistance, layerMask, queryTriggerInteraction);
-        public static bool Linecast(Vector3 start, Vector3 end, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-            => Raycast(start, end - start, (end - start).magnitude, layerMask, queryTriggerInteraction);
         public static bool Linecast(Vector3 start, Vector3 end, out RaycastHit hitInfo, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
             => Raycast(start, end - start, out hitInfo, (end - start).magnitude, layerMask, queryTriggerInteraction);
-        public static bool SphereCast(Vector3 origin, float radius, Vector3 direction, out RaycastHit hitInfo, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-            => First(Query(origin, direction, radius, maxDistance, layerMask, queryTriggerInteraction, false), out hitInfo);
-        public static bool SphereCast(Ray ray, float radius, out RaycastHit hitInfo, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-            => SphereCast(ray.origin, radius, ray.direction, out hitInfo, maxDistance, layerMask, queryTriggerInteraction);
-        public static RaycastHit[] SphereCastAll(Vector3 origin, float radius, Vector3 direction, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-            => Query(origin, direction, radius, maxDistance, layerMask, queryTriggerInteraction, true).ToArray();
         public static int SphereCastNonAlloc(Vector3 origin, float radius, Vector3 direction, RaycastHit[] results, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
             => Fill(Query(origin, direction, radius, maxDistance, layerMask, queryTriggerInteraction, true), results);
 

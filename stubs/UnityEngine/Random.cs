@@ -35,12 +35,6 @@ namespace UnityEngine
 
         public static float value => (Next() & 0x7FFFFF) / 8388607f;
         public static float Range(float minInclusive, float maxInclusive) => minInclusive + (maxInclusive - minInclusive) * value;
-        public static int Range(int minInclusive, int maxExclusive)
-        {
-            if (minInclusive == maxExclusive) return minInclusive;
-            if (maxExclusive < minInclusive) return maxExclusive + (int)(Next() % (uint)(minInclusive - maxExclusive)) + 1;
-            return minInclusive + (int)(Next() % (uint)(maxExclusive - minInclusive));
-        }
         public static Vector3 insideUnitSphere
         {
             get

@@ -9,9 +9,7 @@ namespace UnityEngine
     public class Renderer : Component
     {
         private bool _enabled = true;
-        private Material[] _materials = new Material[0];
         public bool enabled { get => _enabled; set => _enabled = value; }
-        public ShadowCastingMode shadowCastingMode = ShadowCastingMode.On;
         public bool forceRenderingOff;
 
         // Bounds in the object's own space; the world bounds enclose them after the transform.
@@ -44,23 +42,6 @@ namespace UnityEngine
                 return false;
             }
         }
-
-        public Material[] sharedMaterials { get => (Material[])_materials.Clone(); set => _materials = value != null ? (Material[])value.Clone() : new Material[0]; }
-        public Material sharedMaterial { get => _materials.Length > 0 ? _materials[0] : null; set { if (_materials.Length == 0) _materials = new Material[1]; _materials[0] = value; } }
-
-        // As in Unity, the instance accessors give this renderer its own copies of the shared materials.
-        public Material[] materials
-        {
-            get
-            {
-                for (int i = 0; i < _materials.Length; i++)
-                    if (_materials[i] != null && !_materials[i].instanceOf(this)) _materials[i] = new Material(_materials[i]) { owner = this, name = _materials[i].name + " (Instance)" };
-                return (Material[])_materials.Clone();
-            }
-            set => sharedMaterials = value;
-        }
-
-        public Material material { get { Material[] m = materials; return m.Length > 0 ? m[0] : null; } set => sharedMaterial = value; }
     }
 
     // Without explicit bounds a mesh renderer encloses its MeshFilter's mesh.
@@ -79,9 +60,6 @@ namespace UnityEngine
         private Bounds? _bounds;
         public Mesh sharedMesh;
         public override Bounds localBounds { get => _bounds ?? (sharedMesh != null ? sharedMesh.bounds : default(Bounds)); set => _bounds = value; }
-        public Transform rootBone;
-        public Transform[] bones = new Transform[0];
-        public bool updateWhenOffscreen;
     }
 
     public class Shader : Object
@@ -91,7 +69,6 @@ namespace UnityEngine
         private static readonly string[] BuiltIn = { "Hidden/Internal-Colored", "Hidden/Internal-GUITexture", "Hidden/Internal-GUITextureClip", "Standard", "Unlit/Color", "Unlit/Texture", "Unlit/Transparent", "UI/Default", "Sprites/Default" };
 
         public int renderQueue { get; private set; }
-        public bool isSupported => true;
 
         private Shader(string shaderName) { name = shaderName; renderQueue = shaderName.StartsWith("Hidden/") || shaderName.Contains("Transparent") || shaderName.StartsWith("UI/") || shaderName.StartsWith("Sprites/") ? 3000 : 2000; hideFlags = HideFlags.DontSave; }
 
@@ -117,7 +94,6 @@ namespace UnityEngine
     {
         private readonly Dictionary<int, object> _props = new Dictionary<int, object>();
         private int _queue = -1;
-        internal Renderer owner;
         private static readonly int ColorId = Shader.PropertyToID("_Color");
 
         public Shader shader;
@@ -128,24 +104,13 @@ namespace UnityEngine
             this.shader = shader; name = shader.name;
         }
 
-        public Material(Material source)
-        {
-            shader = source.shader; name = source.name; _queue = source._queue;
-            foreach (var p in source._props) _props[p.Key] = p.Value;
-        }
-
-        internal bool instanceOf(Renderer r) => ReferenceEquals(owner, r);
-
         public int renderQueue { get => _queue >= 0 ? _queue : shader.renderQueue; set => _queue = value; }
         public int passCount => 1;
         public Color color { get => GetColor(ColorId); set => SetColor(ColorId, value); }
 
         private T Get<T>(int id, T fallback) => _props.TryGetValue(id, out object v) && v is T t ? t : fallback;
 
-        public bool HasProperty(string name) => _props.ContainsKey(Shader.PropertyToID(name));
-        public void SetColor(string name, Color value) => SetColor(Shader.PropertyToID(name), value);
         public void SetColor(int id, Color value) => _props[id] = value;
-        public Color GetColor(string name) => GetColor(Shader.PropertyToID(name));
         public Color GetColor(int id) => Get(id, Color.white);
         public void SetFloat(string name, float value) => SetFloat(Shader.PropertyToID(name), value);
         public void SetFloat(int id, float value) => _props[id] = value;
@@ -170,10 +135,10 @@ namespace UnityEngine
     public class Light : Behaviour
     {
         public Color color = Color.white;
-        public float intensity = 1f, range = 10f;
+        public float range = 10f;
     }
 
-    public enum RenderMode { ScreenSpaceOverlay, ScreenSpaceCamera, WorldSpace }
+    public enum RenderMode { ScreenSpaceOverlay, ScreenSpaceCamera }
 
     public class Canvas : Behaviour
     {
@@ -197,7 +162,7 @@ namespace UnityEngine
     }
 
     [Flags]
-    public enum CopyTextureSupport { None = 0, Basic = 1, Copy3D = 2, DifferentTypes = 4, TextureToRT = 8, RTToTexture = 16 }
+    public enum CopyTextureSupport { None = 0, Basic = 1, DifferentTypes = 4, TextureToRT = 8, RTToTexture = 16 }
 
     public static class SystemInfo
     {
@@ -252,17 +217,13 @@ namespace UnityEngine
 
 namespace UnityEngine.Rendering
 {
-    public enum ShadowCastingMode { Off, On, TwoSided, ShadowsOnly }
-    public enum BlendMode { Zero, One, DstColor, SrcColor, OneMinusDstColor, SrcAlpha, OneMinusSrcColor, DstAlpha, OneMinusDstAlpha, SrcAlphaSaturate, OneMinusSrcAlpha }
-    public enum CullMode { Off, Front, Back }
-    public enum CompareFunction { Disabled, Never, Less, Equal, LessEqual, Greater, NotEqual, GreaterEqual, Always }
+    public enum BlendMode { Zero, One, SrcAlpha, OneMinusSrcAlpha }
+    public enum CullMode { Off, Back }
+    public enum CompareFunction { Disabled, Never, LessEqual, Always }
 
     public enum CameraEvent
     {
-        BeforeDepthTexture, AfterDepthTexture, BeforeDepthNormalsTexture, AfterDepthNormalsTexture, BeforeGBuffer, AfterGBuffer,
-        BeforeLighting, AfterLighting, BeforeFinalPass, AfterFinalPass, BeforeForwardOpaque, AfterForwardOpaque,
-        BeforeImageEffectsOpaque, AfterImageEffectsOpaque, BeforeSkybox, AfterSkybox, BeforeForwardAlpha, AfterForwardAlpha,
-        BeforeImageEffects, AfterImageEffects, AfterEverything, BeforeReflections, AfterReflections, BeforeHaloAndLensFlares, AfterHaloAndLensFlares
+        BeforeForwardOpaque, AfterForwardAlpha, AfterEverything
     }
 
     // A recorded list of commands, run on the kept pixels when a camera renders with it attached.

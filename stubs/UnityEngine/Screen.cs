@@ -1,8 +1,8 @@
 // Stand-in for Unity's Screen and Cursor (UnityEngine): a fixed 1920x1080 display whose settings are kept.
 namespace UnityEngine
 {
-    public enum FullScreenMode { ExclusiveFullScreen, FullScreenWindow, MaximizedWindow, Windowed }
-    public enum CursorLockMode { None, Locked, Confined }
+    public enum FullScreenMode { FullScreenWindow }
+    public enum CursorLockMode { None, Locked }
 
     public struct RefreshRate
     {
@@ -16,7 +16,6 @@ namespace UnityEngine
         public int width;
         public int height;
         public RefreshRate refreshRateRatio;
-        public int refreshRate => (int)System.Math.Round(refreshRateRatio.value);
         public override string ToString() => width + " x " + height + " @ " + refreshRateRatio.value + "Hz";
     }
 

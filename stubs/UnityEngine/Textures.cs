@@ -7,9 +7,9 @@ using UnityEngine.Rendering;
 namespace UnityEngine
 {
     public enum TextureFormat { Alpha8 = 1, RGB24 = 3, RGBA32 = 4, ARGB32 = 5, R8 = 63, BGRA32 = 14 }
-    public enum RenderTextureFormat { ARGB32 = 0, Depth = 1, ARGBHalf = 2, Default = 7, ARGBFloat = 11, RFloat = 14, R8 = 16 }
-    public enum FilterMode { Point, Bilinear, Trilinear }
-    public enum TextureWrapMode { Repeat, Clamp, Mirror, MirrorOnce }
+    public enum RenderTextureFormat { ARGB32 = 0, Depth = 1, Default = 7, R8 = 16 }
+    public enum FilterMode { Point, Bilinear }
+    public enum TextureWrapMode { Repeat, Clamp }
 
     public class Texture : Object
     {
@@ -28,7 +28,6 @@ namespace UnityEngine
         private bool _readable = true;
         private static Texture2D s_white;
         public TextureFormat format { get; private set; }
-        public bool isReadable => _readable;
 
         public Texture2D(int width, int height) : this(width, height, TextureFormat.RGBA32, true) { }
         public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain) : this(width, height, textureFormat, mipChain, false) { }
@@ -89,13 +88,6 @@ namespace UnityEngine
 
         internal override Color32 Read(int x, int y) => Get(Mathf.Clamp(y, 0, h - 1) * w + Mathf.Clamp(x, 0, w - 1));
 
-        public Color GetPixel(int x, int y) { CheckReadable(); return Read(x, y); }
-        public void SetPixel(int x, int y, Color color)
-        {
-            CheckReadable();
-            if (x >= 0 && y >= 0 && x < w && y < h) Put(y * w + x, color);
-        }
-
         public Color32[] GetPixels32()
         {
             CheckReadable();
@@ -148,13 +140,6 @@ namespace UnityEngine
             var copy = new T[_data.Length / size];
             Buffer.BlockCopy(_data, 0, copy, 0, copy.Length * size);
             return new NativeArray<T>(copy);
-        }
-
-        public void LoadRawTextureData(byte[] data)
-        {
-            if (data.Length < _data.Length) throw new InvalidOperationException("LoadRawTextureData: not enough data provided (will result in overread).");
-            Array.Copy(data, _data, _data.Length);
-            _readable = true;
         }
     }
 
@@ -279,10 +264,10 @@ namespace UnityEngine
 
 namespace UnityEngine.Rendering
 {
-    public enum TextureDimension { Unknown = -1, None = 0, Any = 1, Tex2D = 2, Tex3D = 3, Cube = 4, Tex2DArray = 5, CubeArray = 6 }
+    public enum TextureDimension { None = 0, Any = 1, Tex2D = 2 }
 }
 
 namespace UnityEngine.Experimental.Rendering
 {
-    public enum GraphicsFormat { None = 0, R8G8B8A8_SRGB = 4, R8G8B8A8_UNorm = 8, D16_UNorm = 90, D24_UNorm_S8_UInt = 92, D32_SFloat = 93 }
+    public enum GraphicsFormat { None = 0, R8G8B8A8_UNorm = 8, D16_UNorm = 90, D24_UNorm_S8_UInt = 92 }
 }

@@ -16,12 +16,10 @@ namespace UnityEngine
         public static double timeAsDouble => s_InFixed ? s_FixedTime : s_Time;
         public static float deltaTime => s_InFixed ? s_FixedDelta : s_Delta;
         public static float unscaledTime => (float)s_Unscaled;
-        public static double unscaledTimeAsDouble => s_Unscaled;
         public static float unscaledDeltaTime => s_UnscaledDelta;
         public static float fixedTime => (float)s_FixedTime;
         public static double fixedTimeAsDouble => s_FixedTime;
         public static int frameCount { get; internal set; }
-        public static bool inFixedTimeStep => s_InFixed;
         public static float realtimeSinceStartup => (float)s_Wall.Elapsed.TotalSeconds;
         public static float fixedDeltaTime { get => s_FixedDelta; set => s_FixedDelta = Mathf.Max(value, 0.0001f); }
         public static float timeScale { get => s_TimeScale; set => s_TimeScale = Mathf.Max(0f, value); }

@@ -7,8 +7,8 @@ using UnityEngine.InputSystem.Utilities;
 
 namespace UnityEngine.InputSystem
 {
-    public enum InputActionType { Value, Button, PassThrough }
-    public enum InputActionPhase { Disabled, Waiting, Started, Performed, Canceled }
+    public enum InputActionType { Value, Button }
+    public enum InputActionPhase { Disabled, Waiting, Performed }
 
     public struct InputBinding
     {
@@ -34,7 +34,6 @@ namespace UnityEngine.InputSystem
         public InputActionMap actionMap { get; internal set; }
         public bool enabled { get; private set; }
         public ReadOnlyArray<InputBinding> bindings => new ReadOnlyArray<InputBinding>(m_Bindings.ToArray());
-        public bool triggered => WasPressedThisFrame();
         public InputActionPhase phase => !enabled ? InputActionPhase.Disabled : _pressed ? InputActionPhase.Performed : InputActionPhase.Waiting;
         public event Action<CallbackContext> started, performed, canceled;
 
@@ -61,15 +60,6 @@ namespace UnityEngine.InputSystem
         }
 
         public bool IsPressed() => enabled && _pressed;
-        public bool WasPressedThisFrame() => enabled && _pressUpdate == InputSystem.updateCount;
-        public bool WasReleasedThisFrame() => enabled && _releaseUpdate == InputSystem.updateCount;
-
-        public TValue ReadValue<TValue>() where TValue : struct
-        {
-            Vector2 v = enabled ? Read() : Vector2.zero;
-            object o = typeof(TValue) == typeof(Vector2) ? v : typeof(TValue) == typeof(bool) ? (object)(Magnitude(v) >= 0.5f) : v.x;
-            return (TValue)o;
-        }
 
         static float Magnitude(Vector2 v) => Mathf.Sqrt(v.x * v.x + v.y * v.y);
 
@@ -135,8 +125,6 @@ namespace UnityEngine.InputSystem
         {
             public InputAction action { get; }
             internal CallbackContext(InputAction action) { this.action = action; }
-            public TValue ReadValue<TValue>() where TValue : struct => action.ReadValue<TValue>();
-            public bool ReadValueAsButton() => action.IsPressed();
         }
     }
 
@@ -162,7 +150,6 @@ namespace UnityEngine.InputSystem
     public class InputActionAsset : ScriptableObject
     {
         internal readonly List<InputActionMap> m_Maps = new List<InputActionMap>();
-        public ReadOnlyArray<InputActionMap> actionMaps => new ReadOnlyArray<InputActionMap>(m_Maps.ToArray());
         public bool enabled => m_Maps.Count > 0 && m_Maps.TrueForAll(m => m.enabled);
         public void Enable() { foreach (InputActionMap m in m_Maps) m.Enable(); }
         public void Disable() { foreach (InputActionMap m in m_Maps) m.Disable(); }

@@ -9,11 +9,9 @@ namespace UnityEngine.InputSystem
     {
         internal readonly List<InputControl> children = new List<InputControl>();
         public string name { get; internal set; }
-        public string displayName => name;
         public InputDevice device { get; internal set; }
         public InputControl parent { get; internal set; }
         public string path => parent == null ? "/" + name : parent.path + "/" + name;
-        public abstract object ReadValueAsObject();
         public override string ToString() => path;
 
         internal T Add<T>(T child, string childName) where T : InputControl
@@ -44,7 +42,6 @@ namespace UnityEngine.InputSystem
     public abstract class InputControl<TValue> : InputControl where TValue : struct
     {
         public abstract TValue ReadValue();
-        public override object ReadValueAsObject() => ReadValue();
     }
 }
 
@@ -62,7 +59,6 @@ namespace UnityEngine.InputSystem.Controls
         internal int pressUpdate = -1, releaseUpdate = -1;
         public bool isPressed => ReadValue() >= 0.5f;
         public bool wasPressedThisFrame => pressUpdate == InputSystem.updateCount;
-        public bool wasReleasedThisFrame => releaseUpdate == InputSystem.updateCount;
 
         internal void Set(bool down)
         {

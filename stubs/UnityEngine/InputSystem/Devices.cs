@@ -10,7 +10,6 @@ namespace UnityEngine.InputSystem
         public int deviceId { get; internal set; }
         public bool added => true;
         public bool enabled => true;
-        public override object ReadValueAsObject() => null;
         internal virtual void Reset() { }
     }
 
@@ -36,18 +35,8 @@ namespace UnityEngine.InputSystem
         public KeyControl this[Key key] => key > Key.None && key <= Key.IMESelected ? _keys[(int)key]
             : throw new ArgumentOutOfRangeException(nameof(key));
 
-        public KeyControl spaceKey => this[Key.Space];
         public KeyControl enterKey => this[Key.Enter];
         public KeyControl escapeKey => this[Key.Escape];
-        public KeyControl tabKey => this[Key.Tab];
-        public KeyControl backspaceKey => this[Key.Backspace];
-        public KeyControl leftShiftKey => this[Key.LeftShift];
-        public KeyControl leftCtrlKey => this[Key.LeftCtrl];
-        public KeyControl leftAltKey => this[Key.LeftAlt];
-        public KeyControl wKey => this[Key.W];
-        public KeyControl aKey => this[Key.A];
-        public KeyControl sKey => this[Key.S];
-        public KeyControl dKey => this[Key.D];
         public KeyControl upArrowKey => this[Key.UpArrow];
         public KeyControl downArrowKey => this[Key.DownArrow];
         public KeyControl leftArrowKey => this[Key.LeftArrow];

@@ -21,7 +21,6 @@ namespace UnityEngine.InputSystem
         public static event Action onBeforeUpdate;
         public static event Action onAfterUpdate;
         public static int updateCount { get; private set; }
-        public static ReadOnlyArray<InputDevice> devices => new ReadOnlyArray<InputDevice>(new InputDevice[] { keyboard, mouse });
         internal static double now => clock.Elapsed.TotalSeconds;
 
         public static void QueueStateEvent<TState>(InputDevice device, TState state, double time = -1)
@@ -124,8 +123,6 @@ namespace UnityEngine.InputSystem.LowLevel
         public Vector2 delta;
         public Vector2 scroll;
         public ushort buttons;
-        public ushort displayIndex;
-        public ushort clickCount;
 
         public MouseState WithButton(MouseButton button, bool state = true)
         {
@@ -143,7 +140,6 @@ namespace UnityEngine.InputSystem.Utilities
         public ReadOnlyArray(TValue[] array) { _array = array; }
         public int Count => _array?.Length ?? 0;
         public TValue this[int index] => _array[index];
-        public TValue[] ToArray() => _array == null ? new TValue[0] : (TValue[])_array.Clone();
         public IEnumerator<TValue> GetEnumerator() => ((IEnumerable<TValue>)(_array ?? new TValue[0])).GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
     }
