@@ -20,11 +20,8 @@ namespace UltrakillTAS.Tests
 
         private static Boot BootWith(string config = "", string bake = null) => new Boot(prepare: root =>
         {
-            string dir = Path.Combine(root, "BepInEx", "config", "ULTRAKILL-TAS");
-            File.WriteAllText(Path.Combine(dir, "bk.uktas"), Script);
-            if (bake != null) File.WriteAllText(Path.Combine(dir, "walk.ukbake"), bake);
-            File.WriteAllText(Path.Combine(root, "BepInEx", "config", "com.tas.ultrakill.cfg"),
-                "[1. General]\nAutoload script = bk.uktas\n[7. Baking]\n" + config);
+            Boot.Autoload("bk.uktas", Script, "[7. Baking]\n" + config)(root);
+            if (bake != null) File.WriteAllText(Path.Combine(root, "BepInEx", "config", "ULTRAKILL-TAS", "walk.ukbake"), bake);
         });
 
         /// <summary>Opens the window scrolled down to the Baking card of the General tab.</summary>

@@ -25,6 +25,16 @@ namespace UltrakillTAS.Tests
             Program.Boot(Root, scene);
         }
 
+        /// <summary>A prepare step: saves <paramref name="script"/> in the script folder as
+        /// <paramref name="name"/> and writes a config file naming it in "Autoload script",
+        /// followed by <paramref name="config"/> (more General keys, or further sections).</summary>
+        public static Action<string> Autoload(string name, string script, string config = "") => root =>
+        {
+            string dir = Path.Combine(root, "BepInEx", "config");
+            File.WriteAllText(Path.Combine(dir, "ULTRAKILL-TAS", name), script);
+            File.WriteAllText(Path.Combine(dir, "com.tas.ultrakill.cfg"), "[1. General]\nAutoload script = " + name + "\n" + config);
+        };
+
         public string ScriptDir => Path.Combine(Root, "BepInEx", "config", "ULTRAKILL-TAS");
         public string ConfigFile => Path.Combine(Root, "BepInEx", "config", "com.tas.ultrakill.cfg");
         public string Log => File.ReadAllText(Path.Combine(Root, "BepInEx", "LogOutput.log"));

@@ -19,11 +19,7 @@ namespace UltrakillTAS.Tests
             "----------|------|----|-|0|0|5|\n" +
             "----------|------|----|-|0|0|10|optim_end\n";
 
-        private static Boot BootWith(string script) => new Boot(prepare: root =>
-        {
-            File.WriteAllText(Path.Combine(root, "BepInEx", "config", "ULTRAKILL-TAS", "seg.uktas"), script);
-            File.WriteAllText(Path.Combine(root, "BepInEx", "config", "com.tas.ultrakill.cfg"), "[1. General]\nAutoload script = seg.uktas\n");
-        });
+        private static Boot BootWith(string script) => new Boot(prepare: Boot.Autoload("seg.uktas", script));
 
         [Fact]
         public void StartSearchesTheMarkedSegmentAndTheBestIsSavedAppliedAndBranched()

@@ -12,12 +12,7 @@ namespace UltrakillTAS.Tests
         const string Head = "version 1\nhost_frametime 0.01666667\nseed 42\nstart_type load_level Level 0-1\nframes\n";
 
         // Boots with the script as the "Autoload script" setting names it.
-        static Boot WithScript(string frames) => new Boot(prepare: root =>
-        {
-            string dir = Path.Combine(root, "BepInEx", "config");
-            File.WriteAllText(Path.Combine(dir, "ULTRAKILL-TAS", "slip.uktas"), Head + frames);
-            File.WriteAllText(Path.Combine(dir, "com.tas.ultrakill.cfg"), "[1. General]\nAutoload script = slip.uktas\n");
-        });
+        static Boot WithScript(string frames) => new Boot(prepare: Boot.Autoload("slip.uktas", Head + frames));
 
         [Fact]
         public void AutoslideLetsGoOfASlideHeldThroughADash()

@@ -12,14 +12,8 @@ namespace UltrakillTAS.Tests
         /// "Autoplay on boot", plus extra config lines.</summary>
         public static Boot Autoplay(string frames, string headers = "", string config = "")
         {
-            return new Boot(prepare: root =>
-            {
-                string cfg = Path.Combine(root, "BepInEx", "config");
-                File.WriteAllText(Path.Combine(cfg, "ULTRAKILL-TAS", "run.uktas"), "version 1\nhost_frametime 0.01666666667\nseed 1\n" +
-                    "start_type load_level Level 0-1\n" + headers + "frames\n" + frames);
-                File.WriteAllText(Path.Combine(cfg, "com.tas.ultrakill.cfg"),
-                    "[1. General]\nAutoload script = run.uktas\nAutoplay on boot = true\n" + config);
-            });
+            return new Boot(prepare: Boot.Autoload("run.uktas", "version 1\nhost_frametime 0.01666666667\nseed 1\n" +
+                "start_type load_level Level 0-1\n" + headers + "frames\n" + frames, "Autoplay on boot = true\n" + config));
         }
 
         // Walks backwards (+Z) facing -Z, so the path lies in front of the camera; a coin at tick 0.
