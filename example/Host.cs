@@ -14,7 +14,7 @@ using UnityEngine.SceneManagement;
 namespace Host
 {
     /// <summary>One input event at a frame: a key (or keys joined by '+') held for some frames,
-    /// a click on the control whose text contains a string, typed text, or a mouse move.</summary>
+    /// a click on the control whose text contains a string, typed text, a mouse move, or wheel notches.</summary>
     public sealed class HostEvent
     {
         public int Frame;
@@ -104,6 +104,9 @@ namespace Host
                     string[] xy = e.Arg.Split(',');
                     EngineInput.MouseMove(new Vector2(float.Parse(xy[0], CultureInfo.InvariantCulture), float.Parse(xy[1], CultureInfo.InvariantCulture)));
                     break;
+                case "scroll":
+                    EngineInput.Scroll(float.Parse(e.Arg, CultureInfo.InvariantCulture));
+                    break;
                 default:
                     throw new ArgumentException("unknown event " + e.Kind);
             }
@@ -127,7 +130,7 @@ namespace Host
                     case "--scene": scene = v; break;
                     case "--frames": frames = int.Parse(v, CultureInfo.InvariantCulture); break;
                     case "--screen": screenFrame = int.Parse(v, CultureInfo.InvariantCulture); break;
-                    case "--key": case "--click": case "--type": case "--move":
+                    case "--key": case "--click": case "--type": case "--move": case "--scroll":
                         events.Add(HostEvent.Parse(a.Substring(2), v)); break;
                     default: Console.Error.WriteLine("unknown option " + a); return 2;
                 }
