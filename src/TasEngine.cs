@@ -1256,6 +1256,8 @@ namespace UltrakillTAS
             Finished = false;
             _branchMode = true;
             InitAnglesFromGame();
+            // Ended first, so free look starts again from the restored angles.
+            _input.EndFreeLook();
             PauseForAuthoring();
             _plugin.Toast("Restored branch at tick " + CurrentTick.ToString() + ".", false);
         }
@@ -1293,6 +1295,8 @@ namespace UltrakillTAS
             Finished = false;
             _branchMode = true;
             InitAnglesFromGame();
+            // Ended first, so free look starts again from the restored angles.
+            _input.EndFreeLook();
             PauseForAuthoring();
             if (undidRecordedFrame && _plugin.AutoSaveToDisk.Value)
             {

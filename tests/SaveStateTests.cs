@@ -133,13 +133,18 @@ namespace UltrakillTAS.Tests
                 int tick = engine.CurrentTick;
                 Vector3 pos = Player.transform.position;
                 Assert.Equal(tick, engine.Script.TotalTicks);
-                b.Run(20, "key:Insert@0", "key:W@2:16", "key:F6@4", "key:F6@8", "key:F6@12", "key:Insert@18");
+                float yaw = CameraController.Instance.rotationY;
+                // Turned after the last step: undo and restore bring the camera back with the state.
+                b.Run(12, "key:Insert@0", "key:W@2:14", "key:F6@4", "key:F6@8", "move:900,300@11").Run(2, "key:LeftCtrl+Z@0");
+                Assert.Equal(yaw, CameraController.Instance.rotationY);
+                b.Run(4, "move:100,300@0", "key:Insert@2");
                 Assert.NotEqual(pos, Player.transform.position);
 
                 b.Run(2, "click:Restore Branch@0");
                 Assert.Equal(tick, engine.CurrentTick);
                 Assert.Equal(tick, engine.Script.TotalTicks);
                 Assert.Equal(pos, Player.transform.position);
+                Assert.Equal(yaw, b.Plugin.Injector.StagedYaw);
 
                 SceneManager.LoadScene("Level 0-2");
                 b.Run(10, "click:Restore Branch@8");
