@@ -196,7 +196,7 @@ namespace UltrakillTAS
             branch.Name = string.IsNullOrEmpty(name) ? "Branch " + (Data.Branches.Count + 1) : name;
             branch.ParentId = parent.Id;
             branch.ForkTick = tick;
-            branch.ForkTime = script.TimeAtTick(tick);
+            branch.ForkTime = live.TimeAtTick(tick);
             Refresh(branch, script);
 
             Data.Branches.Add(branch);

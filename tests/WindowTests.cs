@@ -85,6 +85,7 @@ namespace UltrakillTAS.Tests
                 BranchProject saved = BranchProject.Open(proj);
                 Assert.Equal(new[] { "Main Route", "Alt route!" }, saved.Branches.Select(r => r.Name));
                 Assert.Equal(k, saved.Branches[1].ForkTick);
+                Assert.Equal(saved.Branches[1].TotalSeconds, saved.Branches[1].ForkTime, 9);
                 Assert.Equal(saved.Branches[0].Id, saved.Branches[1].ParentId);
                 Assert.Equal("Main Route", saved.Active.Name);
             }
