@@ -296,7 +296,8 @@ namespace UltrakillTAS
 
         private static string Show(object value)
         {
-            return value == null ? "NULL" : value.ToString();
+            // A list of numbers, such as spawnedArmNums, prints as "0, 1".
+            return value == null ? "NULL" : value is IEnumerable<int> numbers ? string.Join(", ", numbers) : value.ToString();
         }
 
         /// <summary>

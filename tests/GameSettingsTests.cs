@@ -100,7 +100,7 @@ namespace UltrakillTAS.Tests
         }
 
         [Theory]
-        [InlineData("Level 0-1", "== FistControl (found)\ncurrentVarNum: 0", "  player: ok")]
+        [InlineData("Level 0-1", "== FistControl (found)\ncurrentVarNum: 0\ncurrentOrderNum: 0\nspawnedArmNums: 0\n", "  player: ok")]
         [InlineData("Main Menu", "== FistControl (NULL)\n== PrefsManager", "  player: not present (menu?)")]
         public void TheWindowWritesTheFistHudDumpAndTheBridgeReport(string scene, string dump, string report)
         {
