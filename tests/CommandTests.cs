@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using UnityEngine;
-using UnityEngine.EventSystems;
 using UnityEngine.InputSystem;
 using Xunit;
 
@@ -87,22 +86,22 @@ namespace UltrakillTAS.Tests
             }
         }
 
+        // In Main Menu D moves the menu's selection to its second button and C presses it, which loads Level 0-2.
         [Fact]
-        public void MenuTokensReachTheKeyboardTheUiInputAndTheGame()
+        public void MenuTokensReachTheKeyboardTheMenuAndTheGame()
         {
-            string script = "version 1\nhost_frametime 0.04\nframes\n" +
-                "----------|------|UL----|-|-|-|2|\n----------|------|DRC---|-|-|-|2|\n----------|------|B-----|-|-|-|2|\n----------|------|------|-|-|-|1|\n";
+            string script = "version 1\nhost_frametime 0.04\nframes\n----------|------|UL----|-|-|-|2|\n----------|------|DR----|-|-|-|1|\n" +
+                "----------|------|C-----|-|-|-|2|\n----------|------|B-----|-|-|-|2|\n----------|------|------|-|-|-|1|\n";
             using (Boot b = new Boot(prepare: PlayTests.Autoload(script)))
             {
-                BaseInput ui = new GameObject("EventSystem").AddComponent<BaseInput>();
                 Keyboard k = Keyboard.current;
-                // Arrows U L D R, Enter E, the UI's Submit press S, Escape X, its Cancel press C, the game's Pause
-                // action P (which the game reads a frame later).
+                // Arrows U L D R, Enter E, Escape X, the game's Pause action P (which the game reads a frame later).
                 var after = PlayReading(b, () => string.Concat(
                     k.upArrowKey.isPressed ? "U" : "", k.leftArrowKey.isPressed ? "L" : "", k.downArrowKey.isPressed ? "D" : "",
-                    k.rightArrowKey.isPressed ? "R" : "", k.enterKey.isPressed ? "E" : "", ui.GetButtonDown("Submit") ? "S" : "",
-                    k.escapeKey.isPressed ? "X" : "", ui.GetButtonDown("Cancel") ? "C" : "", InputManager.Instance.InputSource.Pause.IsPressed ? "P" : ""));
-                Assert.Equal(new[] { "UL", "UL", "DRES", "DRE", "XC", "XP", "P" }, Enumerable.Range(1, 7).Select(n => after[n]));
+                    k.rightArrowKey.isPressed ? "R" : "", k.enterKey.isPressed ? "E" : "", k.escapeKey.isPressed ? "X" : "",
+                    InputManager.Instance.InputSource.Pause.IsPressed ? "P" : ""));
+                Assert.Equal(new[] { "UL", "UL", "DR", "E", "E", "X", "XP", "P" }, Enumerable.Range(1, 8).Select(n => after[n]));
+                Assert.Contains("Scene loaded: Level 0-2", b.Log);
             }
         }
 

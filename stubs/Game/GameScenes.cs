@@ -1,5 +1,8 @@
 // Stand-in-only scene builder for the game stand-in (Assembly-CSharp): builds "Main Menu", "Level 0-1" and "Level 0-2" in code; the host sets EngineLoop.SceneBuilder = GameScenes.Build.
 using UnityEngine;
+using UnityEngine.Events;
+using UnityEngine.EventSystems;
+using UnityEngine.UI;
 
 public static class GameScenes
 {
@@ -29,6 +32,7 @@ public static class GameScenes
         {
             options.mainMenu = true;
             new GameObject("Main Camera") { tag = "MainCamera" }.AddComponent<Camera>();
+            BuildMenu();
             return;
         }
         object[] level = System.Array.Find(Levels, l => (string)l[0] == sceneName);
@@ -67,6 +71,31 @@ public static class GameScenes
         go.layer = layer;
         go.AddComponent<BoxCollider>().size = size;
         return go;
+    }
+
+    // Canvas > Main (Level 0-1, Level 0-2, Options), Options (Back), buttons one under the other; an EventSystem with
+    // the standalone input module starts on the first button.
+    static void BuildMenu()
+    {
+        Transform canvas = new GameObject("Canvas").AddComponent<Canvas>().transform;
+        GameObject main = Child("Main", canvas, Vector3.zero);
+        MenuPage options = Child("Options", canvas, Vector3.zero).AddComponent<MenuPage>();
+        options.from = main;
+        options.gameObject.SetActive(false);
+        Button first = MenuButton(main, "Level 0-1", () => SceneHelper.LoadScene("Level 0-1"));
+        MenuButton(main, "Level 0-2", () => SceneHelper.LoadScene("Level 0-2"));
+        MenuButton(main, "Options", options.Open);
+        MenuButton(options.gameObject, "Back", options.Back).gameObject.AddComponent<MenuBack>();
+        GameObject events = new GameObject("EventSystem");
+        events.AddComponent<EventSystem>().firstSelectedGameObject = first.gameObject;
+        events.AddComponent<StandaloneInputModule>();
+    }
+
+    static Button MenuButton(GameObject page, string text, UnityAction onClick)
+    {
+        Button button = Child(text, page.transform, new Vector3(0f, -40f * page.transform.childCount, 0f)).AddComponent<Button>();
+        button.onClick.AddListener(onClick);
+        return button;
     }
 
     // Player (Rigidbody, capsule, NewMovement) > GroundCheck, Main Camera (CameraController) > HUD Camera, Virtual Camera, Guns, Punch.

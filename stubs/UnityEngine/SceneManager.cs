@@ -123,7 +123,15 @@ namespace UnityEngine.SceneManagement
 namespace UnityEngine.Events
 {
     using System;
+    public delegate void UnityAction();
     public delegate void UnityAction<T0, T1>(T0 arg0, T1 arg1);
     [Serializable]
     public abstract class UnityEventBase { }
+
+    public class UnityEvent : UnityEventBase
+    {
+        readonly List<UnityAction> _calls = new List<UnityAction>();
+        public void AddListener(UnityAction call) => _calls.Add(call);
+        public void Invoke() { foreach (UnityAction call in _calls.ToArray()) call(); }
+    }
 }
