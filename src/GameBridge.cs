@@ -1083,9 +1083,9 @@ namespace UltrakillTAS
                 object rawYaw = GetMember(camera, new[] { "rotationY", "yaw", "yRot", "rotY" });
                 if (rawPitch != null && rawYaw != null)
                 {
-                    // CameraController.rotationX increases while looking downward.
-                    // Store the opposite so recordings remain displayed/applied in
-                    // Unity's normal positive-up pitch convention.
+                    // CameraController.rotationX increases while looking upward.
+                    // Store the opposite so pitch is positive looking down, as in
+                    // Transform.eulerAngles.x.
                     pitch = -ToFloat(rawPitch, 0f);
                     yaw = ToFloat(rawYaw, 0f);
                     return true;

@@ -86,6 +86,18 @@ namespace UltrakillTAS.Tests
             }
         }
 
+        // look_at aims at a point during playback: the crosshair's surface hit is that floor point.
+        [Fact]
+        public void LookAtAFloorPointHitsThatPointDuringPlayback()
+        {
+            string script = "version 1\nhost_frametime 0.04\nstart_type load_level Level 0-1\nframes\nlook_at 0 0 5\n----------|------|------|-|-|-|20|\n";
+            using (Boot b = new Boot(prepare: PlayTests.Autoload(script, "[5. Overlays]\nHUD: surface hit coordinate = true\n")))
+            {
+                b.Run(40, "key:F5@2");
+                Assert.True(b.Shows("hit 0.00 0.00 5.00"));
+            }
+        }
+
         // In Main Menu D moves the menu's selection to its second button and C presses it, which loads Level 0-2.
         [Fact]
         public void MenuTokensReachTheKeyboardTheMenuAndTheGame()

@@ -1,4 +1,4 @@
-// Stand-in for the game's CameraController (Assembly-CSharp): mouse delta turns rotationX (pitch, down positive) and rotationY (yaw), applied to the camera and the player.
+// Stand-in for the game's CameraController (Assembly-CSharp): mouse delta turns rotationX (pitch, up positive) and rotationY (yaw), applied to the camera and the player.
 using UnityEngine;
 using UnityEngine.InputSystem;
 
@@ -31,7 +31,7 @@ public class CameraController : MonoSingleton<CameraController>
         {
             Vector2 delta = Mouse.current.delta.ReadValue();
             rotationY += delta.x * sensitivity;
-            rotationX -= delta.y * sensitivity;
+            rotationX += delta.y * sensitivity;
         }
         Apply();
     }
@@ -44,7 +44,7 @@ public class CameraController : MonoSingleton<CameraController>
     private void Apply()
     {
         rotationX = Mathf.Clamp(rotationX, -90f, 90f);
-        transform.localRotation = Quaternion.Euler(rotationX, 0f, 0f);
+        transform.localRotation = Quaternion.Euler(-rotationX, 0f, 0f);
         if (player == null) return;
         Quaternion yaw = Quaternion.Euler(0f, rotationY, 0f);
         player.transform.rotation = yaw;
