@@ -86,6 +86,19 @@ namespace UltrakillTAS.Tests
             }
         }
 
+        // variation 2 equips the slot's second weapon, as the game's own variation switch does.
+        [Fact]
+        public void VariationEquipsThatWeaponOfTheSlot()
+        {
+            string script = "version 1\nhost_frametime 0.04\nstart_type load_level Level 0-1\nweapons rev0 rev1\nframes\n" +
+                "----------|------|------|-|-|-|1|once:variation 2\n----------|------|------|-|-|-|20|\n";
+            using (Boot b = new Boot(prepare: PlayTests.Autoload(script)))
+            {
+                b.Run(40, "key:F5@2");
+                Assert.True(b.Shows("weapon Revolver Green  (slot 1, variation 1)"));
+            }
+        }
+
         // look_at aims at a point during playback: the crosshair's surface hit is that floor point.
         [Fact]
         public void LookAtAFloorPointHitsThatPointDuringPlayback()

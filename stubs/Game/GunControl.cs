@@ -51,6 +51,10 @@ public class GunControl : MonoSingleton<GunControl>
     {
         PlayerInput input = InputManager.Instance != null ? InputManager.Instance.InputSource : null;
         if (input == null || currentSlotIndex == 0) return;
+        // A variation index written from outside equips that variation when the slot holds it.
+        List<GameObject> current = slots[currentSlotIndex - 1];
+        if (currentVariationIndex < current.Count && currentWeapon != current[currentVariationIndex])
+            Equip(currentSlotIndex - 1, currentVariationIndex);
         InputActionState[] slotKeys = { input.Slot1, input.Slot2, input.Slot3, input.Slot4, input.Slot5, input.Slot6 };
         for (int i = 0; i < slotKeys.Length; i++) if (slotKeys[i].WasPerformedThisFrame) SwitchWeapon(i);
         InputActionState[] variants = { input.SelectVariant1, input.SelectVariant2, input.SelectVariant3 };
