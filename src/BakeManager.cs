@@ -163,7 +163,7 @@ namespace UltrakillTAS
         {
             _beginTick = -1;
             TasEngine engine = _plugin.Engine;
-            if (!Playing(engine)) return;
+            if (!Playing(engine) || engine.Finished) return;
             SyncRun(engine);
             if (SkipBakedBlocks.Value && engine.Script.HasBakeBlocks) TrySkip(engine);
             _beginTick = engine.CurrentTick;
@@ -175,8 +175,8 @@ namespace UltrakillTAS
         /// <summary>
         /// After the frame's Update. A tick's input is simulated by the fixed steps of the next
         /// ticking frame, so the world at the end of the frame that ran tick N is the result of
-        /// tick N-1: that tick is recorded, enforced or verified here. When the script ends, its
-        /// last tick is taken at once, since no later frame simulates it.
+        /// tick N-1: that tick is recorded, enforced or verified here. The frame that ends the
+        /// script runs no tick, but it is the one that simulates the last tick.
         /// </summary>
         public void OnEndFrame()
         {
@@ -189,10 +189,9 @@ namespace UltrakillTAS
                 return;
             }
             SyncRun(engine);
-            if (ran < 0 || engine.CurrentTick != ran + 1) return;
+            if (ran < 0 || engine.CurrentTick != ran + 1 && !engine.Finished) return;
             // The first tick after a skip would hand back the skipped block's last tick.
             if (ran > 0 && ran != _skipLanding) Process(engine, ran - 1, _beginTime, _beginPitch, _beginYaw);
-            if (engine.Finished && engine.CurrentTick >= engine.Script.TotalTicks) Process(engine, ran, engine.CurrentTime, engine.VirtualPitch, engine.VirtualYaw);
         }
 
         void Process(TasEngine engine, int tick, double time, float pitch, float yaw)

@@ -2824,10 +2824,6 @@ namespace UltrakillTAS
             _lastButtons = scripted;
             CurrentTick++;
             CurrentTime += tickTime;
-            if (CurrentTick >= _script.TotalTicks)
-            {
-                FinishPlayback();
-            }
         }
 
         private void ResetLookAtState()

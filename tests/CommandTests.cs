@@ -18,7 +18,8 @@ namespace UltrakillTAS.Tests
             for (int i = 0; i < 200 && !Plugin.Instance.Engine.Finished; i++)
             {
                 b.Run(1);
-                after[Plugin.Instance.Engine.CurrentTick] = read();
+                // The frame that ends the run runs no tick.
+                if (!Plugin.Instance.Engine.Finished) after[Plugin.Instance.Engine.CurrentTick] = read();
             }
             return after;
         }

@@ -26,7 +26,7 @@ namespace UltrakillTAS.Tests
                     for (int i = 0; i < 100 && !engine.Finished; i++, b.Run(1))
                         ticks[run].Add(Tuple.Create(engine.CurrentTick, Player.transform.position));
                 }
-                Assert.Equal(39, ticks[0].Count);
+                Assert.Equal(40, ticks[0].Count);
                 Assert.True(ticks[0][38].Item2.x > 10f);
                 Assert.Equal(ticks[0], ticks[1]);
             }

@@ -33,8 +33,8 @@ namespace UltrakillTAS.Tests
             {
                 b.Run(90, "key:F5@2");
                 Assert.Equal("Level 0-1", SceneManager.GetActiveScene().name);
-                // Yaw 90 walks along +x: 29 of the 30 ticks move the player.
-                Assert.Equal(29 * 0.04f * Player.walkSpeed, Player.rb.position.x, 2);
+                // Yaw 90 walks along +x: all 30 ticks move the player, the last on the frame that ends the run.
+                Assert.Equal(30 * 0.04f * Player.walkSpeed, Player.rb.position.x, 2);
                 Assert.Equal(0f, Player.rb.position.z, 2);
                 Assert.Contains("RNG seeded with 42", b.Log);
                 Assert.True(b.Shows("Playback finished at tick 30 (1.2s)."));
@@ -65,7 +65,7 @@ namespace UltrakillTAS.Tests
                 }
                 Vector3 start = from == "spawn" ? new Vector3(0f, 1f, 0f) : from == "saved" ? saved : current;
                 Vector3 walked = Player.rb.position - start;
-                Assert.Equal(19 * 0.04f * Player.walkSpeed, walked.x, 2);
+                Assert.Equal(20 * 0.04f * Player.walkSpeed, walked.x, 2);
                 Assert.Equal(0f, walked.z, 2);
             }
         }

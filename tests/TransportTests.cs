@@ -124,5 +124,24 @@ namespace UltrakillTAS.Tests
                 Assert.Equal(7, Engine.CurrentTick);
             }
         }
+
+        // Each F6 with W held writes a tick whose input acts on the next step's frame; F5 lets the
+        // last one act and ends, where the saved file played from the same frame ends too.
+        [Fact]
+        public void StepRecordingMovesThePlayerAsPlayingTheSavedFile()
+        {
+            string script = Long.Replace("----------|f-----|------|-|90|0|200|\n", "");
+            float[] z = new float[2];
+            for (int run = 0; run < 2; run++)
+                using (Boot b = new Boot("Level 0-1", PlayTests.Autoload(script, "Step-record staged input = true\nAuto-save to disk = true\n")))
+                {
+                    b.Run(40).Run(20, run == 0 ? new[] { "key:W@0:11", "key:F6@0", "key:F6@5", "key:F6@10", "key:F5@15" } : new[] { "key:F5@0" });
+                    Assert.True(Engine.Finished);
+                    z[run] = PlayTests.Player.rb.position.z;
+                    script = File.ReadAllText(Path.Combine(b.ScriptDir, "run.uktas"));
+                }
+            Assert.True(z[0] > 1f);
+            Assert.Equal(z[0], z[1]);
+        }
     }
 }
