@@ -993,8 +993,11 @@ namespace UltrakillTAS
             }
             if (Mode == EngineMode.Playing)
             {
-                PauseForAuthoring();
-                _plugin.Toast("Paused at tick " + CurrentTick.ToString() + ". Free-look and input staging active.", false);
+                // The pause lands at the end of the frame. A frame the running clock armed has
+                // already moved game time for the next tick, so that tick runs first, as before a
+                // seek's pause; pausing ahead of it would spend the frame on no input.
+                _pauseAtTick = _time.IsRunning && _time.FrameArmed ? CurrentTick + 1 : CurrentTick;
+                _plugin.Toast("Paused at tick " + _pauseAtTick.ToString() + ". Free-look and input staging active.", false);
                 return;
             }
             if (Mode == EngineMode.Paused)
@@ -2321,12 +2324,6 @@ namespace UltrakillTAS
                 {
                     _input.InjectNeutral();
                 }
-                // Checked after the tick has run, so a seek stops with CurrentTick equal to the
-                // target, or past it when the target was reached earlier.
-                if (_pauseAtTick >= 0 && CurrentTick >= _pauseAtTick)
-                {
-                    PauseForAuthoring();
-                }
                 return;
             }
             _input.InjectNeutral();
@@ -2626,6 +2623,13 @@ namespace UltrakillTAS
                 }
                 _time.EndFrame();
                 return;
+            }
+            // Checked after the tick has run and the game has read its input, so a seek stops with
+            // CurrentTick equal to the target, or past it when the target was reached earlier, and
+            // that input acts on the first frame after the pause.
+            if (_pauseAtTick >= 0 && CurrentTick >= _pauseAtTick)
+            {
+                PauseForAuthoring();
             }
             ArmNextFrameTime();
             UpdateSlowMotion();

@@ -85,7 +85,7 @@ namespace UltrakillTAS.Tests
         {
             using (Boot b = InLevel("Paused label enabled = " + (enabled ? "true" : "false"), "frames\n----------|------|----|-|0|0|60|\n"))
             {
-                b.Run(70, "key:Insert@1", "click:Load@4", "key:Insert@6", "key:F5@50", "key:F5@60");
+                b.Run(80, "key:Insert@1", "click:Load@4", "key:Insert@6", "key:F5@50", "key:F5@60");
                 Assert.True(b.Shows("ULTRAKILL TAS  [PAUSED"));
                 Assert.Equal(enabled, Ui.Drawn(b).Any(d => d.Text == "PAUSED" && d.Rect.center == new Vector2(960f, 484.5f)));
             }

@@ -76,6 +76,34 @@ namespace UltrakillTAS.Tests
             }
         }
 
+        // A seek pauses after the game has read its tick's input, and an F5 pause after the tick
+        // whose frame it lands in, so either reaches tick 40 where and when the straight run does.
+        [Fact]
+        public void PlayToTick25ThenF5ReachesTick40AsASeekStraightThere()
+        {
+            string[] seek = { "key:Insert@0", "click:0@2", "key:Backspace@3", "type:25@4", "click:Play to Tick@5", "key:Insert@7", "key:F5@60" };
+            Assert.Equal(AtTick40(70, seek.Take(6).Select(e => e.Replace("25", "40")).ToArray()), AtTick40(70, seek));
+        }
+
+        [Fact]
+        public void AnF5PauseReachesTick40AsTheStraightRun()
+        {
+            Assert.Equal(AtTick40(1, "key:F5@0"), AtTick40(40, "key:F5@0", "key:F5@30", "key:F5@35"));
+        }
+
+        // Plays Long in Level 0-1 with the given events from frame 30 on, and gives x and the
+        // physics clock once tick 40 has run.
+        static (float, float) AtTick40(int frames, params string[] events)
+        {
+            using (Boot b = new Boot("Level 0-1", PlayTests.Autoload(Long)))
+            {
+                b.Run(30).Run(frames, events);
+                SaveStateTests.Until(b, () => Engine.CurrentTick >= 40);
+                Assert.Equal(40, Engine.CurrentTick);
+                return (PlayTests.Player.rb.position.x, Time.fixedTime);
+            }
+        }
+
         [Fact]
         public void F10RecordsTheHeldKeysAsFramebulkLines()
         {
