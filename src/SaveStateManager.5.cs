@@ -448,6 +448,7 @@ namespace UltrakillTAS
             {
                 ts.HasAccumulator = true;
                 ts.PhysicsAccumulator = clock.PhysicsAccumulatorSeconds;
+                ts.GameCarry = Time.timeAsDouble - Time.fixedTimeAsDouble;
                 ts.LastTickSteps = clock.LastTickSteps;
                 ts.HitstopTickPending = clock.HitstopTickPending;
                 ts.HitstopTickSeconds = clock.HitstopTickSeconds;

@@ -383,6 +383,7 @@ namespace UltrakillTAS {
             public TasButtons HeldButtons;
             public bool HasAccumulator;
             public double PhysicsAccumulator;
+            public double GameCarry;
             public int LastTickSteps;
             public float TimeScale;
             public TimeControllerHitstopPatch.Snapshot Hitstop;

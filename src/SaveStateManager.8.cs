@@ -1114,7 +1114,9 @@ namespace UltrakillTAS
 
         /// <summary>
         /// Runs after everything else, the hitstop reset included, so the saved carry between
-        /// render time and fixed steps is what the next tick starts from.
+        /// render time and fixed steps is what the next tick starts from: the clock's meter is
+        /// set, and an alignment frame moves the game's own carry back. A start aligns the phase
+        /// itself, so the states it restores (the align guard, a load_state start) keep it.
         /// </summary>
         private void ApplySavedPhysicsPhase(Savestate state)
         {
@@ -1122,6 +1124,7 @@ namespace UltrakillTAS
             TimeController clock = _plugin.Clock;
             if (ts == null || !ts.HasAccumulator || clock == null) return;
             clock.RestorePhysicsAccumulator(ts.PhysicsAccumulator);
+            if (clock.Active && _plugin.Engine.Mode != EngineMode.Starting) clock.QueueFixedStepAlign(ts.GameCarry);
         }
 
         // ============================== animators, colliders, particles, audio ==============================

@@ -296,6 +296,7 @@ namespace UltrakillTAS
         // Frames to let a held scene settle after it arrives.
         private int _holdSettle;
         private NorefreshEntry _norefreshHit;
+        private NorefreshEntry _norefreshResume;
         /// <summary>
         /// Counted in rendered frames.
         /// </summary>
@@ -909,8 +910,9 @@ namespace UltrakillTAS
         /// Sets up a run from tick 0. The clock stays paused with one step queued. BeginFrame
         /// swallows one frame, tick 0 then runs as a single step, and only after it does ticking
         /// resume. When waiting for player control, which needs a player component, the loadout,
-        /// start fist and start state are deferred until control arrives. A norefresh hit skips
-        /// them, because its restore supplies that state.
+        /// start fist and start state are deferred until control arrives; otherwise the start state
+        /// is captured on the swallowed frame. A norefresh hit skips them, because its restore
+        /// supplies that state.
         /// </summary>
         private void StartPlayback(bool reseedRng)
         {
@@ -954,10 +956,6 @@ namespace UltrakillTAS
             {
                 ApplyLoadout();
                 ApplyStartFist();
-            }
-            if (!_waitForControl && _plugin.CaptureStartState.Value && _norefreshHit == null)
-            {
-                _states.CaptureStartState(0, 0d);
             }
             InitAnglesFromGame();
             _plugin.Toast("Playing " + (string.IsNullOrEmpty(_scriptPath) ? "script" : Path.GetFileName(_scriptPath)) + " (" + _script.TotalTicks.ToString() + " ticks, seed " + _script.Properties.Seed.ToString() + ").", false);
@@ -1695,6 +1693,15 @@ namespace UltrakillTAS
             {
                 return;
             }
+            // The start state is captured before its frame's game update runs, and a frozen frame
+            // runs none after the restore: the rewind then waits for one frame the clock advances.
+            if (_time.Active && !_time.FrameArmed && _afterAlign == null)
+            {
+                _time.RequestStep(1);
+                _afterAlign = Rewind;
+                _afterAlignDelay = 2;
+                return;
+            }
             bool restored = false;
             if (_states.HasStartState && _states.StartState.SceneName == _bridge.SceneName)
             {
@@ -2011,6 +2018,7 @@ namespace UltrakillTAS
             }
             ResetLookAtState();
             _reseedAtFirstTick = false;
+            _norefreshResume = entry;
             CurrentTick = entry.Tick;
             CurrentTime = entry.Time;
             VirtualPitch = entry.Pitch;
@@ -2099,7 +2107,8 @@ namespace UltrakillTAS
             RenderedFrames++;
             WatchForStall();
             // While an align is pending, every frame is spent counting down and no tick runs. With
-            // the delay of 3 set by DeferForAlign, the deferred action runs on the third frame.
+            // the delay of 3 set by DeferForAlign, the deferred action runs on the third frame; a
+            // rewind on a frozen frame waits 2, so it runs on the next frame.
             if (_afterAlign != null)
             {
                 if (Mode == EngineMode.Starting)
@@ -2117,13 +2126,19 @@ namespace UltrakillTAS
             }
             // The first frame after a start only injects neutral input and runs no tick. In
             // recording it also flags the matching EndFrame so that this frame is not appended to
-            // the script.
+            // the script. A run that does not wait for control captures its start state here, as
+            // one that waits does when control arrives: after this frame's time advanced and
+            // before its game update, right ahead of the frame that runs tick 0.
             if (_skipFirstFrame)
             {
                 _skipFirstFrame = false;
                 if (Mode == EngineMode.Recording)
                 {
                     _suppressRecordFrame = true;
+                }
+                else if (Mode == EngineMode.Playing && CurrentTick == 0 && !_waitForControl && _plugin.CaptureStartState.Value)
+                {
+                    _states.CaptureStartState(0, 0d);
                 }
                 _input.InjectNeutral();
                 return;
@@ -2722,6 +2737,13 @@ namespace UltrakillTAS
                 return;
             }
             ApplyPendingReseed();
+            // A checkpoint holds its tick's frame after the frame's time advanced. Play restored it
+            // on a frame before that one, so it is restored again here, where its tick runs.
+            if (_norefreshResume != null && _norefreshResume.Tick == CurrentTick)
+            {
+                _states.RestoreNorefresh(_norefreshResume);
+            }
+            _norefreshResume = null;
             if (_plugin.TraceDeterminism != null && _plugin.TraceDeterminism.Value)
             {
                 long traceStart = FastForwardProfiler.Now();

@@ -11,8 +11,9 @@ namespace UltrakillTAS
     // at PlaybackSpeed against the wall clock, so a script is repeatable
     // regardless of how fast the PC renders.
     //
-    //   Time.captureDeltaTime  = HostFrametime on frames that advance, and
-    //                            FrozenCaptureDelta on frozen frames
+    //   Time.captureDeltaTime  = HostFrametime on frames that advance (less the
+    //                            frozen frames' time on the first one after them),
+    //                            and FrozenCaptureDelta on frozen frames
     //   Time.fixedDeltaTime    = the value captured when the clock was first
     //                            taken, held through a run
     //   Physics.sleepThreshold  = 0, Physics.autoSyncTransforms = true
@@ -46,6 +47,7 @@ namespace UltrakillTAS
         private bool _alignQueued;
         private double _alignDelta;
         private double _alignMeasuredAt;
+        private double _lastAdvanceCarry;
         private bool _physicsApplied;
         private float _savedSleepThreshold;
         private bool _savedAutoSync;
@@ -919,24 +921,45 @@ namespace UltrakillTAS
             ApplyCapture();
             AssertClock();
 
-            bool alignThisFrame = false;
+            // Frozen frames still move game time by their capture delta. The first frame that
+            // advances after them takes that time back, so its tick lands on the physics step
+            // phase it would have had without the pause. Once they crossed a fixed step, or moved
+            // more than a tick, an alignment frame puts the phase back first.
+            double carry = Time.timeAsDouble - Time.fixedTimeAsDouble;
+            double back = _lastAdvanceCarry + Time.captureDeltaTime - carry;
+            if (Time.unscaledDeltaTime != FrozenCaptureDelta)
+            {
+                _lastAdvanceCarry = carry;
+            }
+            else if (pending && carry >= _lastAdvanceCarry && back >= 1e-6)
+            {
+                Time.captureDeltaTime = (float)back;
+            }
+            else if (pending)
+            {
+                QueueFixedStepAlign(_lastAdvanceCarry);
+            }
+
             // While hitstop holds, the alignment stays queued and runs on the first frame after
             // the hold ends.
             if (_alignQueued && !hitstopHolding)
             {
                 _alignQueued = false;
-                alignThisFrame = true;
                 // The queued phase alignment replaces this frame's capture delta. Time that moved
                 // since the phase was measured (an align queued at boot, before the first frame,
-                // or while hitstop held) is taken off, so the phase still lands on PhaseTarget.
+                // or while hitstop held) is taken off, so the phase still lands on its target.
                 double step = Time.fixedDeltaTime;
                 double late = Math.Max(0d, Time.timeAsDouble - _alignMeasuredAt) % step;
                 Time.captureDeltaTime = (float)(_alignDelta - late >= 1e-6 ? _alignDelta - late : _alignDelta - late + step);
+                // The alignment frame runs no tick; a tick it holds back runs on the next frame.
+                // A fully frozen frame still moves time and the fixed steps by its capture delta,
+                // so it is frozen, free run or not: no game script runs with its delta.
+                _frozenNext = true;
+                _frameArmed = false;
+                FreeRun = false;
             }
 
-            // The alignment frame needs its capture delta to move time, so it is never fully
-            // frozen, even when nothing else is pending.
-            WantsFullFreeze = _frozenNext && !alignThisFrame && FullFreezeAllowed && !GamePaused;
+            WantsFullFreeze = _frozenNext && FullFreezeAllowed && !GamePaused;
 
             if (NoRefreshActive || Turbo)
             {
@@ -1087,9 +1110,9 @@ namespace UltrakillTAS
         }
 
         // Queue a one-frame capture delta that moves the physics step phase (the
-        // remainder between frame time and fixed time) to PhaseTarget. Returns
-        // false when the phase is already there.
-        public bool QueueFixedStepAlign()
+        // remainder between frame time and fixed time) to target, PhaseTarget unless
+        // given. Returns false when the phase is already there.
+        public bool QueueFixedStepAlign(double target = PhaseTarget)
         {
             double step = UnityEngine.Time.fixedDeltaTime;
             if (step <= 0d)
@@ -1108,15 +1131,15 @@ namespace UltrakillTAS
                 within %= step;
             }
             // A phase within 1 µs of the target counts as aligned.
-            if (Math.Abs(within - PhaseTarget) < 1e-6)
+            if (Math.Abs(within - target) < 1e-6)
             {
                 return false;
             }
             // The delta is always positive, so time never moves back. E.g. step 0.008 and
             // remainder 0.003 gives 0.0051; remainder 0.00005 gives 0.00005.
-            double delta = within <= PhaseTarget
-                ? PhaseTarget - within
-                : step - within + PhaseTarget;
+            double delta = within <= target
+                ? target - within
+                : step - within + target;
             _alignDelta = delta;
             _alignMeasuredAt = UnityEngine.Time.timeAsDouble;
             _alignQueued = true;

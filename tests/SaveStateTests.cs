@@ -208,6 +208,24 @@ namespace UltrakillTAS.Tests
             }
         }
 
+        // A load_state 140 ticks after its save (not a multiple of the 6 ticks the physics step
+        // phase takes at 1/60 s) puts the save's phase back: the same walk goes as far again.
+        [Fact]
+        public void ALoadStatePutsTheSavesPhysicsPhaseBack()
+        {
+            const string Walk3 = "----------|f-----|------|-|90|0|3|", Stand = "----------|------|------|-|90|0|136|\n";
+            using (Boot b = Level(script: "version 1\nhost_frametime 0.01666666667\nframes\n----------|------|------|-|90|0|20|\nsave 4\n" +
+                Walk3 + "\n" + Stand + Walk3 + "once: load_state 4\n" + Stand))
+            {
+                b.Run(40).Run(1, "key:F5@0");
+                Until(b, () => b.Plugin.Engine.CurrentTick == 160);
+                float walked = Player.transform.position.x;
+                Until(b, () => b.Plugin.Engine.Finished);
+                Assert.True(walked > 0.5f);
+                Assert.Equal(walked, Player.transform.position.x);
+            }
+        }
+
         // start_type load_state N: Play restores the slot first, or says it is empty and plays
         // from where the player stands.
         [Theory]

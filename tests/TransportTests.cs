@@ -135,6 +135,53 @@ namespace UltrakillTAS.Tests
             }
         }
 
+        // F4 while paused plays the run again as it first played, whether or not the start waited
+        // for control: at 1/60 s ticks the level timer reads the same at tick 50 and the walk ends
+        // at the same place.
+        [Theory]
+        [InlineData("")]
+        [InlineData("wait_for_control false\n")]
+        public void F4WhilePausedReplaysTheRunAsItFirstPlayed(string header)
+        {
+            using (Boot b = new Boot("Level 0-1", PlayTests.Autoload(Long.Replace("0.04", "0.01666666667").Replace("|200|", "|60|").Replace("frames", header + "frames"))))
+            {
+                float[] timer = new float[2];
+                Vector3[] end = new Vector3[2];
+                b.Run(40).Run(1, "key:F5@0");
+                for (int run = 0; run < 2; run++)
+                {
+                    if (run > 0) b.Run(3, "key:F4@0").Run(1, "key:F5@0");
+                    SaveStateTests.Until(b, () => Engine.CurrentTick == 50);
+                    timer[run] = StatsManager.Instance.seconds;
+                    SaveStateTests.Until(b, () => Engine.Finished);
+                    end[run] = PlayTests.Player.rb.position;
+                }
+                Assert.Equal(timer[0], timer[1], 3);
+                Assert.Equal(end[0], end[1]);
+            }
+        }
+
+        // A long pause (F6, then 3000 frozen frames) gives back the time its frames added: a walk
+        // at 0.001 s ticks ends where the unpaused walk does, with the same level timer.
+        [Fact]
+        public void ALongPauseKeepsThePhysicsStepPhase()
+        {
+            Vector3[] end = new Vector3[2];
+            float[] timer = new float[2];
+            for (int run = 0; run < 2; run++)
+                using (Boot b = new Boot("Level 0-1", PlayTests.Autoload(Long.Replace("0.04", "0.001").Replace("|90|0|200|", "|0|0|400|"))))
+                {
+                    b.Run(40).Run(100, "key:F5@0");
+                    if (run > 0) b.Run(3000, "key:F6@0").Run(1, "key:F5@0");
+                    SaveStateTests.Until(b, () => Engine.Finished, 600);
+                    end[run] = PlayTests.Player.rb.position;
+                    timer[run] = StatsManager.Instance.seconds;
+                }
+            Assert.Equal(6.4f, end[0].z, 2);
+            Assert.Equal(end[0], end[1]);
+            Assert.Equal(timer[0], timer[1], 3);
+        }
+
         // Step-record: each F6 while paused appends the held keys as a one-tick line to the file.
         [Fact]
         public void StepRecordAppendsTheHeldKeysAtEachF6()
