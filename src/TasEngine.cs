@@ -994,7 +994,7 @@ namespace UltrakillTAS
                 // The pause lands at the end of the frame. A frame the running clock armed has
                 // already moved game time for the next tick, so that tick runs first, as before a
                 // seek's pause; pausing ahead of it would spend the frame on no input.
-                _pauseAtTick = _time.IsRunning && _time.FrameArmed ? CurrentTick + 1 : CurrentTick;
+                _pauseAtTick = _time.IsRunning && _time.FrameArmed && CurrentTick < _script.TotalTicks ? CurrentTick + 1 : CurrentTick;
                 _plugin.Toast("Paused at tick " + _pauseAtTick.ToString() + ". Free-look and input staging active.", false);
                 return;
             }
