@@ -210,7 +210,8 @@ namespace UltrakillTAS
             }
 
             // Step, Rewind and Stop are usable only while the engine is active.
-            GUI.enabled = _engine.IsActive;
+            bool transportEnabled = GUI.enabled;
+            GUI.enabled = transportEnabled && _engine.IsActive;
             if (Btn("Step frame", "Advance exactly one tick while paused (F6).", GUILayout.Width(100f)))
             {
                 _engine.Step();
@@ -223,7 +224,7 @@ namespace UltrakillTAS
             {
                 _engine.Stop();
             }
-            GUI.enabled = true;
+            GUI.enabled = transportEnabled;
 
             // Only one of the two buttons is drawn, and both toggle recording.
             if (_engine.Mode == EngineMode.Recording
@@ -418,13 +419,17 @@ namespace UltrakillTAS
             if (Btn("1000 fps", "0.001 s per tick.", GUILayout.Width(75f))) ApplyFrametime("0.001");
             GUILayout.EndHorizontal();
 
+            bool changedBeforeSlide = GUI.changed;
+            GUI.changed = false;
             float frametime = Slide((float)_time.HostFrametime, 0.001f, 0.05f, "Drag to change the tick length (0.001 to 0.05 seconds).");
+            bool sliderDragged = GUI.changed;
+            GUI.changed = changedBeforeSlide || sliderDragged;
             // A dragged value is rounded to five decimals: 0.0083337 becomes 0.00833. An untouched
             // slider keeps the clock as it is, so 0.01666667 stays.
             if (frametime != (float)_time.HostFrametime) frametime = Mathf.Round(frametime * 100000f) / 100000f;
-            // Only a change above 0.000001 is taken as a drag. It then updates the clock, the
+            // Only a drag that moves the value by more than 0.000001 updates the clock, the
             // saved default and the text field together.
-            if (System.Math.Abs(frametime - (float)_time.HostFrametime) > 0.000001f)
+            if (sliderDragged && System.Math.Abs(frametime - (float)_time.HostFrametime) > 0.000001f)
             {
                 _time.SetHostFrametime(frametime);
                 _plugin.DefaultHostFrametime.Value = (float)frametime;
@@ -519,12 +524,13 @@ namespace UltrakillTAS
                 }
             }
             // Abort is usable only while a fast-forward runs.
-            GUI.enabled = _engine.NoRefreshActive;
+            bool abortEnabled = GUI.enabled;
+            GUI.enabled = abortEnabled && _engine.NoRefreshActive;
             if (Btn("Abort", "Stop the fast-forward at the current tick (F5 or F11 also work).", GUILayout.Width(70f)))
             {
                 _engine.AbortNoRefresh();
             }
-            GUI.enabled = true;
+            GUI.enabled = abortEnabled;
             GUILayout.EndHorizontal();
 
             int breakCount = _engine.Script != null ? _engine.Script.NoRefreshBreakTicks.Count : 0;
@@ -561,13 +567,14 @@ namespace UltrakillTAS
             TasScript script = _engine.Script;
             // Needs a script with bake blocks and a path on disk, since ForceRebake receives
             // ScriptPath.
-            GUI.enabled = script != null && script.HasBakeBlocks && !string.IsNullOrEmpty(_engine.ScriptPath);
+            bool rebakeEnabled = GUI.enabled;
+            GUI.enabled = rebakeEnabled && script != null && script.HasBakeBlocks && !string.IsNullOrEmpty(_engine.ScriptPath);
             if (Btn("Force Re-Bake All Blocks", "Delete this script's .ukbake files; the next run records every block fresh.", GUILayout.Width(190f)))
             {
                 int removed = bake.ForceRebake(script, _engine.ScriptPath);
                 _plugin.Toast("Force re-bake: " + removed + " .ukbake file(s) deleted; the next run records every block.", false);
             }
-            GUI.enabled = true;
+            GUI.enabled = rebakeEnabled;
             // ReferenceEquals compares string identity, not content. It matches only when
             // StatusText is that same interned literal, so an equal string built at run time does
             // not turn the label red.
