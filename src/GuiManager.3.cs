@@ -368,7 +368,7 @@ namespace UltrakillTAS
             if (_engine.Script != null)
             {
                 _seedText = _engine.Script.Properties.Seed.ToString(CultureInfo.InvariantCulture);
-                _frametimeText = _engine.Script.Properties.HostFrametime.ToString("0.######", CultureInfo.InvariantCulture);
+                _frametimeText = _engine.Script.Properties.HostFrametime.ToString("R", CultureInfo.InvariantCulture);
                 _authorText = _engine.Script.Properties.Author;
                 _descriptionText = _engine.Script.Properties.Description;
             }

@@ -101,6 +101,11 @@ namespace UltrakillTAS.Tests
                 b.Run(2).Run(20, "key:F5@0").Run(5, "key:Insert@0");
                 Assert.Equal(0.01666667, b.Plugin.Clock.HostFrametime, 8);
                 Assert.Contains("host_frametime 0.01666667\n", b.Plugin.Engine.Script.Serialize());
+                // Applying the Frame Editor's properties writes the header's clock back unrounded.
+                b.Run(5, "click:Frame Editor@0", "move:480,500@2");
+                EngineInput.Scroll(-30);
+                b.Run(3).Run(3, "click:Apply properties@0");
+                Assert.Contains("host_frametime 0.01666667\n", b.Plugin.Engine.Script.Serialize());
             }
         }
     }
