@@ -155,6 +155,7 @@ namespace UltrakillTAS
             Rigidbody body = root.GetComponent<Rigidbody>();
             if (body != null && projectile.Body != null)
             {
+                projectile.Body.Body = body;
                 try
                 {
                     body.isKinematic = projectile.Body.IsKinematic;

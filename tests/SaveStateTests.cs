@@ -84,6 +84,11 @@ namespace UltrakillTAS.Tests
                 Assert.Empty(Object.FindObjectsOfType<Coin>());
                 Assert.Equal(nextUnity, Random.value);
                 Assert.Equal(nextSystem, gameRandom.Next());
+                // A second load of the same slot puts the respawned shot's body back too.
+                Vector3 flying = respawned.rb.velocity;
+                respawned.rb.velocity = Vector3.zero;
+                b.Run(1, "key:F9@0");
+                Assert.Equal(flying, Assert.Single(Projectiles).rb.velocity);
                 int loaded = Time.frameCount;
                 // The jump pressed after the save does not come back with the load.
                 b.Run(3);
