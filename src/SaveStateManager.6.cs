@@ -426,6 +426,8 @@ namespace UltrakillTAS
                 { mc = FindMusicComponent(module.MusicType); }
                 if (mc != null)
                 {
+                    // The snapshot is pointed at the live component, so it is applied there.
+                    module.Music.Component = mc;
                     try { RestoreComponent(module.Music); restored++; }
                     catch (Exception ex) { _plugin.LogWarning("Music restore skipped: " + ex.Message); }
                 }
