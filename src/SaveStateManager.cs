@@ -156,8 +156,8 @@ namespace UltrakillTAS
             // try the stem itself and a title-cased form with the usual
             // launcher endings.
             string verb = stem;
-            string[] suffixes = { "RoutineHandle", "CoroutineHandle", "Routine", "Corutine",
-                "Coroutine", "Handle", "Runner", "Loop", "Co", "CR" };
+            string[] suffixes = { "CoroutineHandle", "RoutineHandle", "Coroutine", "Corutine",
+                "Routine", "Handle", "Runner", "Loop", "Co", "CR" };
             // Only the first matching suffix is removed, and only if something is left, so the
             // verb is never empty and verb[0] below is safe. A field named just "Co" keeps its
             // name.
