@@ -81,6 +81,7 @@ namespace UltrakillTAS
 
         private readonly List<TasFrameLine> _baseline;
         private readonly List<TasFrameLine> _best;
+        private readonly List<TasFrameLine> _current;
         private readonly System.Random _rng;
         private readonly OptimRunner _runner;
 
@@ -119,6 +120,7 @@ namespace UltrakillTAS
 
             _baseline = CloneAll(segment);
             _best = CloneAll(segment);
+            _current = CloneAll(segment);
         }
 
         public bool HasPendingAttempt { get { return _pendingCandidate != null; } }
@@ -230,6 +232,7 @@ namespace UltrakillTAS
                 double delta = score - BestScore;
                 BestScore = score;
                 ReplaceSegment(_best, candidate);
+                ReplaceSegment(_current, candidate);
                 BestSamples = samples;
                 RememberTop(score, candidate);
                 AddLog("Found new best value: " + score.ToString("0.####", CultureInfo.InvariantCulture) +
@@ -238,10 +241,9 @@ namespace UltrakillTAS
             else if (Config.SimulatedAnnealing && AcceptWorse(score - BestScore))
             {
                 // Simulated annealing may walk through worse candidates so it
-                // can route around an obstacle; earlier bests stay in the top
-                // list.
-                ReplaceSegment(_best, candidate);
-                BestScore = score;
+                // can route around an obstacle; the best segment and score
+                // stay as they are.
+                ReplaceSegment(_current, candidate);
             }
         }
 
@@ -257,14 +259,14 @@ namespace UltrakillTAS
             List<TasFrameLine> source;
             // RestartChance and TopFiveChance are cumulative thresholds on one roll. With 0.05 and
             // 0.20, rolls below 0.05 restart from the baseline, rolls below 0.25 take a random top
-            // entry, and the rest mutate the current best. While the top list is empty, that
-            // middle band falls through to the best.
+            // entry, and the rest mutate the current segment. While the top list is empty, that
+            // middle band falls through to the current segment.
             if (roll < m.RestartChance)
                 source = _baseline;
             else if (roll < m.RestartChance + m.TopFiveChance && _top.Count > 0)
                 source = _top[_rng.Next(_top.Count)].Value;
             else
-                source = _best;
+                source = _current;
 
             List<TasFrameLine> candidate = CloneAll(source);
 

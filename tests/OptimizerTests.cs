@@ -136,9 +136,13 @@ namespace UltrakillTAS.Tests
             Assert.Equal(-1.0, near, 3);
         }
 
-        [Fact]
-        public void TheSearchKeepsTheSegmentLengthAndMarkersAndNeverKeepsAnInvalidAttempt()
+        // With simulated annealing the search may walk through worse attempts, but the best stays.
+        [Theory]
+        [InlineData(false)]
+        [InlineData(true)]
+        public void TheSearchKeepsTheSegmentLengthAndMarkersAndNeverKeepsAnInvalidAttempt(bool annealing)
         {
+            float seenBest = 0f;
             List<TasFrameLine> segment = TasScript.Parse(
                 "frames\n----------|------|----|-|-|-|4|optim_start\n----------|------|----|-|-|-|3|\n----------|------|----|-|-|-|3|\n", "seg").Lines;
             // One unit forward per tick with Forward held; holding Left kills the player.
@@ -153,11 +157,14 @@ namespace UltrakillTAS.Tests
                         z += (l.Buttons & TasButtons.Forward) != 0 ? 1f : 0f;
                         samples.Add(At(start + samples.Count + 1, z, (l.Buttons & TasButtons.Left) != 0));
                     }
+                if (!candidate.Any(l => (l.Buttons & TasButtons.Left) != 0)) seenBest = Mathf.Max(seenBest, z);
                 return samples;
             }, segment);
             OptimMutationSettings m = o.Config.Mutations;
             m.MutateYaw = m.MutatePitch = m.MutateDashSlide = m.MutateJump = false;
             m.FramecountStep = 3;
+            o.Config.SimulatedAnnealing = annealing;
+            o.Config.Temperature = 100;
 
             Assert.True(o.Begin());
             for (int i = 0; i < 80; i++) o.Step();
@@ -165,6 +172,8 @@ namespace UltrakillTAS.Tests
             Assert.Equal(80, o.Iterations);
             Assert.True(o.InvalidCount > 0);
             Assert.True(o.BestScore > o.BaselineScore && o.BaselineScore == 0, o.BestScore + " vs " + o.BaselineScore);
+            Assert.Equal(seenBest, o.BestScore);
+            Assert.Equal(o.BestScore, o.BestSegment.Where(l => (l.Buttons & TasButtons.Forward) != 0).Sum(l => l.Count));
             Assert.Equal(10, o.BestSegment.Sum(l => l.Count));
             Assert.DoesNotContain(o.BestSegment, l => (l.Buttons & TasButtons.Left) != 0);
             Assert.Equal(new[] { "optim_start" }, o.BestSegment[0].Commands);
