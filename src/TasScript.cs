@@ -298,7 +298,13 @@ namespace UltrakillTAS
                 return TasButtons.None;
             int pipe = text.IndexOf('|');
             if (pipe < 0)
-                return ParseMovement(text, lineNumber, sourceLine) | ParseActions(text, lineNumber, sourceLine);
+            {
+                // Without a pipe, the first MovementWidth characters are the movement column.
+                string joined = text.Trim();
+                int split = Math.Min(MovementWidth, joined.Length);
+                return ParseMovement(joined.Substring(0, split), lineNumber, sourceLine)
+                     | ParseActions(joined.Substring(split), lineNumber, sourceLine);
+            }
             return ParseMovement(text.Substring(0, pipe), lineNumber, sourceLine)
                  | ParseActions(text.Substring(pipe + 1), lineNumber, sourceLine);
         }
