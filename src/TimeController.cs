@@ -882,10 +882,26 @@ namespace UltrakillTAS
                 _realAccumulator = 0d;
                 LogNoRefreshRate();
             }
-            else if (pacingEligible)
+            else if (pacingEligible && (FreeRun || !Turbo))
             {
+                // Every rendered frame runs one tick: frame-locked and fast playback by design,
+                // and otherwise the render cap paces the frames at the tick rate.
                 _advanceScheduled = true;
                 _realAccumulator = 0d;
+            }
+            else if (pacingEligible)
+            {
+                // With the render cap lifted, pace ticks against the wall clock at PlaybackSpeed.
+                _realAccumulator += dt * speed;
+                if (_realAccumulator >= HostFrametime)
+                {
+                    _advanceScheduled = true;
+                    _realAccumulator = Math.Min(_realAccumulator - HostFrametime, HostFrametime);
+                }
+                else
+                {
+                    _advanceScheduled = false;
+                }
             }
             else
             {

@@ -1,3 +1,4 @@
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using UnityEngine;
@@ -73,6 +74,23 @@ namespace UltrakillTAS.Tests
                 Assert.Equal(EngineMode.Playing, Engine.Mode);
                 // 0.25x of 25 ticks a second.
                 Assert.Equal(6, Application.targetFrameRate);
+            }
+        }
+
+        // Without frame-locked playback the render cap is lifted above 1x, and the wall clock
+        // paces the ticks: at 2x, four ticks of 0.5 s a second.
+        [Fact]
+        public void WithoutFrameLockTwiceTheSpeedPacesTheTicksByTheWallClock()
+        {
+            using (Boot b = new Boot("Level 0-1", PlayTests.Autoload(Long.Replace("0.04", "0.5"), "[2. Timing]\nFrame-locked playback = false\n")))
+            {
+                b.Run(30).Run(5, "key:Insert@0", "click:2x@2", "key:Insert@4");
+                b.Run(2, "key:F5@0");
+                int start = Engine.CurrentTick;
+                Stopwatch clock = Stopwatch.StartNew();
+                b.Run(40);
+                Assert.Equal(-1, Application.targetFrameRate);
+                Assert.InRange(Engine.CurrentTick - start, 1, clock.Elapsed.TotalSeconds * 4 + 2);
             }
         }
 
