@@ -153,9 +153,9 @@ namespace UltrakillTAS
                     // Keep the history bounded; dropping the oldest states loses nothing that matters.
                     var kept = new UndoState[128];
                     UndoState[] all = _undoStack.ToArray(); // Top first -> oldest is last.
-                    Array.Copy(all, all.Length - kept.Length, kept, 0, kept.Length);
+                    Array.Copy(all, 0, kept, 0, kept.Length);
                     _undoStack.Clear();
-                    for (int index = 0; index < kept.Length; ++index)
+                    for (int index = kept.Length - 1; index >= 0; --index)
                     {
                         _undoStack.Push(kept[index]);
                     }
@@ -661,6 +661,7 @@ namespace UltrakillTAS
             // An empty replacement only deletes, because InsertText ignores empty text.
             BeginEdit();
             DeleteSelection();
+            Modified = true;
             InsertText(replacement ?? string.Empty);
             return true;
         }
@@ -676,14 +677,34 @@ namespace UltrakillTAS
             }
             BeginEdit();
             int count = 0;
+            int total = CountMatches(text, matchCase);
             do
             {
+                _inEdit = true;
                 DeleteSelection();
                 InsertText(replacement ?? string.Empty);
                 ++count;
             }
-            while (Find(text, true, matchCase, false));
+            while (count < total && Find(text, true, matchCase, false));
+            _inEdit = false;
+            Modified = true;
             return count;
+        }
+
+        private int CountMatches(string text, bool matchCase)
+        {
+            string comparedQuery = matchCase ? text : text.ToLowerInvariant();
+            int total = 0;
+            foreach (string line in Lines)
+            {
+                string hay = matchCase ? line : line.ToLowerInvariant();
+                for (int pos = hay.IndexOf(comparedQuery, StringComparison.Ordinal); pos >= 0;
+                     pos = hay.IndexOf(comparedQuery, pos + comparedQuery.Length, StringComparison.Ordinal))
+                {
+                    ++total;
+                }
+            }
+            return total;
         }
     }
 }
