@@ -309,7 +309,8 @@ namespace UltrakillTAS
             string currentLevel = _bridge.CurrentLevelId ?? string.Empty;
             // Without a level id the button is greyed out. GUI.enabled is reset right after the
             // row so later controls stay usable.
-            GUI.enabled = !string.IsNullOrEmpty(currentLevel);
+            bool loadLevelEnabled = GUI.enabled;
+            GUI.enabled = loadLevelEnabled && !string.IsNullOrEmpty(currentLevel);
             if (Btn(string.IsNullOrEmpty(currentLevel) ? "Load current level" : "Load current level (" + currentLevel + ")",
                 "Make Play load the level you are standing in before frame 1 (writes start_type load_level).",
                 GUILayout.Width(230f)))
@@ -320,7 +321,7 @@ namespace UltrakillTAS
                 _statusIsError = false;
                 _engine.AutoSaveIfEnabled();
             }
-            GUI.enabled = true;
+            GUI.enabled = loadLevelEnabled;
             GUILayout.EndHorizontal();
             if (string.IsNullOrEmpty(currentLevel))
             {
@@ -695,13 +696,14 @@ namespace UltrakillTAS
             }
             // The header write needs a loaded script. GUI.enabled is restored after the button so
             // later controls are not greyed out.
-            GUI.enabled = _engine.Script != null;
+            bool headerEnabled = GUI.enabled;
+            GUI.enabled = headerEnabled && _engine.Script != null;
             if (Btn("Write to script header", "Store the current weapons and loadout in the loaded script's header.",
                 GUILayout.Width(160f)))
             {
                 WriteLoadoutToScript();
             }
-            GUI.enabled = true;
+            GUI.enabled = headerEnabled;
             GUILayout.EndHorizontal();
             Hint("Copy loadout captures the weapons you own and your loadout settings as two script header lines.");
             if (_loadoutText.Length > 0)
