@@ -5,7 +5,7 @@ using Xunit;
 
 namespace UltrakillTAS.Tests
 {
-    // Job 12: bake_start/bake_end blocks, the Baking card and the .ukbake cache.
+    // The bake_start/bake_end blocks, the Baking card and the .ukbake cache.
     public class BakeTests
     {
         // A tick of 0.04 s holds a whole number of physics steps, so an input shows in the tick it is given.

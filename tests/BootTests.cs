@@ -6,7 +6,7 @@ using Xunit;
 
 namespace UltrakillTAS.Tests
 {
-    // Job 1: the game starts with the plug-in in BepInEx/plugins.
+    // The game starts with the plug-in in BepInEx/plugins.
     public class BootTests
     {
         [Fact]

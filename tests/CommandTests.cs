@@ -7,7 +7,7 @@ using Xunit;
 
 namespace UltrakillTAS.Tests
 {
-    // Job 10 (script commands and autofuncs) and job 24 (menu keys).
+    // Script commands, autofuncs and menu keys.
     public class CommandTests
     {
         /// <summary>Presses F5 and reads the game after each tick: result[n] is read after n ticks ran.</summary>

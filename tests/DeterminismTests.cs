@@ -6,7 +6,7 @@ using static UltrakillTAS.Tests.SaveStateTests;
 
 namespace UltrakillTAS.Tests
 {
-    // Jobs 3, 4, 8 and 9: the same script gives the same result, played or stepped.
+    // The same script gives the same result, played or stepped.
     public class DeterminismTests
     {
         // Played at boot (its phase align queued before the first frame) and again with F5, a

@@ -7,7 +7,7 @@ using Xunit;
 
 namespace UltrakillTAS.Tests
 {
-    // Jobs 21 (weapons, loadout, difficulty) and 23 (diagnostics).
+    // Weapons, loadout, difficulty and diagnostics.
     public class GameSettingsTests
     {
         const string Idle = "----------|------|----|-|0|0|20|\n";

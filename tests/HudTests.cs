@@ -7,7 +7,7 @@ using Xunit;
 
 namespace UltrakillTAS.Tests
 {
-    // Jobs 15 and 22: the HUD, and keybinds and settings, driven by keys, the TAS window and the config file.
+    // The HUD, and keybinds and settings, driven by keys, the TAS window and the config file.
     public class HudTests
     {
         const string Panel = "#0000008C"; // the HUD panel's dark background
@@ -18,7 +18,6 @@ namespace UltrakillTAS.Tests
             if (script != null) File.WriteAllText(Path.Combine(root, "BepInEx", "config", "ULTRAKILL-TAS", "run.uktas"), script);
         });
 
-        // Job 15
         [Fact]
         public void TheHudShowsThePlayerTogglesWithF12AndMovesToTheChosenCorner()
         {
@@ -106,7 +105,6 @@ namespace UltrakillTAS.Tests
             }
         }
 
-        // Job 22
         [Fact]
         public void ARebindWorksAtOnceAndSettingsReachTheConfigFile()
         {

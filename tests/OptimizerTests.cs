@@ -7,7 +7,7 @@ using Xunit;
 
 namespace UltrakillTAS.Tests
 {
-    // Job 19: the Optimizer tab searches a marked segment and writes the best one.
+    // The Optimizer tab searches a marked segment and writes the best one.
     public class OptimizerTests
     {
         // A tick of 0.04 s holds a whole number of physics steps, so every attempt restored at the

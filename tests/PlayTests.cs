@@ -8,7 +8,7 @@ using Xunit;
 
 namespace UltrakillTAS.Tests
 {
-    // Job 3 (play a script) and job 9 (time control). Ticks of 0.04 s are a whole number of
+    // Playing a script and time control. Ticks of 0.04 s are a whole number of
     // physics steps, so positions are exact; a tick's input reaches the game's physics from the
     // next frame on.
     public class PlayTests

@@ -8,12 +8,12 @@ using Random = UnityEngine.Random;
 
 namespace UltrakillTAS.Tests
 {
-    // Jobs 8 (RNG control) and 11 (NoRefresh and fast-forward), and the rules they rest on.
+    // RNG control, NoRefresh and fast-forward, and the rules they rest on.
     public class RngTests
     {
         const string Head = "version 1\nhost_frametime 0.01666666667\n";
 
-        // Job 8: the same seeded script, played twice, makes the enemy draw the same shot (its
+        // The same seeded script, played twice, makes the enemy draw the same shot (its
         // delay from UnityEngine.Random and its own System.Random, its aim from UnityEngine.Random).
         [Fact]
         public void TheSameSeededScriptDrawsTheSameShotTwice()
@@ -82,7 +82,7 @@ namespace UltrakillTAS.Tests
         const string NoRefresh = Head + "start_type load_level Level 0-1\nframes\n----------|f-----|------|-|-|-|30|\nnorefresh cp\n" +
             "----------|f-----|------|-|-|-|30|\nFFF\n----------|------|------|-|-|-|10|\n";
 
-        // Job 11: every tick before FFF runs headless with the banner; the norefresh checkpoint is
+        // Every tick before FFF runs headless with the banner; the norefresh checkpoint is
         // cached on the first run and the second Play resumes from it without reloading the level.
         [Fact]
         public void NoRefreshRunsHeadlessToFFFAndResumesFromItsCheckpoint()

@@ -10,7 +10,7 @@ using Random = UnityEngine.Random;
 
 namespace UltrakillTAS.Tests
 {
-    // Jobs 6 (savestates) and 7 (undo and branches), and the rules they rest on.
+    // Savestates, undo and branches, and the rules they rest on.
     public class SaveStateTests
     {
         const string Walk = "version 1\nhost_frametime 0.01666666667\nframes\n----------|f-----|------|-|-|-|300|\n";
@@ -42,7 +42,7 @@ namespace UltrakillTAS.Tests
             b.Run(1);
         }
 
-        // Job 6: F8 saves to the active slot while the enemy's shot is in flight; the player then
+        // F8 saves to the active slot while the enemy's shot is in flight; the player then
         // is hit, shoots the Filth, throws a coin, turns and walks while the next shot flies; F9
         // brings all of it back.
         [Fact]
@@ -98,7 +98,7 @@ namespace UltrakillTAS.Tests
             }
         }
 
-        // Job 7: each F6 step keeps a snapshot; each Ctrl+Z goes back to the tick stepped before.
+        // Each F6 step keeps a snapshot; each Ctrl+Z goes back to the tick stepped before.
         [Fact]
         public void CtrlZWhileSteppingReturnsToThePreviousStep()
         {

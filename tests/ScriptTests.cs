@@ -3,7 +3,7 @@ using Xunit;
 
 namespace UltrakillTAS.Tests
 {
-    // Job 2: load a script, through TasScript as the engine loads it.
+    // Load a script, through TasScript as the engine loads it.
     public class ScriptTests
     {
         public const string Walk =

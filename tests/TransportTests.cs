@@ -6,7 +6,7 @@ using Xunit;
 
 namespace UltrakillTAS.Tests
 {
-    // Job 4 (transport) and job 5 (record inputs).
+    // Transport and record inputs.
     public class TransportTests
     {
         const string Long = "version 1\nhost_frametime 0.04\nstart_type none\nframes\n----------|f-----|------|-|90|0|200|\n";

@@ -6,7 +6,7 @@ using Xunit;
 
 namespace UltrakillTAS.Tests
 {
-    // Job 18: video recording through ffmpeg.
+    // Video recording through ffmpeg.
     public class VideoTests
     {
         const string Walk = "----------|f-----|----|-|0|0|30|\n";

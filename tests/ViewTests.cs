@@ -5,7 +5,7 @@ using Xunit;
 
 namespace UltrakillTAS.Tests
 {
-    // Jobs 16 (trajectory and coin paths), 17 (cameras) and 20 (overlays and inspector).
+    // Trajectory and coin paths, cameras, and the overlays and inspector.
     public class ViewTests
     {
         /// <summary>Boots with run.uktas (these ticks in Level 0-1) as "Autoload script" with

@@ -6,7 +6,7 @@ using Xunit;
 
 namespace UltrakillTAS.Tests
 {
-    // Jobs 2, 13 and 14: loading scripts, branch projects and the script editor, driven through the TAS window.
+    // Loading scripts, branch projects and the script editor, driven through the TAS window.
     public class WindowTests
     {
         const string Short = "version 1\nhost_frametime 0.01666666667\nseed 3\nframes\n----------|f-----|----|-|0|0|5|\n";
@@ -21,7 +21,6 @@ namespace UltrakillTAS.Tests
 
         static string Cfg(string key, string value) => "[1. General]\n" + key + " = " + value + "\n";
 
-        // Job 2
         [Fact]
         public void AutoloadTheWindowAndF3LoadScriptsAndABadLineIsReportedByNumber()
         {
@@ -58,7 +57,6 @@ namespace UltrakillTAS.Tests
             }
         }
 
-        // Job 13
         [Fact]
         public void BranchesTabCreatesForksRenamesSwitchesSavesAndOpensAProject()
         {
@@ -113,7 +111,6 @@ namespace UltrakillTAS.Tests
             }
         }
 
-        // Job 14
         [Fact]
         public void TheEditorTypesUndoesRedoesCommentsAndSavesOverTheFileAfterConfirming()
         {
