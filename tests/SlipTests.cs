@@ -6,7 +6,7 @@ using Xunit;
 
 namespace UltrakillTAS.Tests
 {
-    // Values read under another name and slips that gave a wrong result (GAPS.md section 4).
+    // Values read under another name and slips that gave a wrong result.
     public class SlipTests
     {
         const string Head = "version 1\nhost_frametime 0.01666667\nseed 42\nstart_type load_level Level 0-1\nframes\n";
