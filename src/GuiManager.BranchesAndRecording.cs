@@ -24,25 +24,25 @@ namespace UltrakillTAS
             _plugin.TrajectoryVisibilityMode.Value = visibility;
 
             GUILayout.BeginHorizontal();
-            Lbl("Line thickness", "How many parallel lines make the path (1 to 6).", GUILayout.Width(HitboxRange));
+            Lbl("Line thickness", "How many parallel lines make the path (1 to 6).", GUILayout.Width(150f));
             _plugin.TrajectoryThickness.Value = Mathf.Round(Slide(_plugin.TrajectoryThickness.Value, 1f, 6f, "Line thickness.", GUILayout.Width(180f)));
             GUILayout.Label(_plugin.TrajectoryThickness.Value.ToString("0"), GUILayout.Width(30f));
             GUILayout.EndHorizontal();
 
             GUILayout.BeginHorizontal();
-            Lbl("Opacity", "How see-through the path is.", GUILayout.Width(HitboxRange));
+            Lbl("Opacity", "How see-through the path is.", GUILayout.Width(150f));
             _plugin.TrajectoryOpacity.Value = Slide(_plugin.TrajectoryOpacity.Value, 0.10f, 1f, "Path opacity.", GUILayout.Width(180f));
             GUILayout.Label(Mathf.RoundToInt(_plugin.TrajectoryOpacity.Value * 100f) + "%", GUILayout.Width(50f));
             GUILayout.EndHorizontal();
 
             GUILayout.BeginHorizontal();
-            Lbl("Marker every N ticks", "Draw a small cross on the path every N ticks. 0 turns markers off.", GUILayout.Width(HitboxRange));
+            Lbl("Marker every N ticks", "Draw a small cross on the path every N ticks. 0 turns markers off.", GUILayout.Width(150f));
             _plugin.TrajectoryMarkerEvery.Value = Mathf.RoundToInt(Slide(_plugin.TrajectoryMarkerEvery.Value, 0f, 60f, "Marker spacing in ticks.", GUILayout.Width(180f)));
             GUILayout.Label(_plugin.TrajectoryMarkerEvery.Value == 0 ? "off" : _plugin.TrajectoryMarkerEvery.Value.ToString(), GUILayout.Width(50f));
             GUILayout.EndHorizontal();
 
             GUILayout.BeginHorizontal();
-            Lbl("Single colour (hex)", "Path colour when the speed gradient is off, as #RRGGBB.", GUILayout.Width(HitboxRange));
+            Lbl("Single colour (hex)", "Path colour when the speed gradient is off, as #RRGGBB.", GUILayout.Width(150f));
             _plugin.TrajectoryColor.Value = Field(_plugin.TrajectoryColor.Value, "Hex colour such as #40FF60.", GUILayout.Width(90f));
             GUILayout.EndHorizontal();
 
@@ -62,13 +62,13 @@ namespace UltrakillTAS
             _plugin.CoinPathEnabled.Value = Tog(_plugin.CoinPathEnabled.Value, "Record and draw coin paths", "Draw where every coin has flown. Off stops recording and drawing.");
 
             GUILayout.BeginHorizontal();
-            Lbl("Opacity", "How see-through the coin paths are.", GUILayout.Width(HitboxRange));
+            Lbl("Opacity", "How see-through the coin paths are.", GUILayout.Width(150f));
             _plugin.CoinPathOpacity.Value = Slide(_plugin.CoinPathOpacity.Value, 0.10f, 1f, "Coin path opacity.", GUILayout.Width(180f));
             GUILayout.Label(Mathf.RoundToInt(_plugin.CoinPathOpacity.Value * 100f) + "%", GUILayout.Width(50f));
             GUILayout.EndHorizontal();
 
             GUILayout.BeginHorizontal();
-            Lbl("Line thickness", "How many parallel lines make a coin path (1 to 6).", GUILayout.Width(HitboxRange));
+            Lbl("Line thickness", "How many parallel lines make a coin path (1 to 6).", GUILayout.Width(150f));
             _plugin.CoinPathThickness.Value = Mathf.Round(Slide(_plugin.CoinPathThickness.Value, 1f, 6f, "Coin path line thickness.", GUILayout.Width(180f)));
             GUILayout.Label(_plugin.CoinPathThickness.Value.ToString("0"), GUILayout.Width(30f));
             GUILayout.EndHorizontal();

@@ -143,7 +143,7 @@ namespace UltrakillTAS
             _autoSync = Tog(_autoSync, "Follow playback",
                 "Keep the fields below on the frame that is playing.", GUILayout.Width(130f));
             if (Btn("Sync to current frame",
-                "Reload the fields below from the frame at the current tick.", GUILayout.Width(HitboxRange)))
+                "Reload the fields below from the frame at the current tick.", GUILayout.Width(150f)))
             {
                 SyncEditor(true);
             }
@@ -294,7 +294,7 @@ namespace UltrakillTAS
             Lbl("host_frametime", "Default tick length for the whole script.", GUILayout.Width(100f));
             _frametimeText = Field(_frametimeText, "Seconds per tick.", GUILayout.Width(90f));
             Lbl("author", "Who made the script (saved in the header).", GUILayout.Width(48f));
-            _authorText = Field(_authorText, "Your name.", GUILayout.Width(HitboxRange));
+            _authorText = Field(_authorText, "Your name.", GUILayout.Width(150f));
             GUILayout.EndHorizontal();
             GUILayout.BeginHorizontal();
             Lbl("description", "A note about the run (saved in the header).", GUILayout.Width(75f));
@@ -600,7 +600,7 @@ namespace UltrakillTAS
             Hint("Empty uses the script header's load_level scene.");
             GUILayout.BeginHorizontal();
             Lbl("Startup savestate slot",
-                "Slot restored before frame 1 when 'Load savestate' is chosen.", GUILayout.Width(HitboxRange));
+                "Slot restored before frame 1 when 'Load savestate' is chosen.", GUILayout.Width(150f));
             // The slot is clamped to 0 to 9, the same range the hint beside it shows.
             _plugin.PlayStartStateSlot.Value = Mathf.Clamp(
                 IntField(_plugin.PlayStartStateSlot.Value, 45, "Savestate slot restored before frame 1 when Load savestate is chosen."),

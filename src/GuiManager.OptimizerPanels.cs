@@ -396,7 +396,7 @@ namespace UltrakillTAS
             }
 
             _optimSegmentScroll = GUILayout.BeginScrollView(_optimSegmentScroll,
-                GUILayout.Height(HitboxRange));
+                GUILayout.Height(150f));
             // The name must be set right before the TextArea so the focus check above matches this
             // control.
             GUI.SetNextControlName(OptimSegmentControlName);

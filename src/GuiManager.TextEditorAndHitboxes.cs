@@ -118,7 +118,7 @@ namespace UltrakillTAS
             }
 
             GUILayout.BeginHorizontal();
-            GUILayout.Label(_editor.StatusText(), _statusBarStyle, GUILayout.Width(HudTextMinWidth));
+            GUILayout.Label(_editor.StatusText(), _statusBarStyle, GUILayout.Width(300f));
             GUILayout.Label(_editor.Buffer.Modified ? "unsaved changes" : "saved", _editor.Buffer.Modified ? _sectionStyle : _statusBarStyle, GUILayout.Width(110f));
             GUILayout.EndHorizontal();
             if (!string.IsNullOrEmpty(_editorStatus))
@@ -342,7 +342,7 @@ namespace UltrakillTAS
             Event current = Event.current;
             float width = _windowRect.width;
             float height = _windowRect.height;
-            float panelWidth = Mathf.Min(WindowHeight, width - 60f);
+            float panelWidth = Mathf.Min(680f, width - 60f);
             float panelHeight = Mathf.Min(580f, height - 80f);
             Rect panel = new Rect(Mathf.Floor((width - panelWidth) * 0.5f), Mathf.Max(44f, Mathf.Floor((height - panelHeight) * 0.5f)), panelWidth, panelHeight);
 
@@ -585,9 +585,9 @@ namespace UltrakillTAS
                 {
                     continue;
                 }
-                // 22500 is 150 squared: enemy colliders whose bounds centre lies more than 150
+                // HitboxRange is squared: enemy colliders whose bounds centre lies more than 150
                 // units from the origin are left out. The player has no distance limit.
-                if (!isPlayer && (collider.bounds.center - origin).sqrMagnitude > 22500f)
+                if (!isPlayer && (collider.bounds.center - origin).sqrMagnitude > HitboxRange * HitboxRange)
                 {
                     continue;
                 }
@@ -834,8 +834,8 @@ namespace UltrakillTAS
             {
                 Font[] fonts = Resources.FindObjectsOfTypeAll<Font>();
                 string names = string.Empty;
-                // The listing stops after HitboxScanInterval names.
-                for (int index = 0; index < fonts.Length && index < HitboxScanInterval; ++index)
+                // The listing stops after 20 names.
+                for (int index = 0; index < fonts.Length && index < 20; ++index)
                 {
                     names += (index > 0 ? ", " : string.Empty) + fonts[index].name;
                 }

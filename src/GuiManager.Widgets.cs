@@ -33,7 +33,7 @@ namespace UltrakillTAS
             }
             if (on)
             {
-                Color mark = new Color32(26, (byte) HitboxScanInterval, 14, 255);
+                Color mark = new Color32(26, 20, 14, 255);
                 StampLine(pixels, 32, 8.5f, 16.5f, 13.5f, 10.5f, 2.2f, mark);
                 StampLine(pixels, 32, 13.5f, 10.5f, 23.5f, 22.5f, 2.2f, mark);
             }
@@ -166,8 +166,8 @@ namespace UltrakillTAS
             _texThumb = CircleTexture(16, ColAccent, ColAccentPressed);
             _texThumbHover = CircleTexture(16, ColAccentHover, ColAccent);
             // The scrollbar is drawn fully rounded and calmer than the slider: a thin rail with a soft grey thumb.
-            _texScrollTrack = RoundedTexture(16, 5f, new Color32((byte) HitboxScanInterval, 23, 29, 255),
-                new Color32((byte) HitboxScanInterval, 23, 29, 255), 0f);
+            _texScrollTrack = RoundedTexture(16, 5f, new Color32(20, 23, 29, 255),
+                new Color32(20, 23, 29, 255), 0f);
             _texScrollThumb = RoundedTexture(16, 5f, new Color32(66, 75, 96, 255), new Color32(66, 75, 96, 255), 0f);
             _texScrollThumbHover = RoundedTexture(16, 5f, new Color32(96, 108, 134, 255), new Color32(96, 108, 134, 255), 0f);
             // The checkbox textures used by Tog.
@@ -673,7 +673,7 @@ namespace UltrakillTAS
             GUILayout.FlexibleSpace();
             GUILayout.BeginHorizontal();
             GUILayout.FlexibleSpace();
-            GUILayout.BeginVertical(_cardStyle, GUILayout.Width(HudInputWidth));
+            GUILayout.BeginVertical(_cardStyle, GUILayout.Width(560f));
 
             GUILayout.Label(_confirmTitle.ToUpperInvariant(), _sectionStyle);
             GUILayout.Label(_confirmBody, _bodyStyle);
