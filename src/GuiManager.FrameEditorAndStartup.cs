@@ -16,9 +16,9 @@ namespace UltrakillTAS
         {
             double value;
             if (!double.TryParse(text, NumberStyles.Float, CultureInfo.InvariantCulture, out value)
-                || value < 0.0001 || value > 1.0)
+                || value < TasScript.MinFrametime || value > TasScript.MaxFrametime)
             {
-                _statusText = "Frametime must be " + 0.0001.ToString() + " - " + 1.0.ToString() + " seconds.";
+                _statusText = "Frametime must be " + TasScript.MinFrametime.ToString() + " - " + TasScript.MaxFrametime.ToString() + " seconds.";
                 _statusIsError = true;
                 return;
             }
@@ -430,9 +430,9 @@ namespace UltrakillTAS
                 if (hasOverride)
                 {
                     if (!double.TryParse(_ftOverrideText, NumberStyles.Float, CultureInfo.InvariantCulture, out overrideValue)
-                        || overrideValue < 0.0001 || overrideValue > 1.0)
+                        || overrideValue < TasScript.MinFrametime || overrideValue > TasScript.MaxFrametime)
                     {
-                        _statusText = "Frame frametime must be " + 0.0001.ToString() + " - " + 1.0.ToString() + ".";
+                        _statusText = "Frame frametime must be " + TasScript.MinFrametime.ToString() + " - " + TasScript.MaxFrametime.ToString() + ".";
                         _statusIsError = true;
                         return;
                     }
@@ -522,9 +522,9 @@ namespace UltrakillTAS
 
             double value;
             if (!double.TryParse(_frametimeText, NumberStyles.Float, CultureInfo.InvariantCulture, out value)
-                || value < 0.0001 || value > 1.0)
+                || value < TasScript.MinFrametime || value > TasScript.MaxFrametime)
             {
-                _statusText = "host_frametime must be " + 0.0001.ToString() + " - " + 1.0.ToString() + ".";
+                _statusText = "host_frametime must be " + TasScript.MinFrametime.ToString() + " - " + TasScript.MaxFrametime.ToString() + ".";
                 _statusIsError = true;
                 return;
             }

@@ -51,13 +51,13 @@ namespace UltrakillTAS
             else
             {
                 // Reset on any other tab, so on return to tab 1 the flag starts false again.
-                if (_tab != 1)
+                if (_tab != TabScriptEditor)
                 {
                     _editorTabWasActive = false;
                 }
                 // Decided once per pass, so EndScrollView runs exactly when BeginScrollView did.
                 // An unmatched pair breaks GUILayout for the rest of the window.
-                bool scrollPage = _tab != 1;
+                bool scrollPage = _tab != TabScriptEditor;
                 if (scrollPage)
                 {
                     // Each tab keeps its own scroll offset in _tabScroll, so that array needs an
@@ -72,15 +72,15 @@ namespace UltrakillTAS
                 // Index 8, and any index not listed here, falls through to Diagnostics.
                 switch (_tab)
                 {
-                    case 0: DrawGeneral(); break;
-                    case 1: DrawTextEditorTab(); break;
-                    case 2: DrawFrameEditorTab(); break;
-                    case 3: DrawStartup(); break;
-                    case 4: DrawKeybinds(); break;
-                    case 5: DrawOverlays(); DrawTrajectoryOptions(); DrawCoinPathOptions(); break;
-                    case 6: DrawBranches(); break;
-                    case 7: DrawRecording(); break;
-                    case 9: DrawOptimizerTab(); break;
+                    case TabGeneral: DrawGeneral(); break;
+                    case TabScriptEditor: DrawTextEditorTab(); break;
+                    case TabFrameEditor: DrawFrameEditorTab(); break;
+                    case TabStartup: DrawStartup(); break;
+                    case TabKeybinds: DrawKeybinds(); break;
+                    case TabOverlays: DrawOverlays(); DrawTrajectoryOptions(); DrawCoinPathOptions(); break;
+                    case TabBranches: DrawBranches(); break;
+                    case TabRecording: DrawRecording(); break;
+                    case TabOptimizer: DrawOptimizerTab(); break;
                     default: DrawDiagnostics(); break;
                 }
                 if (scrollPage)
@@ -118,7 +118,7 @@ namespace UltrakillTAS
             for (int i = 0; i < TabLabels.Length; i++)
             {
                 // The editor tab label gains " *" while its buffer has unsaved edits.
-                string label = (i == 1 && _editor.Buffer.Modified) ? TabLabels[i] + " *" : TabLabels[i];
+                string label = (i == TabScriptEditor && _editor.Buffer.Modified) ? TabLabels[i] + " *" : TabLabels[i];
                 if (GUILayout.Button(label, i == _tab ? _tabActiveStyle : _tabStyle))
                 {
                     _tab = i;

@@ -623,7 +623,7 @@ namespace UltrakillTAS
                 // The buffer caps how many hits are looked at. The distance search below picks the
                 // nearest of those, whatever order they come back in.
                 int count = Physics.RaycastNonAlloc(cam.position, cam.forward, _crosshairHits,
-                    1000f, ~0, QueryTriggerInteraction.Ignore);
+                    HitRange, ~0, QueryTriggerInteraction.Ignore);
                 float best = float.MaxValue;
                 bool found = false;
                 for (int i = 0; i < count && i < _crosshairHits.Length; i++)
@@ -688,7 +688,7 @@ namespace UltrakillTAS
             float rayDist;
             bool occluded;
             EntityRegistry.Entity entity = registry.Pick(
-                cam.position, cam.forward, 1000f, out rayDist, out occluded);
+                cam.position, cam.forward, InspectorRange, out rayDist, out occluded);
             // A registry entry can outlive its component, so a destroyed one counts as nothing in
             // view.
             if (entity == null || !GameBridge.IsAlive(entity.Component))

@@ -156,7 +156,7 @@ public sealed partial class GuiManager
     private void KeybindRow(string label, ConfigEntry<KeyboardShortcut> entry, KeyboardShortcut fallback, string tip)
     {
         GUILayout.BeginHorizontal();
-        string rowTip = tip + " Right-click to unbind.";
+        string rowTip = tip + " " + UnbindHint;
         Lbl(label, rowTip, GUILayout.Width(220f));
         // Only MainKey is checked, so a shortcut with modifiers but no main key still shows as
         // Unbound.
@@ -187,7 +187,7 @@ public sealed partial class GuiManager
     private void KeyCodeRow(string label, ConfigEntry<KeyCode> entry, KeyCode fallback, string tip)
     {
         GUILayout.BeginHorizontal();
-        string rowTip = tip + " Right-click to unbind.";
+        string rowTip = tip + " " + UnbindHint;
         Lbl(label, rowTip, GUILayout.Width(220f));
         bool unbound = entry.Value == KeyCode.None;
         GUILayout.Label(ReferenceEquals(_rebindKeyEntry, entry) ? "[PRESS KEYBIND]" : unbound ? "Unbound" : entry.Value.ToString(), GUILayout.Width(170f));
@@ -460,10 +460,10 @@ public sealed partial class GuiManager
             _editorStatus = "No file found at: " + path;
             _editorStatusError = true;
             // The tab switches even on failure so the error status is visible.
-            _tab = 1;
+            _tab = TabScriptEditor;
             return;
         }
-        _tab = 1;
+        _tab = TabScriptEditor;
         _editorInitialised = true;   // do not overwrite what we are about to load
         GuardUnsaved("Open another file?", () => LoadIntoEditor(resolved, true));
     }

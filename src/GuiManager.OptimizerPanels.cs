@@ -311,7 +311,7 @@ namespace UltrakillTAS
 
             // The box stays green for 4 s after an improvement. For example, a change at 10.0 s
             // flashes until 14.0 s.
-            _optimBestFlashing = Time.realtimeSinceStartup - _optimBestChangedAt < 4f;
+            _optimBestFlashing = Time.realtimeSinceStartup - _optimBestChangedAt < OptimBestFlashSeconds;
 
             // Rebuild the segment text only when the best changes. Building it on every
             // event would reallocate a large string many times per second.

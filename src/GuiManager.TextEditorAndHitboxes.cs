@@ -82,7 +82,7 @@ namespace UltrakillTAS
             Tip("Type here. Colours: comments grey, numbers amber, header keys cyan, commands blue, |, ; pipes grey.");
 
             // _prompt is 0 when no bar is open, 1 for Find and 2 for Go to line.
-            if (_prompt != 0)
+            if (_prompt != PromptNone)
             {
                 DrawEditorPrompt(_prompt);
             }
@@ -133,12 +133,12 @@ namespace UltrakillTAS
                 // Each request flag is cleared before the bar opens, so one key press opens it
                 // once.
                 _editor.FindRequested = false;
-                OpenEditorPrompt(1);
+                OpenEditorPrompt(PromptFind);
             }
             if (_editor.GoToRequested)
             {
                 _editor.GoToRequested = false;
-                OpenEditorPrompt(2);
+                OpenEditorPrompt(PromptGoTo);
             }
         }
 
@@ -146,7 +146,7 @@ namespace UltrakillTAS
         private void OpenEditorPrompt(int mode)
         {
             UktasTextBuffer scriptBuffer = _editor.Buffer;
-            if (mode == 1)
+            if (mode == PromptFind)
             {
                 string selected = scriptBuffer.GetSelectedText();
                 // Selected text seeds the query only when it is a single line of 1..120
@@ -156,7 +156,7 @@ namespace UltrakillTAS
                 {
                     _promptText = selected;
                 }
-                else if (_prompt != 1)
+                else if (_prompt != PromptFind)
                 {
                     _promptText = _lastFindText;
                 }
@@ -172,13 +172,13 @@ namespace UltrakillTAS
 
         private void CloseEditorPrompt()
         {
-            if (_prompt == 1)
+            if (_prompt == PromptFind)
             {
                 // The query is kept for the next time the Find bar opens without a usable
                 // selection.
                 _lastFindText = _promptText;
             }
-            _prompt = 0;
+            _prompt = PromptNone;
             _promptFocus = false;
             _editor.Focus();
         }
@@ -245,7 +245,7 @@ namespace UltrakillTAS
                 {
                     bool backwards = current.shift;
                     current.Use();
-                    if (mode == 1)
+                    if (mode == PromptFind)
                     {
                         RunEditorFind(!backwards, false);
                     }
@@ -257,7 +257,7 @@ namespace UltrakillTAS
             }
 
             GUILayout.BeginHorizontal();
-            if (mode == 1)
+            if (mode == PromptFind)
             {
                 Lbl("Find", "Text to look for in the file.", GUILayout.Width(34f));
                 GUI.SetNextControlName(PromptControl);
