@@ -375,7 +375,7 @@ public sealed partial class GuiManager
     // ================================================================
     // v1.2 in-game .uktas script editor (tab 1)
     // ================================================================
-    private static string[] Sc(string keys, string action) { return new[] { keys, action }; }
+    private static string[] Shortcut(string keys, string action) { return new[] { keys, action }; }
 
     private void EnsureEditorFont()
     {

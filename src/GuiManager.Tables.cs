@@ -113,7 +113,7 @@ namespace UltrakillTAS
             new MatrixCell("V3", TasButtons.Variant3, 20, false)
         };
         /// <summary>
-        /// A titled block of shortcut help; each row comes from Sc with the key text and its
+        /// A titled block of shortcut help; each row comes from Shortcut with the key text and its
         /// description.
         /// </summary>
         private sealed class ShortcutGroup
@@ -127,28 +127,28 @@ namespace UltrakillTAS
         /// </summary>
         private static readonly ShortcutGroup[] ShortcutGroups = new[]
         {
-            new ShortcutGroup("File", new[] { Sc("Ctrl+S", "Save the file (asks before overwriting)") }),
+            new ShortcutGroup("File", new[] { Shortcut("Ctrl+S", "Save the file (asks before overwriting)") }),
             new ShortcutGroup("Edit",
-                new[] { Sc("Ctrl+Z", "Undo"), Sc("Ctrl+Y  /  Ctrl+Shift+Z", "Redo"),
-                    Sc("Ctrl+X", "Cut selection (the whole line if nothing is selected)"), Sc("Ctrl+C", "Copy selection (the whole line if nothing is selected)"), Sc("Ctrl+V", "Paste"),
-                    Sc("Ctrl+D", "Duplicate the selection, or the current line"),
-                    Sc("Ctrl+Shift+L", "Delete the current line(s)"), Sc("Alt+Up  /  Alt+Down", "Move the current line(s) up or down"), Sc("Ctrl+Shift+Up  /  Down", "Move the current line(s) up or down (same as Alt+Up / Alt+Down)"), Sc("Ctrl+Enter", "Insert an empty line below and move to it"), Sc("Ctrl+Shift+Enter", "Insert an empty line above and move to it"),
-                    Sc("Enter", "New line, keeps the indentation"), Sc("Backspace  /  Delete", "Delete a character (hold Ctrl for a whole word)") }),
+                new[] { Shortcut("Ctrl+Z", "Undo"), Shortcut("Ctrl+Y  /  Ctrl+Shift+Z", "Redo"),
+                    Shortcut("Ctrl+X", "Cut selection (the whole line if nothing is selected)"), Shortcut("Ctrl+C", "Copy selection (the whole line if nothing is selected)"), Shortcut("Ctrl+V", "Paste"),
+                    Shortcut("Ctrl+D", "Duplicate the selection, or the current line"),
+                    Shortcut("Ctrl+Shift+L", "Delete the current line(s)"), Shortcut("Alt+Up  /  Alt+Down", "Move the current line(s) up or down"), Shortcut("Ctrl+Shift+Up  /  Down", "Move the current line(s) up or down (same as Alt+Up / Alt+Down)"), Shortcut("Ctrl+Enter", "Insert an empty line below and move to it"), Shortcut("Ctrl+Shift+Enter", "Insert an empty line above and move to it"),
+                    Shortcut("Enter", "New line, keeps the indentation"), Shortcut("Backspace  /  Delete", "Delete a character (hold Ctrl for a whole word)") }),
             new ShortcutGroup("Navigate",
-                new[] { Sc("Arrow keys", "Move the caret"), Sc("Ctrl+Left  /  Ctrl+Right", "Jump by word"), Sc("Home  /  End", "Start (first text, then column 1) / end of the line"), Sc("Ctrl+Home  /  Ctrl+End", "Start / end of the file"),
-                    Sc("PageUp  /  PageDown", "Move one screen up / down"), Sc("Ctrl+G", "Go to line (type 12, or 12:5 for line and column)"),
-                    Sc("Ctrl+F", "Find in file: Enter = next, Shift+Enter = previous, Esc = close the bar") }),
+                new[] { Shortcut("Arrow keys", "Move the caret"), Shortcut("Ctrl+Left  /  Ctrl+Right", "Jump by word"), Shortcut("Home  /  End", "Start (first text, then column 1) / end of the line"), Shortcut("Ctrl+Home  /  Ctrl+End", "Start / end of the file"),
+                    Shortcut("PageUp  /  PageDown", "Move one screen up / down"), Shortcut("Ctrl+G", "Go to line (type 12, or 12:5 for line and column)"),
+                    Shortcut("Ctrl+F", "Find in file: Enter = next, Shift+Enter = previous, Esc = close the bar") }),
             new ShortcutGroup("Select",
-                new[] { Sc("Shift + move keys", "Extend the selection"),
-                    Sc("Ctrl+A", "Select everything"), Sc("Ctrl+L", "Select the current line (again: add the next line)"),
-                    Sc("Double-click  /  Triple-click", "Select a word / a whole line") }),
+                new[] { Shortcut("Shift + move keys", "Extend the selection"),
+                    Shortcut("Ctrl+A", "Select everything"), Shortcut("Ctrl+L", "Select the current line (again: add the next line)"),
+                    Shortcut("Double-click  /  Triple-click", "Select a word / a whole line") }),
             new ShortcutGroup("Comment",
-                new[] { Sc("Ctrl+K", "Comment the selected line(s) with //"), Sc("Ctrl+Shift+K", "Uncomment the selected line(s)") }),
+                new[] { Shortcut("Ctrl+K", "Comment the selected line(s) with //"), Shortcut("Ctrl+Shift+K", "Uncomment the selected line(s)") }),
             new ShortcutGroup("Indent",
-                new[] { Sc("Tab", "Indent the selected lines, or insert spaces up to the next stop"), Sc("Shift+Tab", "Outdent the selected lines") }),
+                new[] { Shortcut("Tab", "Indent the selected lines, or insert spaces up to the next stop"), Shortcut("Shift+Tab", "Outdent the selected lines") }),
             new ShortcutGroup("Other",
-                new[] { Sc("Esc", "Close this window (or the Find / Go to bar); the text is never touched"),
-                    Sc("Mouse wheel  /  Shift+wheel", "Scroll vertically / horizontally"), Sc("A-  /  A+ buttons", "Smaller / larger text") })
+                new[] { Shortcut("Esc", "Close this window (or the Find / Go to bar); the text is never touched"),
+                    Shortcut("Mouse wheel  /  Shift+wheel", "Scroll vertically / horizontally"), Shortcut("A-  /  A+ buttons", "Smaller / larger text") })
         };
 
         // ---- Overlays --------------------------------------------------------
