@@ -152,7 +152,7 @@ namespace UltrakillTAS
         {
             // Past 4096 entries both tables are dropped whole, and every call seen afterwards
             // starts its elapsed time from zero again.
-            if (_invokeFirstSeen.Count > 4096)
+            if (_invokeFirstSeen.Count > MaxInvokeTraceEntries)
             {
                 _invokeFirstSeen.Clear();
                 _invokeDeclaredDelay.Clear();
@@ -727,7 +727,7 @@ namespace UltrakillTAS
                     if (c == null || IsTemplateClone(c.gameObject)) continue;
                     try
                     {
-                        ComponentSnapshot snap = CaptureComponent(c, 1024);
+                        ComponentSnapshot snap = CaptureComponent(c, FieldCap);
                         if (snap != null) b.Intro.Add(snap);
                     }
                     catch (Exception ex) { state.Warnings.Add(c.GetType().Name + ": " + ex.Message); }

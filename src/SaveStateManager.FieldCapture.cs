@@ -361,8 +361,8 @@ namespace UltrakillTAS {
             }
             // Nesting stops at six levels of collections or objects. Deeper values are kept by
             // reference.
-            if (depth >= 6) {
-                NoteCap("nesting depth of plain objects/collections", 6);
+            if (depth >= MaxDeepDepth) {
+                NoteCap("nesting depth of plain objects/collections", MaxDeepDepth);
                 return IdentityValue(value);
             }
 

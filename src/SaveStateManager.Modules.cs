@@ -81,7 +81,7 @@ namespace UltrakillTAS
                     { continue; }
                     try
                     {
-                        ComponentSnapshot snap = CaptureComponent(c, 1024);
+                        ComponentSnapshot snap = CaptureComponent(c, FieldCap);
                         if (snap != null)
                         { module.Parts.Add(snap); }
                     }
@@ -129,7 +129,7 @@ namespace UltrakillTAS
             try { found = UnityEngine.Object.FindObjectsOfType(typeof(Joint), true); }
             catch { found = new UnityEngine.Object[0]; }
             // The search includes inactive joints; capture stops at 4096 joints.
-            for (int i = 0; i < found.Length && module.Joints.Count < 4096; i++)
+            for (int i = 0; i < found.Length && module.Joints.Count < MaxJoints; i++)
             {
                 Joint joint = found[i] as Joint;
                 // Objects outside a valid scene are left out.
@@ -155,7 +155,7 @@ namespace UltrakillTAS
             catch { bodies = new UnityEngine.Object[0]; }
             Rigidbody playerBody = _bridge.PlayerRigidbody;
             Transform playerTransform = _bridge.PlayerTransform;
-            for (int i = 0; i < bodies.Length && module.Props.Count < 1024; i++)
+            for (int i = 0; i < bodies.Length && module.Props.Count < MaxProps; i++)
             {
                 Rigidbody body = bodies[i] as Rigidbody;
                 if (body == null || body.isKinematic)
@@ -180,8 +180,8 @@ namespace UltrakillTAS
                 catch (Exception ex) { state.Warnings.Add("physics prop " + body.name + ": " + ex.Message); }
             }
             // Reaching exactly 1024 also reports the cap, even if no body was left out.
-            if (module.Props.Count >= 1024)
-            { NoteCap("dynamic physics props", 1024); }
+            if (module.Props.Count >= MaxProps)
+            { NoteCap("dynamic physics props", MaxProps); }
 
             // Particle seeds: a playing effect keeps rolling its RNG between
             // saves; re-seeding on load plays the identical effect path.
@@ -191,7 +191,7 @@ namespace UltrakillTAS
                 UnityEngine.Object[] ps;
                 try { ps = UnityEngine.Object.FindObjectsOfType(typeof(ParticleSystem)); }
                 catch { ps = new UnityEngine.Object[0]; }
-                for (int i = 0; i < ps.Length && module.Particles.Count < 2048; i++)
+                for (int i = 0; i < ps.Length && module.Particles.Count < MaxParticleSeeds; i++)
                 {
                     ParticleSystem system = ps[i] as ParticleSystem;
                     if (system == null || !system.isPlaying || IsTemplateClone(system.gameObject))
@@ -209,8 +209,8 @@ namespace UltrakillTAS
                     }
                     catch { }
                 }
-                if (module.Particles.Count >= 2048)
-                { NoteCap("playing particle systems", 2048); }
+                if (module.Particles.Count >= MaxParticleSeeds)
+                { NoteCap("playing particle systems", MaxParticleSeeds); }
             }
             // Gasoline stains.
             try { CaptureGasolineStains(state, module); }
@@ -385,7 +385,7 @@ namespace UltrakillTAS
                     Component mc = UnityEngine.Object.FindObjectOfType(musicType) as Component;
                     if (mc == null)
                     { continue; }
-                    module.Music = CaptureComponent(mc, 1024);
+                    module.Music = CaptureComponent(mc, FieldCap);
                     module.MusicType = mc.GetType().Name;
                 }
                 catch { }
@@ -399,7 +399,7 @@ namespace UltrakillTAS
                 try { found = UnityEngine.Object.FindObjectsOfType(typeof(AudioSource)); }
                 catch { found = new UnityEngine.Object[0]; }
             }
-            for (int i = 0; i < found.Length && module.Sources.Count < 1024; i++)
+            for (int i = 0; i < found.Length && module.Sources.Count < MaxWorldAudio; i++)
             {
                 AudioSource src = found[i] as AudioSource;
                 // Only sources that are playing a clip are recorded.
@@ -407,8 +407,8 @@ namespace UltrakillTAS
                 { continue; }
                 module.Sources.Add(new AudioSnapshot { Source = src, Playing = true, Time = src.time, Pitch = src.pitch, Volume = src.volume });
             }
-            if (module.Sources.Count >= 1024)
-            { NoteCap("playing world audio sources", 1024); }
+            if (module.Sources.Count >= MaxWorldAudio)
+            { NoteCap("playing world audio sources", MaxWorldAudio); }
             SetExt(state, "Audio", module);
         }
 

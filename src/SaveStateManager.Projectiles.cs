@@ -290,7 +290,7 @@ namespace UltrakillTAS
                         Component = component,
                         TypeName = component.GetType().Name,
                         Fields = CaptureFields(component, 32),
-                        References = CaptureReferences(component, 1024)
+                        References = CaptureReferences(component, RefCap)
                     });
                 }
                 catch (Exception error)

@@ -383,7 +383,7 @@ namespace UltrakillTAS
             // The component snapshot drops its field list because the movement fields are already
             // held in ps.Fields with a 64 limit. Restore applies ps.Fields first, then the rest of
             // this snapshot.
-            ps.Extra = CaptureComponent(pc, 1024);
+            ps.Extra = CaptureComponent(pc, FieldCap);
             if (ps.Extra != null)
             {
                 ps.Extra.Fields = null;
@@ -463,7 +463,7 @@ namespace UltrakillTAS
                     // animators, colliders, particles, agent and body are skipped, and restore
                     // stops after the basic members.
                     enemy.Lightweight = !root.activeInHierarchy | dead;
-                    enemy.Fields = CaptureFields(identifier, 1024);
+                    enemy.Fields = CaptureFields(identifier, FieldCap);
                     object health = ReadMember(identifier, HealthNames);
                     // HasHealth tells a missing health member apart from a zero value, so restore
                     // writes health back only when it was read. Dead and bleed are always written.
@@ -475,15 +475,15 @@ namespace UltrakillTAS
                     enemy.Bleed = ReadFloat(identifier, BleedNames, 0f);
                     if (!enemy.Lightweight)
                     {
-                        enemy.References = CaptureReferences(identifier, 1024);
+                        enemy.References = CaptureReferences(identifier, RefCap);
                         enemy.ListRefs = CaptureListRefs(identifier);
                         enemy.Behaviours = CaptureBehaviours(root, identifier);
                         Animator mainAnimator = FindAnimator(root);
                         enemy.Animator = CaptureAnimator(mainAnimator, true);
-                        enemy.ExtraAnimators = CaptureAnimatorsExcept(root, 1024, mainAnimator);
-                        enemy.Colliders = CaptureColliders(root, 4096);
+                        enemy.ExtraAnimators = CaptureAnimatorsExcept(root, MaxAnimatorsPerEnemy, mainAnimator);
+                        enemy.Colliders = CaptureColliders(root, MaxCollidersPerEnemy);
                         enemy.Particles = new List<ParticleSnapshot>();
-                        CaptureParticles(root, 2048, enemy.Particles);
+                        CaptureParticles(root, MaxParticlesPerEnemy, enemy.Particles);
                         NavMeshAgent agent = root.GetComponent<NavMeshAgent>();
                         enemy.HasAgentComponent = agent != null;
                         enemy.AgentEnabled = agent != null && agent.enabled;
@@ -572,7 +572,7 @@ namespace UltrakillTAS
             MonoBehaviour[] all = root.GetComponentsInChildren<MonoBehaviour>(true);
             // At most 4096 script snapshots are kept per enemy; reaching the cap is reported
             // through NoteCap.
-            for (int i = 0; i < all.Length && list.Count < 4096; i++)
+            for (int i = 0; i < all.Length && list.Count < MaxBehavioursPerEnemy; i++)
             {
                 MonoBehaviour behaviour = all[i];
                 // The identifier itself is skipped because its fields are already saved in
@@ -586,15 +586,15 @@ namespace UltrakillTAS
                 {
                     continue;
                 }
-                ComponentSnapshot snap = CaptureComponent(behaviour, 1024);
+                ComponentSnapshot snap = CaptureComponent(behaviour, FieldCap);
                 if (snap != null)
                 {
                     list.Add(snap);
                 }
             }
-            if (list.Count >= 4096)
+            if (list.Count >= MaxBehavioursPerEnemy)
             {
-                NoteCap("scripts per enemy", 4096);
+                NoteCap("scripts per enemy", MaxBehavioursPerEnemy);
             }
             return list;
         }
@@ -835,7 +835,7 @@ namespace UltrakillTAS
                         }
                         ps.ComponentType = component.GetType();
                         ps.PrefabName = CleanObjectName(root.name);
-                        ps.References = CaptureReferences(component, 1024);
+                        ps.References = CaptureReferences(component, RefCap);
                         ps.Template = GetOrCreateTemplate(component, root);
                         ps.ListRefs = CaptureListRefs(component);
                         // Only objects whose type name is exactly "Coin" get the extra coin state.
