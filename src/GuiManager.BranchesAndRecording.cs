@@ -285,9 +285,9 @@ namespace UltrakillTAS
             {
                 file = "route.uktasproj";
             }
-            if (!file.EndsWith(".uktasproj", StringComparison.OrdinalIgnoreCase))
+            if (!file.EndsWith(BranchProject.ProjectExtension, StringComparison.OrdinalIgnoreCase))
             {
-                file += ".uktasproj";
+                file += BranchProject.ProjectExtension;
             }
             if (!Path.IsPathRooted(file))
             {

@@ -51,9 +51,9 @@ namespace UltrakillTAS
         /// The dash counts, 10 for autofuncs and 6 for movement and actions, match the rows in
         /// EditorTemplate.
         /// </summary>
-        private string _autofuncsText = "----------";
-        private string _movementText = "------";
-        private string _actionsText = "------";
+        private string _autofuncsText = TasInputColumns.NeutralAutofuncs;
+        private string _movementText = TasInputColumns.NeutralMovement;
+        private string _actionsText = TasInputColumns.NeutralActions;
         private string _ftOverrideText = string.Empty;
         private string _pitchText = "0.0";
         private string _yawText = "90.0";
