@@ -1094,7 +1094,7 @@ namespace UltrakillTAS
 
         /// <summary>
         /// Puts back the game's hitstop (timer, virtual stops, pitch, parry flash), the clock's
-        /// pending hitstop tick and, with held stops, the time scale. True only when saved stops are holding the game
+        /// pending hitstop tick and the time scale (a stopped one only with held stops). True only when saved stops are holding the game
         /// again; otherwise Restore resets the hitstop instead.
         /// </summary>
         private bool RestoreHitstop(Savestate state)
@@ -1106,9 +1106,9 @@ namespace UltrakillTAS
             catch (Exception ex) { _plugin.LogWarning("Hitstop restore skipped: " + ex.Message); }
             TimeController clock = _plugin.Clock;
             if (clock != null && ts.HasAccumulator) clock.RestoreHitstopTick(ts.HitstopTickPending, ts.HitstopTickSeconds);
-            // The saved scale (the game's stopped time) only comes back with the stops that will
-            // end it; otherwise the ended stops' ContinueTime has already set the game's scale.
-            if (holding) Time.timeScale = ts.TimeScale;
+            // A stopped scale (0) only comes back with the stops that will end it; any other saved
+            // scale comes back as it was, whatever stop or slow-down runs now.
+            if (holding || ts.TimeScale > 0f) Time.timeScale = ts.TimeScale;
             return holding;
         }
 

@@ -98,6 +98,20 @@ namespace UltrakillTAS.Tests
             }
         }
 
+        // F9 during the game's own hitstop (a punch while the TAS is idle) puts the saved time
+        // scale back, so game time runs again.
+        [Fact]
+        public void F9InTheGamesOwnHitstopPutsTheSavedTimeScaleBack()
+        {
+            using (Boot b = Level())
+            {
+                b.Run(30).Run(1, "key:F8@0").Run(10, "key:W@0:8", "key:F@9");
+                Assert.Equal(0f, Time.timeScale);
+                b.Run(1, "key:F9@0");
+                Assert.Equal(1f, Time.timeScale);
+            }
+        }
+
         // Each F6 step keeps a snapshot; each Ctrl+Z goes back to the tick stepped before.
         [Fact]
         public void CtrlZWhileSteppingReturnsToThePreviousStep()
